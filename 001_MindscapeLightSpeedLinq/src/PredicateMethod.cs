@@ -1,0 +1,7 @@
+namespace Mindscape.LightSpeed.Linq
+{
+    internal enum PredicateMethod
+    {
+        VisualBasicStringCompare
+    }
+}

@@ -1,0 +1,6 @@
+namespace Mindscape.LightSpeed.Linq.PredicateMethods
+{
+    internal abstract class PredicateMethodBase : QueryMethodBase
+    {
+    }
+}

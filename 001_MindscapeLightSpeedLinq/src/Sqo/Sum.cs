@@ -1,0 +1,20 @@
+using System.Linq.Expressions;
+using Mindscape.LightSpeed.Linq.Plan;
+using Mindscape.LightSpeed.Model;
+using Mindscape.LightSpeed.Linq.Expressions;
+
+namespace Mindscape.LightSpeed.Linq.Sqo
+{
+	internal class Sum : Aggregate
+	{
+		public Sum(IUnitOfWork unitOfWork)
+			: base(unitOfWork)
+		{
+		}
+
+		protected override string GetSqlFunction(DataProvider provider)
+		{
+			return "SUM";
+		}
+	}
+}

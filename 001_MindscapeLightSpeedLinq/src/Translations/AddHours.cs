@@ -1,0 +1,10 @@
+namespace Mindscape.LightSpeed.Linq.Translations
+{
+	internal class AddHours : AddTimeFunctionBase
+	{
+		protected override string SqlServerUnitString
+		{
+			get { return "hour"; }
+		}
+	}
+}

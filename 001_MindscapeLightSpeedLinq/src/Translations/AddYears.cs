@@ -1,0 +1,10 @@
+namespace Mindscape.LightSpeed.Linq.Translations
+{
+	internal class AddYears : AddTimeFunctionBase
+	{
+		protected override string SqlServerUnitString
+		{
+			get { return "yyyy"; }
+		}
+	}
+}

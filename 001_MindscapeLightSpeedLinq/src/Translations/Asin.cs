@@ -1,0 +1,17 @@
+using Mindscape.LightSpeed.Querying;
+
+namespace Mindscape.LightSpeed.Linq.Translations
+{
+	internal class Asin : MathMethodBase
+	{
+		protected override string GetFunctionName(DataProvider dataProvider)
+		{
+			switch (dataProvider)
+			{
+				case DataProvider.AmazonSimpleDB:
+					return null;
+			}
+			return "ASIN";
+		}
+	}
+}

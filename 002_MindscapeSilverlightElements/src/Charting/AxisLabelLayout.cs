@@ -1,0 +1,8 @@
+namespace Mindscape.SilverlightElements.Charting
+{
+    public enum AxisLabelLayout
+    {
+        Normal,
+        Inside
+    }
+}

@@ -1,0 +1,8 @@
+namespace Mindscape.SilverlightElements.Charting
+{
+    public enum AxisTickLayout
+    {
+        Normal,
+        Inside
+    }
+}

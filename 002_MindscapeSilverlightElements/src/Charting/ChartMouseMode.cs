@@ -1,0 +1,10 @@
+using System.Windows;
+
+namespace Mindscape.SilverlightElements.Charting
+{
+    public enum ChartMouseMode
+    {
+        Zoom,
+        Pan
+    }
+}

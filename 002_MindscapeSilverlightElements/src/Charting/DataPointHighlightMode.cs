@@ -1,0 +1,12 @@
+using Mindscape.SilverlightElements.Charting;
+using System.Windows.Controls.DataVisualization.Charting;
+
+namespace Mindscape.SilverlightElements.Charting
+{
+	public enum DataPointHighlightMode
+	{
+		None,
+		MouseOver,
+		ClosestXValue
+	}
+}

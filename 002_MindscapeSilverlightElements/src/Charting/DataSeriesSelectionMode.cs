@@ -1,0 +1,11 @@
+using System;
+using Mindscape.SilverlightElements.Charting;
+
+namespace Mindscape.SilverlightElements.Charting
+{
+	public enum DataSeriesSelectionMode
+	{
+		Single,
+		Multiple
+	}
+}

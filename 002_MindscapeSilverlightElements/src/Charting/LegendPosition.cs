@@ -1,0 +1,14 @@
+using System.Windows;
+
+namespace Mindscape.SilverlightElements.Charting
+{
+	public enum LegendPosition
+	{
+		Left,
+		Right,
+		Top,
+		Bottom,
+		Center,
+		None
+	}
+}

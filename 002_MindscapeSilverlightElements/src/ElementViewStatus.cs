@@ -1,0 +1,11 @@
+namespace Mindscape.SilverlightElements
+{
+    public enum ElementViewStatus
+    {
+        Normal,
+        Selected,
+        MouseOver,
+        Padding,
+        MouseOverPadding
+    }
+}

@@ -1,0 +1,8 @@
+namespace Mindscape.SilverlightElements
+{
+    public enum ExpandDirection
+    {
+        Down,
+        Up,
+    }
+}

@@ -1,0 +1,8 @@
+namespace Mindscape.SilverlightElements
+{
+    public enum HyperlinkDialogType
+    {
+        Create,
+        Edit
+    }
+}

@@ -1,0 +1,8 @@
+namespace Mindscape.SilverlightElements
+{
+    public interface IListStyleType
+    {
+        string GetString(int index);
+        string Id { get; }
+    }
+}

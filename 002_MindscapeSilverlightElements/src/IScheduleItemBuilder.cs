@@ -1,0 +1,7 @@
+namespace Mindscape.SilverlightElements
+{
+    public interface IScheduleItemBuilder
+    {
+        CreateScheduleItemResult CreateScheduleItem(CreateScheduleItemArgs args);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Mindscape.SilverlightElements
+{
+    interface IScheduleViewModel
+    {
+        bool HasItems();
+    }
+}

@@ -1,0 +1,8 @@
+namespace Mindscape.SilverlightElements.Internal
+{
+    public enum ParagraphType
+    {
+        None,
+        Paragraph
+    }
+}

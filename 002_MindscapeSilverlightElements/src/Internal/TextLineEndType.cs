@@ -1,0 +1,9 @@
+namespace Mindscape.SilverlightElements.Internal
+{
+    internal enum TextLineEndType
+    {
+        LineBreak,
+        LongWordOverflow,
+        WrappingAtWordBreak
+    }
+}

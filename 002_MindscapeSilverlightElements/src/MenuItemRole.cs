@@ -1,0 +1,10 @@
+namespace Mindscape.SilverlightElements
+{
+    public enum MenuItemRole
+    {
+        TopLevelItem,
+        TopLevelHeader,
+        SubmenuItem,
+        SubmenuHeader
+    }
+}

@@ -1,0 +1,11 @@
+namespace Mindscape.SilverlightElements
+{
+	public enum Occurrence
+	{
+		First,
+		Second,
+		Third,
+		Fourth,
+		Last
+	}
+}

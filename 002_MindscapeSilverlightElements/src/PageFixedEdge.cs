@@ -1,0 +1,8 @@
+namespace Mindscape.SilverlightElements
+{
+    internal enum PageFixedEdge
+    {
+        Left,
+        Right
+    }
+}

@@ -1,0 +1,13 @@
+namespace Mindscape.SilverlightElements
+{
+    internal enum PageLocation
+    {
+        BottomRight,
+        TopRight,
+        BottomLeft,
+        TopLeft,
+        CenterRight,
+        CenterLeft,
+        None
+    }
+}

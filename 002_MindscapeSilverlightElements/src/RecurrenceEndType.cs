@@ -1,0 +1,9 @@
+namespace Mindscape.SilverlightElements
+{
+    public enum RecurrenceEndType
+    {
+        NoEndDate,
+        EndAfter,
+        EndBy
+    }
+}

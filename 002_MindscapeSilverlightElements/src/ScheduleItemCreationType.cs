@@ -1,0 +1,10 @@
+namespace Mindscape.SilverlightElements
+{
+    public enum ScheduleItemCreationType
+    {
+        TextInput,
+        DoubleClick,
+        CreateHereButton,
+        AddItemToolBarButton
+    }
+}

@@ -1,0 +1,9 @@
+namespace Mindscape.SilverlightElements
+{
+	public enum InlineElementAlignment
+	{
+        Top,
+        Middle,
+        Bottom
+	}
+}

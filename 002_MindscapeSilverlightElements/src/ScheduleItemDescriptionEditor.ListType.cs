@@ -1,0 +1,8 @@
+namespace Mindscape.SilverlightElements
+{
+	public enum ListType
+	{
+		Ordered,
+		Unordered
+	}
+}

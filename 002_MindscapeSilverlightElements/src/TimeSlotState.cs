@@ -1,0 +1,10 @@
+namespace Mindscape.SilverlightElements
+{
+    public enum TimeSlotState
+    {
+        WorkTime,
+        NotWorkTime,
+        SelectedWorkTime,
+        SelectedNotWorkTime
+    }
+}
