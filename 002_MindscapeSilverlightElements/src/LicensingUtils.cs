@@ -29,7 +29,7 @@ namespace Mindscape.SilverlightElements
         {
             if ((DateTime.UtcNow - _lastAlerted).TotalMinutes > 4)
             {
-                if (!DesignerProperties.IsInDesignTool)
+                if (!DesignerProperties.GetIsInDesignMode(new DependencyObject()))
                 {
                     MessageBox.Show("This application is using the trial version of Mindscape Silverlight Elements.");
                 }

@@ -39,7 +39,7 @@ namespace Mindscape.SilverlightElements
 
             // Every row created is registered. The explicit MouseEnter and MouseLeave members
             // below forward to this control's own mouse events.
-            MouseWheel.Instance.AddObserver(this);
+            Mindscape.SilverlightElements.MouseWheel.Instance.AddObserver(this);
             DoubleClickListener.Instance.AddObserver(this);
         }
 

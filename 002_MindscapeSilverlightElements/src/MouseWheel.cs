@@ -144,7 +144,7 @@ namespace Mindscape.SilverlightElements
             {
                 // Only the sign is forwarded: a wheelDelta of -240 becomes 240 and then 1, and a
                 // detail of -3 becomes -1.
-                _mouseOverElement.OnMouseWheel(new MouseWheelEventArgs(deltaValue, args.ShiftKey, args.CtrlKey, args.AltKey));
+                _mouseOverElement.OnMouseWheel(new System.Windows.Input.MouseWheelEventArgs(System.Windows.Input.Mouse.PrimaryDevice, Environment.TickCount, (int)deltaValue));
             }
 
             // Mark the event as handled to prevent usual browser behaviour

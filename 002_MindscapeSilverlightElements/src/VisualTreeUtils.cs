@@ -63,7 +63,7 @@ namespace Mindscape.SilverlightElements
         /// The first visual descendant to be a match; 
         /// Otherwise, <c>null</c>.
         /// </returns>
-        internal static T GetDescendant<T>(DependencyObject from) where T : class
+        internal static T GetDescendant<T>(this DependencyObject from) where T : class
         {
             // Check from, should one be given
             if (from == null)
