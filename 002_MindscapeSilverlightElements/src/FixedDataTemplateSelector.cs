@@ -1,6 +1,7 @@
 namespace Mindscape.SilverlightElements
 {
     using System.Windows;
+    using System.Windows.Controls;
 
     #region Public Classes
 

@@ -4,6 +4,7 @@ namespace Mindscape.SilverlightElements
 	{
         Top,
         Middle,
-        Bottom
+        Bottom,
+        Block
 	}
 }

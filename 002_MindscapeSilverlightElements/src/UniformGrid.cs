@@ -55,7 +55,7 @@ namespace Mindscape.SilverlightElements
 				var totalColumnWidth = 0d;
 				var i = 1;
 
-				foreach (var child in Children)
+				foreach (UIElement child in Children)
 				{
 					// Each width is the distance from this slot's ideal right edge to the sum of
 					// the earlier rounded widths, so rounding never drifts and the widths add up
@@ -90,7 +90,7 @@ namespace Mindscape.SilverlightElements
 				var totalRowHeight = 0d;
 				var i = 1;
 
-				foreach (var child in Children)
+				foreach (UIElement child in Children)
 				{
 					// Uses the same running-total rounding as the horizontal branch, applied to
 					// height, so the row heights add up to the full height.

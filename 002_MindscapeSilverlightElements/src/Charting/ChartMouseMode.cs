@@ -4,7 +4,7 @@ namespace Mindscape.SilverlightElements.Charting
 {
     public enum ChartMouseMode
     {
-        Zoom,
+        Tracking,
         Pan
     }
 }

@@ -5,7 +5,7 @@ namespace Mindscape.SilverlightElements.Charting
 {
 	public enum DataSeriesSelectionMode
 	{
-		Single,
+		SingleDataPoint,
 		Multiple
 	}
 }

@@ -159,7 +159,7 @@ namespace Mindscape.SilverlightElements.Internal
                     parent.AppendChild(html);
                 }
 
-                if (!isLastLineInBlock && line.EndType == TextLineEndType.Return)
+                if (!isLastLineInBlock && line.EndType == TextLineEndType.LineBreak)
                 {
                     parent.AppendChild(TagBuilder.LineBreak());
                 }
