@@ -16,7 +16,7 @@ namespace Mindscape.SilverlightElements
     }
 
     /// <summary>
-    /// Counts months in the calendar of a culture, whose years need not all have twelve months.
+    /// Counts months in the calendar a culture uses, whose years need not all have twelve months.
     /// </summary>
     public class CultureCalendarInfo : CalendarInfo
     {
@@ -24,7 +24,7 @@ namespace Mindscape.SilverlightElements
 
         public CultureCalendarInfo(CultureInfo culture)
         {
-            _calendar = culture.Calendar;
+            _calendar = culture.DateTimeFormat.Calendar;
         }
 
         public override int GetMonthDifference(DateTime from, DateTime to)

@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
+using Mindscape.SilverlightElements.Internal;
 using Xunit;
 
 namespace Mindscape.SilverlightElements.Tests
@@ -24,6 +27,38 @@ namespace Mindscape.SilverlightElements.Tests
             var plain = (HtmlParseTag)HtmlParser.Parse("just text").Single();
             Assert.Equal("P", plain.Tag);
             Assert.Equal("just text", ((HtmlParseText)plain.Children.Single()).Text);
+        }
+
+        [Fact]
+        public void TagBuilderWritesEncodedAttributesStylesChildrenAndBreaks()
+        {
+            var link = new TagBuilder("a").WithAttribute("href", "x?a=1&b=\"<>\"").WithStyle("color", "red");
+            link.AppendChild(TagBuilder.LineBreak());
+            Assert.Equal("<a href=\"x?a=1&amp;b=&quot;&lt;&gt;&quot;\" style=\"color: red;\"><br />" + Environment.NewLine + "</a>", link.ToString());
+            Assert.Equal("<p />", new TagBuilder("p").ToString());
+
+            var list = new TagBuilder("ul");
+            list.AppendChild(new TagBuilder("li"));
+            Assert.Equal("<ul>" + Environment.NewLine + "<li />" + Environment.NewLine + "</ul>", list.ToString());
+            Assert.Equal("<u><img /></u>", TagBuilder.Image().SurroundWith("u").ToString());
+        }
+
+        [Fact]
+        public void OnlyLikeInlineTagsMerge()
+        {
+            var document = new DocumentBuilder();
+            foreach (var tag in new[] { "strong", "strong", "em", "p", "p" })
+            {
+                var builder = new TagBuilder(tag);
+                builder.AppendChild(TagBuilder.Image());
+                document.AppendChild(builder);
+            }
+            document.AppendChild(TagBuilder.Span().WithStyle("color", "red"));
+            document.AppendChild(TagBuilder.Span().WithStyle("color", "blue"));
+            document.MergeChildren();
+            string nl = Environment.NewLine;
+            Assert.Equal("<strong><img /><img /></strong><em><img /></em><p><img /></p>" + nl + "<p><img /></p>" + nl
+                + "<span style=\"color: red;\" /><span style=\"color: blue;\" />", document.ToString());
         }
     }
 }
