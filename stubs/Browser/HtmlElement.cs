@@ -42,8 +42,6 @@ namespace System.Windows.Browser
         {
             switch (name)
             {
-                case "innerHTML":
-                    return _node.InnerHtml;
                 case "data":
                     return _node.NodeType == HtmlNodeType.Text ? HtmlEntity.DeEntitize(((HtmlTextNode)_node).Text) : null;
                 case "style":
