@@ -1,5 +1,4 @@
 using Mindscape.SilverlightElements.Charting;
-using System.Windows.Controls.DataVisualization.Charting;
 
 namespace Mindscape.SilverlightElements.Charting
 {

@@ -1,6 +1,5 @@
 using System;
 using Mindscape.SilverlightElements.Charting;
-using System.Windows.Controls.DataVisualization.Charting;
 
 namespace Mindscape.SilverlightElements.Charting
 {

@@ -1,7 +1,6 @@
 /*
  * Works out the legend symbol border brush for point series. The series' SymbolStyle is applied to
  * a scratch symbol, and the series' SeriesBrush is used when the style sets no BorderBrush.
- * Cartesian point series are tried before polar ones.
  */
 using System;
 using System.Windows.Data;
@@ -21,7 +20,6 @@ namespace Mindscape.SilverlightElements.Charting
 			Brush newBorder = null;
 			if (item != null)
 			{
-				// The polar branch runs only when DataSeries is not a PointSeriesBase.
 				PointSeriesBase pointSeries = item.DataSeries as PointSeriesBase;
 				if (pointSeries != null)
 				{
@@ -33,20 +31,6 @@ namespace Mindscape.SilverlightElements.Charting
 						symbol.BorderBrush = pointSeries.SeriesBrush;
 					}
 					newBorder = symbol.BorderBrush;
-				}
-				else
-				{
-					PolarPointSeriesBase polarSeries = item.PolarSeries as PolarPointSeriesBase;
-					if (polarSeries != null)
-					{
-						PolarChartSymbol symbol = new PolarChartSymbol();
-						symbol.Style = polarSeries.SymbolStyle;
-						if (symbol.BorderBrush == null)
-						{
-							symbol.BorderBrush = polarSeries.SeriesBrush;
-						}
-						newBorder = symbol.BorderBrush;
-					}
 				}
 			}
 			// Null for a non-LegendItem value or a series of another kind.

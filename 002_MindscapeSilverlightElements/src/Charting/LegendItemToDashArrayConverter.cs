@@ -20,24 +20,11 @@ namespace Mindscape.SilverlightElements.Charting
 			if (item != null)
 			{
 				LineAreaSeriesBase lineSeries = item.DataSeries as LineAreaSeriesBase;
-				// A Cartesian line series with a null DashArray also drops into the polar branch,
-				// which checks PolarSeries instead.
 				if (lineSeries != null && lineSeries.DashArray != null)
 				{
 					foreach (double d in lineSeries.DashArray)
 					{
 						DoubleColl.Add(d);
-					}
-				}
-				else
-				{
-					PolarLineAreaSeriesBase polarSeries = item.PolarSeries as PolarLineAreaSeriesBase;
-					if (polarSeries != null && polarSeries.DashArray != null)
-					{
-						foreach (double d in polarSeries.DashArray)
-						{
-							DoubleColl.Add(d);
-						}
 					}
 				}
 			}

@@ -1,7 +1,6 @@
 /*
  * Gives the stroke brush for a legend line. The series' LineStyle is applied to a scratch Path,
- * and SeriesBrush is used when the style sets no Stroke. Cartesian line or area series are checked
- * first, then polar ones.
+ * and SeriesBrush is used when the style sets no Stroke.
  */
 using System;
 using System.Windows.Media;
@@ -31,18 +30,6 @@ namespace Mindscape.SilverlightElements.Charting
 					if (path.Stroke == null)
 					{
 						path.Stroke = lineSeries.SeriesBrush;
-					}
-				}
-				else
-				{
-					PolarLineAreaSeriesBase polarSeries = item.PolarSeries as PolarLineAreaSeriesBase;
-					if (polarSeries != null)
-					{
-						path.Style = polarSeries.LineStyle;
-						if (path.Stroke == null)
-						{
-							path.Stroke = polarSeries.SeriesBrush;
-						}
 					}
 				}
 				newStroke = path.Stroke;

@@ -14,7 +14,6 @@ using System.Windows.Ink;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using Mindscape.Utilities.ValueConverters;
 
 
 namespace Mindscape.SilverlightElements.Charting

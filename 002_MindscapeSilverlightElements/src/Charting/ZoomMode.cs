@@ -1,6 +1,5 @@
 using Mindscape.SilverlightElements.Charting;
 using System.Windows;
-using System.Windows.Controls.DataVisualization.Charting;
 
 namespace Mindscape.SilverlightElements.Charting
 {
