@@ -328,7 +328,8 @@ namespace Mindscape.SilverlightElements.Charting
 
             double step = NumericalUtils.CalculateTickMarkSpacing(range/Math.Max(1, length/80));
             double thickness = 0;
-            for (double tick = Math.Ceiling(ActualMinimum/step); tick*step <= ActualMaximum; tick++)
+            // The count bound stops the loop where a tick number too large for a double stops growing.
+            for (double tick = Math.Ceiling(ActualMinimum/step); tick*step <= ActualMaximum && _labelCanvas.Children.Count < 1000; tick++)
             {
                 var label = new TextBlock { Text = GetLabel(tick*step) };
                 label.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
