@@ -11,6 +11,7 @@ namespace Mindscape.SilverlightElements
     using Mindscape.SilverlightElements.Internal;
     using System.Windows.Media.Imaging;
     using System.IO;
+    using Microsoft.Win32;
 
     public class StandardRichTextEditorToolBar : Control
     {
@@ -317,10 +318,10 @@ namespace Mindscape.SilverlightElements
                 {
                     try
                     {
-                        FileInfo info = dialog.File;
+                        FileInfo info = new FileInfo(dialog.FileName);
 
                         _bi = new BitmapImage();
-                        _bi.SetSource(info.OpenRead());
+                        _bi.BeginInit(); _bi.StreamSource = info.OpenRead(); _bi.EndInit();
 
                         _image = new Image() { Source = _bi };
                         _image.Stretch = Stretch.Fill;

@@ -92,4 +92,19 @@ namespace Mindscape.SilverlightElements.Internal
             WriteChildrenTo(builder);
         }
     }
+
+    public class TextBuilder : HtmlBuilder
+    {
+        private readonly string _text;
+
+        public TextBuilder(string text)
+        {
+            _text = text;
+        }
+
+        public override void WriteTo(StringBuilder builder)
+        {
+            builder.Append(TagBuilder.EncodeAttributeValue(_text));
+        }
+    }
 }

@@ -1042,11 +1042,11 @@ namespace Mindscape.SilverlightElements.Internal
           this.HandleEndKeyDown();
           break;
 
-        case Key.Shift:
+        case Key.LeftShift: case Key.RightShift:
           _holdingShift = true;
           break;
 
-        case Key.Ctrl:
+        case Key.LeftCtrl: case Key.RightCtrl:
           _holdingCtrl = true;
           break;
 
@@ -1061,7 +1061,7 @@ namespace Mindscape.SilverlightElements.Internal
         case Key.C:
           if (_holdingCtrl)
           {
-            Clipboard.SetText(e, this.SelectedText);
+            Clipboard.SetText(this.SelectedText);
 
             this.SafeExecute(this.TextCopied);
           }
@@ -1093,11 +1093,11 @@ namespace Mindscape.SilverlightElements.Internal
     {
       switch (e.Key)
       {
-        case Key.Shift:
+        case Key.LeftShift: case Key.RightShift:
           _holdingShift = false;
           break;
 
-        case Key.Ctrl:
+        case Key.LeftCtrl: case Key.RightCtrl:
           _holdingCtrl = false;
           break;
       }

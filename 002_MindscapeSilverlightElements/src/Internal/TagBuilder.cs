@@ -111,7 +111,7 @@ namespace Mindscape.SilverlightElements.Internal
             }
         }
 
-        private static string EncodeAttributeValue(string value)
+        internal static string EncodeAttributeValue(string value)
         {
             if (value == null)
             {

@@ -497,7 +497,7 @@ namespace Mindscape.SilverlightElements.Internal
                 int lastRunIndex = _output.Inlines.IndexOf(lastRun);
                 for (int i = firstRunIndex + 1; i < lastRunIndex; i++)
                 {
-                    Run run = _output.Inlines[i] as Run;
+                    Run run = _output.Inlines.ElementAt(i) as Run;
                     if (run != null)
                     {
                         if (Formats.GetImage(run) == null || modifier is HyperlinkModifier)
@@ -561,10 +561,10 @@ namespace Mindscape.SilverlightElements.Internal
 
         private void MergeSimilarRuns(int start, int end)
         {
-            var lastRun = _output.Inlines[end] as Run;
+            var lastRun = _output.Inlines.ElementAt(end) as Run;
             for (int i = end - 1; i > start; i--)
             {
-                var run = _output.Inlines[i] as Run;
+                var run = _output.Inlines.ElementAt(i) as Run;
                 if (HasSameFormatting(lastRun, run))
                 {
                     run.Text += lastRun.Text;
@@ -918,7 +918,7 @@ namespace Mindscape.SilverlightElements.Internal
             bool stop = false;
             for (int i = 0; i < count; i++)
             {
-                var run = _output.Inlines[0] as Run;
+                var run = _output.Inlines.ElementAt(0) as Run;
                 _output.Inlines.RemoveAt(0);
                 if (run != null)
                 {
@@ -1028,7 +1028,7 @@ namespace Mindscape.SilverlightElements.Internal
             int indexOfRun = _output.Inlines.IndexOf(run);
             for (int i = 0; i <= indexOfRun; i++)
             {
-                var r = _output.Inlines[i] as Run;
+                var r = _output.Inlines.ElementAt(i) as Run;
                 if (r != null)
                 {
                     count += GetRunLength(r);
@@ -1046,11 +1046,11 @@ namespace Mindscape.SilverlightElements.Internal
         private Run GetRunContaining(Point point, out double startPosition, out double endPosition, int start, int end)
         {
             int middle = start + (end - start) / 2;
-            var midRun = _output.Inlines[middle] as Run;
+            var midRun = _output.Inlines.ElementAt(middle) as Run;
             double leastUpperBound = 0;
             if (middle != 0)
             {
-                Run lesserRun = _output.Inlines[middle - 1] as Run;
+                Run lesserRun = _output.Inlines.ElementAt(middle - 1) as Run;
                 RunCacheInfo cache;
                 _runPositions.TryGetValue(lesserRun, out cache);
                 leastUpperBound = cache.Position;
@@ -1216,7 +1216,7 @@ namespace Mindscape.SilverlightElements.Internal
                     bool imageCut = false;
                     for (int outputIndex = _output.Inlines.Count - 1; outputIndex >= 0; outputIndex--)
                     {
-                        var currentRun = _output.Inlines[outputIndex] as Run;
+                        var currentRun = _output.Inlines.ElementAt(outputIndex) as Run;
                         Run newRun = TextElementUtils.CloneRun(currentRun);
                         newRun.Text = "";
                         double runWidth = MeasurementUtils.GetRunWidth(currentRun);
@@ -1359,7 +1359,7 @@ namespace Mindscape.SilverlightElements.Internal
             bool hardCut = false;
             for (int outputIndex = _output.Inlines.Count - 1; outputIndex >= 0; outputIndex--)
             {
-                var currentRun = _output.Inlines[outputIndex] as Run;
+                var currentRun = _output.Inlines.ElementAt(outputIndex) as Run;
                 Run newRun = TextElementUtils.CloneRun(currentRun);
                 overflowedRuns.Insert(0, newRun);
                 Formats.CopyFormats(currentRun, newRun);
@@ -1408,7 +1408,7 @@ namespace Mindscape.SilverlightElements.Internal
             }
             for (int i = _output.Inlines.Count - 1; i >= 0; i--)
             {
-                var run = _output.Inlines[i] as Run;
+                var run = _output.Inlines.ElementAt(i) as Run;
                 if (run != null && GetRunLength(run) != 0)
                 {
                     return run;
@@ -1466,7 +1466,7 @@ namespace Mindscape.SilverlightElements.Internal
             int count = _output.Inlines.Count;
             for (int i = runIndex + 1; i < count; i++)
             {
-                Run r = _output.Inlines[runIndex + 1] as Run;
+                Run r = _output.Inlines.ElementAt(runIndex + 1) as Run;
                 _output.Inlines.RemoveAt(runIndex + 1);
                 if (r != null)
                 {
@@ -1515,7 +1515,7 @@ namespace Mindscape.SilverlightElements.Internal
             var originalRunCount = _output.Inlines.Count;
             for (int i = 0; i < count; i++)
             {
-                object obj = line._output.Inlines[0];
+                object obj = line._output.Inlines.ElementAt(0);
                 line._output.Inlines.RemoveAt(0);
                 var run = obj as Run;
                 if (line._backgroundBorders.ContainsKey(run))
@@ -1532,7 +1532,7 @@ namespace Mindscape.SilverlightElements.Internal
                 {
                     if (_output.Inlines.Count > 0)
                     {
-                        var lastRun = _output.Inlines[_output.Inlines.Count - 1] as Run;
+                        var lastRun = _output.Inlines.ElementAt(_output.Inlines.Count - 1) as Run;
                         if (HasSameFormatting(lastRun, run))
                         {
                             lastRun.Text += run.Text;
@@ -1567,7 +1567,7 @@ namespace Mindscape.SilverlightElements.Internal
             {
                 for (int i = firstIndex + 1; i < lastIndex; i++)
                 {
-                    var run = _output.Inlines[firstIndex + 1] as Run;
+                    var run = _output.Inlines.ElementAt(firstIndex + 1) as Run;
                     DeleteAttachedElement(run);
                     _output.Inlines.RemoveAt(firstIndex + 1);
                 }
@@ -1631,7 +1631,7 @@ namespace Mindscape.SilverlightElements.Internal
                         {
                             if (outerIndex++ < _output.Inlines.Count - 1)
                             {
-                                var nextIndexRun = _output.Inlines[outerIndex] as Run;
+                                var nextIndexRun = _output.Inlines.ElementAt(outerIndex) as Run;
                                 if (nextIndexRun != null && string.IsNullOrEmpty(nextIndexRun.Text))
                                 {
                                     count += runLength;
@@ -1689,7 +1689,7 @@ namespace Mindscape.SilverlightElements.Internal
                 }
                 else
                 {
-                    run = _output.Inlines[count] as Run;
+                    run = _output.Inlines.ElementAt(count) as Run;
                 }
             }
             return run;
@@ -1702,7 +1702,7 @@ namespace Mindscape.SilverlightElements.Internal
             int position = 0;
             for (int i = 0; i < index; i++)
             {
-                var r = _output.Inlines[i];
+                var r = _output.Inlines.ElementAt(i);
                 var ru = r as Run;
                 if (ru != null)
                 {
@@ -1735,7 +1735,7 @@ namespace Mindscape.SilverlightElements.Internal
             {
                 if (_dirtyRunIndex > 0 && _output.Inlines.Count > 0)
                 {
-                    var run = _output.Inlines[Math.Min(_dirtyRunIndex - 1, _output.Inlines.Count - 1)] as Run;
+                    var run = _output.Inlines.ElementAt(Math.Min(_dirtyRunIndex - 1, _output.Inlines.Count - 1)) as Run;
                     if (run != null)
                     {
                         RunCacheInfo cache;
@@ -1758,7 +1758,7 @@ namespace Mindscape.SilverlightElements.Internal
             Run saved = null;
             for (int i = 0; i < count; i++)
             {
-                var run = _output.Inlines[0] as Run;
+                var run = _output.Inlines.ElementAt(0) as Run;
                 _output.Inlines.RemoveAt(0);
                 if (run != null && run.Text != null)
                 {
@@ -1825,11 +1825,11 @@ namespace Mindscape.SilverlightElements.Internal
             }
 
             int middle = start + (end - start) / 2;
-            var midRun = _output.Inlines[middle] as Run;
+            var midRun = _output.Inlines.ElementAt(middle) as Run;
             double leastUpperBound = 0;
             if (middle != 0)
             {
-                Run lesserRun = _output.Inlines[middle - 1] as Run;
+                Run lesserRun = _output.Inlines.ElementAt(middle - 1) as Run;
                 RunCacheInfo cache;
                 _runPositions.TryGetValue(lesserRun, out cache);
                 if (cache != null)
@@ -1869,7 +1869,7 @@ namespace Mindscape.SilverlightElements.Internal
         {
             for (int i = textBlock.Inlines.Count - 1; i >= 0; i--)
             {
-                var run = textBlock.Inlines[i];
+                var run = textBlock.Inlines.ElementAt(i);
                 textBlock.Inlines.RemoveAt(i);
                 if (_output.Inlines.Count == 0)
                 {
@@ -1896,7 +1896,7 @@ namespace Mindscape.SilverlightElements.Internal
                 int i = 0;
                 for (int j = i; j < _output.Inlines.Count; j++)
                 {
-                    var run = _output.Inlines[j] as Run;
+                    var run = _output.Inlines.ElementAt(j) as Run;
                     if (run != null)
                     {
                         var cloned = TextElementUtils.CloneRun(run);
@@ -1935,7 +1935,7 @@ namespace Mindscape.SilverlightElements.Internal
                 {
                     for (int i = runIndex - 1; i >= 0; i--)
                     {
-                        var previousRun = _output.Inlines[i] as Run;
+                        var previousRun = _output.Inlines.ElementAt(i) as Run;
                         if (Formats.GetHyperlink(previousRun) == hyperlink)
                         {
                             index -= GetRunLength(previousRun);
@@ -1962,7 +1962,7 @@ namespace Mindscape.SilverlightElements.Internal
                 index += GetRunLength(run) - innerIndex;
                 for (int i = runIndex + 1; i < _output.Inlines.Count; i++)
                 {
-                    var nextRun = _output.Inlines[i] as Run;
+                    var nextRun = _output.Inlines.ElementAt(i) as Run;
                     if (Formats.GetHyperlink(nextRun) == hyperlink)
                     {
                         index += GetRunLength(nextRun);
@@ -1984,7 +1984,7 @@ namespace Mindscape.SilverlightElements.Internal
             int lastIndex = _output.Inlines.IndexOf(lastRun);
             for (int i = firstIndex; i <= lastIndex; i++)
             {
-                var run = _output.Inlines[i] as Run;
+                var run = _output.Inlines.ElementAt(i) as Run;
                 if (run != null)
                 {
                     Formats.SetHyperlink(run, newHyperlink);
@@ -2048,7 +2048,7 @@ namespace Mindscape.SilverlightElements.Internal
                 _textLine = textLine;
                 _nextLine = nextLine;
                 _ghost = new TextBlock();
-                _lastSpaceRun = _nextLine._output.Inlines[0] as Run;
+                _lastSpaceRun = _nextLine._output.Inlines.ElementAt(0) as Run;
                 _runCount = _nextLine._output.Inlines.Count;
             }
 
@@ -2091,13 +2091,13 @@ namespace Mindscape.SilverlightElements.Internal
                 int ghostLen = _ghost.Inlines.Count;
                 if (_ghost.Inlines.Count > 0)
                 {
-                    Run run1 = _ghost.Inlines[0] as Run;
+                    Run run1 = _ghost.Inlines.ElementAt(0) as Run;
                     if (_textLine.EndType != TextLineEndType.LongWordOverflow)
                     {
                         run1.Text = " " + run1.Text;
                     }
 
-                    Run run2 = _ghost.Inlines[ghostLen - 1] as Run;
+                    Run run2 = _ghost.Inlines.ElementAt(ghostLen - 1) as Run;
                     if (run2.Text.Length > 0)
                     {
                         if (run2.Text[run2.Text.Length - 1].Equals(' '))
@@ -2112,7 +2112,7 @@ namespace Mindscape.SilverlightElements.Internal
             {
                 while (_ghost.Inlines.Count > 0)
                 {
-                    var item = _ghost.Inlines[0] as Run;
+                    var item = _ghost.Inlines.ElementAt(0) as Run;
                     _ghost.Inlines.RemoveAt(0);
                     if (item != null && !string.IsNullOrEmpty(item.Text))
                     {
@@ -2211,7 +2211,7 @@ namespace Mindscape.SilverlightElements.Internal
             {
                 for (int i = 0; i < _runCount; i++)
                 {
-                    object item = _nextLine._output.Inlines[_index];
+                    object item = _nextLine._output.Inlines.ElementAt(_index);
                     var run = item as Run;
                     if (run != null)
                     {
@@ -2233,7 +2233,7 @@ namespace Mindscape.SilverlightElements.Internal
                     int spaceRunIndex = _ghost.Inlines.IndexOf(_lastSpaceRun);
                     for (int j = _ghost.Inlines.Count - 1; j > spaceRunIndex; j--)
                     {
-                        var r = _ghost.Inlines[j] as Run;
+                        var r = _ghost.Inlines.ElementAt(j) as Run;
                         if (r != null)
                         {
                             _ghost.Inlines.Remove(r);
@@ -2241,7 +2241,7 @@ namespace Mindscape.SilverlightElements.Internal
                         }
                     }
 
-                    var run = _ghost.Inlines[spaceRunIndex] as Run;
+                    var run = _ghost.Inlines.ElementAt(spaceRunIndex) as Run;
                     Run newRun = TextElementUtils.CloneRun(run);
                     newRun.Text = run.Text.Substring(_lastSpaceIndex);
                     run.Text = run.Text.Substring(0, _lastSpaceIndex);
@@ -2305,7 +2305,7 @@ namespace Mindscape.SilverlightElements.Internal
                 int count = _nextLine._output.Inlines.Count;
                 for (int i = 0; i < count; i++)
                 {
-                    var currentRun = _nextLine._output.Inlines[0] as Run;
+                    var currentRun = _nextLine._output.Inlines.ElementAt(0) as Run;
                     if (currentRun != null)
                     {
                         var adjustment = TextElementUtils.CloneRun(currentRun);
@@ -2366,7 +2366,7 @@ namespace Mindscape.SilverlightElements.Internal
                 int count = ghost.Inlines.Count;
                 for (int i = 0; i < count; i++)
                 {
-                    object item = ghost.Inlines[0];
+                    object item = ghost.Inlines.ElementAt(0);
                     ghost.Inlines.RemoveAt(0);
                     var run = item as Run;
                     if (run != null)
