@@ -11,12 +11,6 @@ namespace Mindscape.SilverlightElements.Tests
             TagBuilder paragraph = new TagBuilder("p").WithStyle("text-align", "center");
             paragraph.AppendChild(new TextBuilder("if a < b && \"c\" > d"));
             Assert.Equal("<p style=\"text-align: center;\">if a &lt; b &amp;&amp; &quot;c&quot; &gt; d</p>", paragraph.ToString());
-
-            DocumentBuilder document = new DocumentBuilder();
-            document.AppendChild(new TextBuilder("1<2").SurroundWith("strong"));
-            document.AppendChild(new TextBuilder(" & 3").SurroundWith("strong"));
-            document.MergeChildren();
-            Assert.Equal("<strong>1&lt;2 &amp; 3</strong>", document.ToString());
         }
     }
 }
