@@ -91,7 +91,7 @@ namespace Mindscape.LightSpeed.Linq.Plan
                             _innerPlan.Query.QueryExpression = KeySelectionFilter;
                         }
 
-                        return Convert.ToInt32(unitOfWork.Count(_innerPlan.Query));
+                        return System.Convert.ToInt32(unitOfWork.Count(_innerPlan.Query));
                     }
 
                 case LinqQueryExecutionAction.LongCount:
@@ -101,7 +101,7 @@ namespace Mindscape.LightSpeed.Linq.Plan
                             _innerPlan.Query.QueryExpression = KeySelectionFilter;
                         }
 
-                        return Convert.ToInt64(unitOfWork.Count(_innerPlan.Query));
+                        return System.Convert.ToInt64(unitOfWork.Count(_innerPlan.Query));
                     }
             }
 

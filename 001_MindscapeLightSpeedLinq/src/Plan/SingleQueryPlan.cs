@@ -376,11 +376,11 @@ namespace Mindscape.LightSpeed.Linq.Plan
             var withIncorrectType = ExecuteCountCore(unitOfWork);
             if (Action == LinqQueryExecutionAction.Count)
             {
-                return Convert.ToInt32(withIncorrectType, CultureInfo.InvariantCulture);
+                return System.Convert.ToInt32(withIncorrectType, CultureInfo.InvariantCulture);
             }
             else
             {
-                return Convert.ToInt64(withIncorrectType, CultureInfo.InvariantCulture);
+                return System.Convert.ToInt64(withIncorrectType, CultureInfo.InvariantCulture);
             }
         }
 
@@ -389,11 +389,11 @@ namespace Mindscape.LightSpeed.Linq.Plan
             var boxedCount = CompileCountCore(unitOfWork);
             if (Action == LinqQueryExecutionAction.Count)
             {
-                return new TypeConvertedCompiledQuery<object, int>(boxedCount, Convert.ToInt32);
+                return new TypeConvertedCompiledQuery<object, int>(boxedCount, System.Convert.ToInt32);
             }
             else
             {
-                return new TypeConvertedCompiledQuery<object, long>(boxedCount, Convert.ToInt64);
+                return new TypeConvertedCompiledQuery<object, long>(boxedCount, System.Convert.ToInt64);
             }
         }
 

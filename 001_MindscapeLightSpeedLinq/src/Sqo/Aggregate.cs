@@ -9,6 +9,7 @@ using Mindscape.LightSpeed.Linq.Properties;
 using Mindscape.LightSpeed.Linq.Utils;
 using Mindscape.LightSpeed.Model;
 using Mindscape.LightSpeed.Querying;
+using ExpressionVisitor = Mindscape.LightSpeed.Linq.Plan.ExpressionVisitor;
 
 namespace Mindscape.LightSpeed.Linq.Sqo
 {

@@ -3,10 +3,10 @@ using System.Linq;
 using System.Linq.Expressions;
 using Mindscape.LightSpeed.Linq.Plan;
 using Mindscape.LightSpeed.Linq.Properties;
-using Mindscape.LightSpeed.Linq.Transformers;
 using Mindscape.LightSpeed.Linq.Utils;
 using Mindscape.LightSpeed.Model;
 using Mindscape.LightSpeed.Querying;
+using ExpressionVisitor = Mindscape.LightSpeed.Linq.Plan.ExpressionVisitor;
 
 namespace Mindscape.LightSpeed.Linq.Sqo
 {

@@ -602,7 +602,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
                     RangeVariable rangeVariable = FindMatchingRangeVariable(plan.RangeVariables, expression.Type.DeclaringType, exprAsParameter.Name);
                     if (rangeVariable != null)
                     {
-                        return rangeVariable.Identifier;
+                        return (QueryExpression)rangeVariable.Identifier;
                     }
 
                     return null;

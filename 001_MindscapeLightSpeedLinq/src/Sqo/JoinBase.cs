@@ -142,7 +142,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
 						plan.Query.Mappings.Add(associationModel.TargetType, newAlias);
 					}
 					
-					Join join = Querying.Join.Inner(typeModel.Type, associationModel.TargetType, associationModel.FKFieldModel.FieldName, associationModel.ReverseAssociationModel.ChildFieldName);
+					Querying.Join join = Querying.Join.Inner(typeModel.Type, associationModel.TargetType, associationModel.FKFieldModel.FieldName, associationModel.ReverseAssociationModel.ChildFieldName);
 					foreach (JoinCondition condition in join.Conditions)
 					{
 						// this is a little hack to make sure we use the alias that we expect to get back out

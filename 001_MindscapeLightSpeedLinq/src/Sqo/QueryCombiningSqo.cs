@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using Mindscape.LightSpeed.Linq.Expressions;
 using Mindscape.LightSpeed.Linq.Plan;
 using Mindscape.LightSpeed.Linq.Translations;
 using Mindscape.LightSpeed.Querying;

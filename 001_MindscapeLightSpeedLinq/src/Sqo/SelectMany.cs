@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System;
 using System.Collections.Generic;
+using ExpressionVisitor = Mindscape.LightSpeed.Linq.Plan.ExpressionVisitor;
 
 namespace Mindscape.LightSpeed.Linq.Sqo
 {
@@ -162,7 +163,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
             if (ContainsSubquery(expression.Arguments[1]))
             {
                 // Treat as cross join with on and projection mappings
-                lhs.AddJoin(Join.CrossJoin(lhs.EntityType, rhs.Query));
+                lhs.AddJoin(Querying.Join.CrossJoin(lhs.EntityType, rhs.Query));
 
                 var subExpression = TypeHelper.ExtractLambda(ExtractSelectCallArguments(TypeHelper.ExtractLambda(expression.Arguments[1])));
                 var expr = TypeHelper.ExtractLambda(expression.Arguments[2]);
@@ -222,11 +223,11 @@ namespace Mindscape.LightSpeed.Linq.Sqo
 
                         var otherSide = association.ReverseAssociationModel;
 
-                        lhs.AddJoin(Join.Inner(lhs.EntityType, rhs.EntityType, "Id", otherSide.FKFieldModel.FieldName));
+                        lhs.AddJoin(Querying.Join.Inner(lhs.EntityType, rhs.EntityType, "Id", otherSide.FKFieldModel.FieldName));
                     }
                     else
                     {
-                        lhs.AddJoin(Join.CrossJoin(lhs.EntityType, rhs.EntityType));
+                        lhs.AddJoin(Querying.Join.CrossJoin(lhs.EntityType, rhs.EntityType));
                     }
                 }
 

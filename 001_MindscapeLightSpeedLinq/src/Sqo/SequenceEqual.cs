@@ -1,5 +1,6 @@
 using System.Linq.Expressions;
 using Mindscape.LightSpeed.Linq.Plan;
+using ExpressionVisitor = Mindscape.LightSpeed.Linq.Plan.ExpressionVisitor;
 
 namespace Mindscape.LightSpeed.Linq.Sqo
 {

@@ -2,6 +2,7 @@ using System;
 using System.Linq.Expressions;
 using Mindscape.LightSpeed.Linq.Plan;
 using Mindscape.LightSpeed.Querying;
+using ExpressionVisitor = Mindscape.LightSpeed.Linq.Plan.ExpressionVisitor;
 
 namespace Mindscape.LightSpeed.Linq.Sqo
 {

@@ -1,6 +1,7 @@
 using System.Linq.Expressions;
 using Mindscape.LightSpeed.Linq.Plan;
 using Mindscape.LightSpeed.Linq.Utils;
+using ExpressionVisitor = Mindscape.LightSpeed.Linq.Plan.ExpressionVisitor;
 
 namespace Mindscape.LightSpeed.Linq.Sqo
 {

@@ -1,7 +1,6 @@
 using System.Linq.Expressions;
 using Mindscape.LightSpeed.Linq.Plan;
 using Mindscape.LightSpeed.Model;
-using Mindscape.LightSpeed.Linq.Expressions;
 
 namespace Mindscape.LightSpeed.Linq.Sqo
 {

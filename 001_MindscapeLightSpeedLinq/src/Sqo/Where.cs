@@ -78,7 +78,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
                                 // range var is no longer valid, we substitute an id projection for the object
                                 plan.Projectors.RemoveAt(plan.Projectors.Count - 1);
 
-                                Join join = Join.Inner(association.ParentTypeModel.Type,
+                                Querying.Join join = Querying.Join.Inner(association.ParentTypeModel.Type,
                                     association.ChildTypeModel.Type,
                                     association.ParentFieldName,
                                     association.ChildFieldName);
@@ -204,7 +204,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
                 return subQueryPlan;
             }
 
-            Join join = null;
+            Querying.Join join = null;
             TypeModel typeModel = TypeModel.GetTypeModel(plan.Query.EntityType);
             if (subQueryPlan.Action == LinqQueryExecutionAction.Calculate)
             {
@@ -237,7 +237,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
 
                 var lhsAttribute = ExtractCriteria(plan, components.JoiningCriteria) as IAttributePathExpression;
 
-                join = Join.Inner(lhsAttribute.EntityType ?? plan.Query.EntityType,
+                join = Querying.Join.Inner(lhsAttribute.EntityType ?? plan.Query.EntityType,
                     subQueryPlan.Query,
                     lhsAttribute.AttributePath,
                     projectionColumnName);
@@ -249,7 +249,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
                 AssociationModel autoModel = FindAssociationModelForTable(typeModel.AssociationModels, TypeModel.GetTypeModel(subQueryPlan.Query.EntityType));
                 if (autoModel != null)
                 {
-                    join = Join.Inner(plan.Query.EntityType,
+                    join = Querying.Join.Inner(plan.Query.EntityType,
                         subQueryPlan.Query,
                         autoModel.ChildFieldName,
                         autoModel.ParentFieldName);
@@ -259,7 +259,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
             if (join == null)
             {
                 // Not sure this code would ever be valid or would ever be hit.
-                join = Join.Inner(plan.Query.EntityType,
+                join = Querying.Join.Inner(plan.Query.EntityType,
                     subQueryPlan.Query,
                     typeModel.IdFieldModel.FieldName,
                     typeModel.IdFieldModel.FieldName);
@@ -446,7 +446,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
             CheckForPromotableCrossJoin(plan.Query.Join, rhsExpression, lhsExpression);
         }
 
-        private static void CheckForPromotableCrossJoin(Join join, IdentifierExpression lhsExpression, IdentifierExpression rhsExpression)
+        private static void CheckForPromotableCrossJoin(Querying.Join join, IdentifierExpression lhsExpression, IdentifierExpression rhsExpression)
         {
             if (join == null)
             {
@@ -482,7 +482,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
 
             // we insert the new joins at the start of the join list because the where derived joins always appear before anything else
             // we also execute in this order to satisfy join dependencies
-            List<Join> joins = new List<Join>();
+            List<Querying.Join> joins = new List<Querying.Join>();
             int index = 0;
             do
             {
@@ -503,7 +503,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
 
                     if (childFieldModel != null && parentFieldModel != null)
                     {
-                        Join join = Join.Inner(childFieldModel.OwningTypeModel.Type,
+                        Querying.Join join = Querying.Join.Inner(childFieldModel.OwningTypeModel.Type,
                                                parentFieldModel.OwningTypeModel.Type,
                                                childFieldModel.GetColumnName(_unitOfWork.Context),
                                                parentFieldModel.GetColumnName(_unitOfWork.Context));

@@ -13,7 +13,7 @@ namespace Mindscape.LightSpeed.Linq.Translations
                 throw new NotSupportedException();
             }
 
-            return ((IFunctionWrappableExpression)applyTo).AddFunction("UPPER", 0, TranslatableMethod.NoArguments);
+            return (QueryExpression)((IFunctionWrappableExpression)applyTo).AddFunction("UPPER", 0, TranslatableMethod.NoArguments);
         }
     }
 }

@@ -15,13 +15,13 @@ namespace Mindscape.LightSpeed.Linq.Utils
     {
         #region Lambda handling
 
-        internal static bool IsLambda(Expression expression)
+        internal static bool IsLambda(this Expression expression)
         {
             return expression.NodeType == ExpressionType.Lambda ||
                 (expression.NodeType == ExpressionType.Quote && IsLambda(((UnaryExpression)expression).Operand));
         }
 
-        internal static LambdaExpression GetLambda(Expression expression)
+        internal static LambdaExpression GetLambda(this Expression expression)
         {
             if (expression.NodeType == ExpressionType.Lambda)
                 return (LambdaExpression)expression;

@@ -194,7 +194,7 @@ namespace Mindscape.LightSpeed.Linq.Utils
             return false;
         }
         
-        public static IList ConvertToTypedList(IList<Entity> source, Type type)
+        public static IList ConvertToTypedList(this IList<Entity> source, Type type)
         {
             var outputList = Activator.CreateInstance(type) as IList;
 
