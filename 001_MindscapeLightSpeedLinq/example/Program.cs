@@ -30,13 +30,14 @@ namespace Mindscape.LightSpeed.Linq.Example
         public static void Main()
         {
             // the in-memory stand-in of the ORM core holds the entities
-            var unitOfWork = new UnitOfWork(new LightSpeedContext());
+            IUnitOfWork unitOfWork = new UnitOfWork(new LightSpeedContext());
             var ada = new Customer { Name = "Ada", City = "London" };
             var ben = new Customer { Name = "Ben", City = "Paris" };
-            unitOfWork.Add(ada, ben,
+            foreach (var entity in new Entity[] { ada, ben,
                 new Order { Product = "Lamp", Total = 40m, Placed = new DateTime(2024, 3, 1), Customer = ada },
                 new Order { Product = "Desk", Total = 250m, Placed = new DateTime(2024, 5, 12), Customer = ada },
-                new Order { Product = "Chair", Total = 90m, Placed = new DateTime(2023, 11, 20), Customer = ben });
+                new Order { Product = "Chair", Total = 90m, Placed = new DateTime(2023, 11, 20), Customer = ben } })
+                unitOfWork.Add(entity);
 
             var orders = unitOfWork.Query<Order>();
 

@@ -28,18 +28,19 @@ namespace Mindscape.LightSpeed.Linq.Tests
     // Three teams, five players: Reds (Ann, Bob), Blues (Cid, Dee), Greens (Eve).
     public static class Fixture
     {
-        public static UnitOfWork Create(DataProvider provider = DataProvider.SqlServer2005)
+        public static IUnitOfWork Create(DataProvider provider = DataProvider.SqlServer2005)
         {
-            var unitOfWork = new UnitOfWork(new LightSpeedContext { DataProvider = provider });
+            IUnitOfWork unitOfWork = new UnitOfWork(new LightSpeedContext { DataProvider = provider });
             var reds = new Team { Name = "Reds", City = "Leeds" };
             var blues = new Team { Name = "Blues" };
             var greens = new Team { Name = "Greens", City = "York" };
-            unitOfWork.Add(reds, blues, greens,
+            foreach (var entity in new Entity[] { reds, blues, greens,
                 new Player { Name = "Ann", Nickname = "Annie", Goals = 10, Age = 25, Captain = true, Joined = new DateTime(2020, 1, 10), Team = reds },
                 new Player { Name = "Bob", Goals = 3, Age = 31, Joined = new DateTime(2019, 6, 1), Team = reds },
                 new Player { Name = "Cid", Nickname = "C", Goals = 7, Age = 19, Joined = new DateTime(2021, 2, 15), Team = blues },
                 new Player { Name = "Dee", Goals = 0, Age = 28, Captain = true, Joined = new DateTime(2018, 11, 30), Team = blues },
-                new Player { Name = "Eve", Nickname = "Evie", Goals = 12, Age = 22, Joined = new DateTime(2022, 7, 4), Team = greens });
+                new Player { Name = "Eve", Nickname = "Evie", Goals = 12, Age = 22, Joined = new DateTime(2022, 7, 4), Team = greens } })
+                unitOfWork.Add(entity);
             return unitOfWork;
         }
     }
