@@ -118,6 +118,13 @@ namespace Mindscape.LightSpeed.Linq
                 return node;
             }
 
+            protected override Expression VisitMemberInit(MemberInitExpression node)
+            {
+                base.VisitMemberInit(node);
+                _candidates.Remove(node.NewExpression); // it must stay a constructor call
+                return node;
+            }
+
             private static bool CanBeEvaluated(Expression node)
             {
                 switch (node.NodeType)

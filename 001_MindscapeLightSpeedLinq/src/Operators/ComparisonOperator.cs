@@ -29,8 +29,9 @@ namespace Mindscape.LightSpeed.Linq.Operators
 				op = _mirroredOperator;
 			}
 
+			// PathExpression overloads ==, so test the reference
 			PathExpression path = lhs as PathExpression;
-			if (path != null)
+			if (!object.ReferenceEquals(path, null))
 			{
 				return PathExpression.BuildExpression(path, op, new object[] { rhs });
 			}
