@@ -201,14 +201,6 @@ namespace Mindscape.LightSpeed
       entity.Attach(this);
     }
 
-    public void Add(params Entity[] entities)
-    {
-      foreach (var entity in entities)
-      {
-        Add(entity);
-      }
-    }
-
     private void AssignId(Entity entity)
     {
       var idField = TypeModel.GetTypeModel(entity.GetType()).IdFieldModel;
