@@ -127,6 +127,11 @@ namespace Mindscape.LightSpeed.Linq
 
             private static bool CanBeEvaluated(Expression node)
             {
+                if (node.Type.IsByRefLike)
+                {
+                    return false; // a span cannot be boxed into a constant
+                }
+
                 switch (node.NodeType)
                 {
                     case ExpressionType.Parameter:

@@ -123,7 +123,10 @@ namespace Mindscape.LightSpeed.Linq
             }
             else
             {
-                return base.VisitUnary(unary);
+                Expression visited = base.VisitUnary(unary);
+                if (unary.NodeType == ExpressionType.Convert && _builder is ScalarBuilder)
+                    _builder = new ScalarBuilder(unary.Type, unary.Operand is MemberExpression ? MakeFieldMapper(_plan.EntityType, (MemberExpression)unary.Operand) : IdentityFunc);
+                return visited;
             }
         }
 

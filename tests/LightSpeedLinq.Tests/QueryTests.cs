@@ -57,15 +57,17 @@ namespace Mindscape.LightSpeed.Linq.Tests
             Assert.Equal("Bob,Dee,Ann,Eve,Cid", Names(_players.OrderByDescending(p => p.Age), false));
             Assert.Equal("Eve,Dee,Cid,Bob,Ann", Names(_players.OrderByDescending(p => p.TeamId).ThenBy(p => p.Goals), false));
             Assert.Equal("Bob,Eve,Cid,Dee,Ann", Names(_players.OrderBy(p => p.Captain).ThenByDescending(p => p.Age), false));
-            Assert.Equal("Eve,Ann,Cid,Bob,Dee", Names(_players.OrderBy(p => p.Goals).Reverse(), false));
+            Assert.Equal("Eve,Dee,Cid,Bob,Ann", Names(_players.OrderBy(p => p.TeamId).ThenByDescending(p => p.Goals).Reverse(), false));
             Assert.Equal("Bob,Cid", Names(_players.OrderBy(p => p.Goals).Skip(1).Take(2), false));
             Assert.Equal("Bob,Cid", Names(_players.OrderBy(p => p.Goals).Take(3).Skip(1), false));
+            Assert.Equal("Dee,Bob", Names(_players.OrderBy(p => p.Goals).Take(2).Take(3), false));
         }
 
         [Fact]
         public void SelectShapesResults()
         {
             Assert.Equal(new[] { "Ann", "Bob", "Cid", "Dee", "Eve" }, _players.OrderBy(p => p.Name).Select(p => p.Name).ToArray());
+            Assert.Equal(new[] { 19.0, 22.0 }, _players.Where(p => p.Age < 25).OrderBy(p => p.Age).Select(p => (double)p.Age).ToArray());
             Assert.Equal(new[] { 45, 28 }, _players.Where(p => p.Captain).OrderBy(p => p.Name).Select(p => p.Goals * 2 + p.Age).ToArray());
             var cid = _players.Where(p => p.Name == "Cid").Select(p => new { p.Name, Double = p.Goals * 2 }).Single();
             Assert.Equal(new { Name = "Cid", Double = 14 }, cid);
@@ -79,6 +81,7 @@ namespace Mindscape.LightSpeed.Linq.Tests
             Assert.Equal(5, _players.Count());
             Assert.Equal(2, _players.Count(p => p.Captain));
             Assert.Equal(5L, _players.LongCount());
+            Assert.Equal(5, _players.Select(p => p.Nickname).Count());
             Assert.Equal(3L, _players.LongCount(p => p.Goals > 5));
             Assert.Equal(32, _players.Sum(p => p.Goals));
             Assert.Equal(13, _players.Where(p => p.TeamId == 1).Select(p => p.Goals).Sum());

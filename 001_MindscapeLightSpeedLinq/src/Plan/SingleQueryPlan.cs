@@ -407,7 +407,7 @@ namespace Mindscape.LightSpeed.Linq.Plan
             }
 
             var member = this.ExtractMemberProjection(Projectors);
-            if (member != null)
+            if (member != null && Query.Distinct) // COUNT(column) skips nulls; LINQ counts every row
             {
                 var memberName = member.Member.Name;
                 var declaringType = member.Expression.Type;

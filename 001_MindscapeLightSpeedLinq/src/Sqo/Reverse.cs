@@ -15,7 +15,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
 			var platform = visitor.Visit(expression.Arguments[0]) as LinqQueryPlanExpression;
 			if (platform.Query.Order != null)
 			{
-				platform.Query.Order = platform.Query.Order.Descending();
+				platform.Query.Order = Flip(platform.Query.Order);
 			}
 			else
 			{
@@ -23,6 +23,13 @@ namespace Mindscape.LightSpeed.Linq.Sqo
 				platform.Query.Order = Order.By(typeModel.IdFieldModel.FieldName).Descending();
 			}
 			return platform;
+		}
+
+		// every key changes direction, not only the last
+		private static Order Flip(Order order)
+		{
+			Order flipped = order.Previous == null ? Order.By(order.Expression) : Flip(order.Previous).AndBy(order.Expression);
+			return order.IsDescending ? flipped : flipped.Descending();
 		}
 	}
 }

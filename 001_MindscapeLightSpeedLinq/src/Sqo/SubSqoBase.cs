@@ -24,7 +24,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
 
             if (source.Query.Page != null)
             {
-                source.Query.Page = source.Query.Page.LimitTo(Math.Max(0, count));
+                source.UpdatePageWith(Page.Limit(Math.Max(0, count)));
             }
             else
             {
