@@ -132,7 +132,7 @@ namespace Mindscape.LightSpeed.Querying
 
     public IDataReader Project(Query query)
     {
-      var rows = Rows(query, query.Group != null);
+      var rows = Rows(query, IsGrouped(query));
       var table = new DataTable();
       IList<QueryExpression> columns = query.Projection;
       if (columns.Count == 0 && query.Group != null)
@@ -291,6 +291,11 @@ namespace Mindscape.LightSpeed.Querying
       bool swap = aliasTypes.ContainsKey(rhsAlias) && !aliasTypes.ContainsKey(lhsAlias);
       var newSide = swap ? condition.Lhs : condition.Rhs;
       string newAlias = swap ? lhsAlias : rhsAlias;
+      if (newSide.Alias == null && lhsAlias == rhsAlias)
+      {
+        // a self join named by type only: the new side takes the next alias of that type
+        newAlias = query.Mappings.Where(m => m.Value.SelectionType == newSide.SelectionType && !aliasTypes.ContainsKey(m.Key)).Select(m => m.Key).FirstOrDefault() ?? newAlias;
+      }
       bool alreadyBound = aliasTypes.ContainsKey(newAlias);
       aliasTypes[newAlias] = newSide.SelectionType;
       var querySelectable = newSide.Selectable as Selectable.QuerySelectable;
@@ -331,7 +336,7 @@ namespace Mindscape.LightSpeed.Querying
       {
         return Find(subQuery).Cast<object>().ToList();
       }
-      return Rows(subQuery, subQuery.Group != null).Select(r => (object)new ProjectedValue(Evaluator.Evaluate(subQuery.Projection[0], r))).ToList();
+      return Rows(subQuery, IsGrouped(subQuery)).Select(r => (object)new ProjectedValue(Evaluator.Evaluate(subQuery.Projection[0], r))).ToList();
     }
 
     private sealed class ProjectedValue
@@ -375,6 +380,10 @@ namespace Mindscape.LightSpeed.Querying
       {
         return side.Alias;
       }
+      if (side.Selectable is Selectable.QuerySelectable)
+      {
+        return "#query" + side.Selectable.GetHashCode();
+      }
       string alias = query.Mappings[side.SelectionType];
       if (alias != null)
       {
@@ -387,14 +396,27 @@ namespace Mindscape.LightSpeed.Querying
           return bound.Key;
         }
       }
-      return side.Selectable is Selectable.QuerySelectable ? "#query" + side.GetHashCode() : "#" + side.SelectionType.FullName;
+      return "#" + side.SelectionType.FullName;
+    }
+
+    // a projection with an aggregate and no GROUP BY folds all rows into one, as in SQL
+    private static bool IsGrouped(Query query)
+    {
+      return query.Group != null || query.Projection.OfType<IAttributePathExpression>().Any(p => p.Functions.Any(f => Functions.IsAggregate(f.Name)));
     }
 
     // one row per distinct group key, standing for its member rows; HAVING filters the groups
-    private static List<Row> GroupRows(Query query, List<Row> rows)
+    private List<Row> GroupRows(Query query, List<Row> rows)
     {
-      var keys = query.Group.Columns.Select(c => (QueryExpression)c.Expression).ToList();
       var groups = new List<Row>();
+      if (query.Group == null)
+      {
+        var all = rows.Count == 0 ? new Row { Engine = this, Query = query } : rows[0].Copy();
+        all.Group = rows;
+        groups.Add(all);
+        return groups;
+      }
+      var keys = query.Group.Columns.Select(c => (QueryExpression)c.Expression).ToList();
       foreach (var members in rows.GroupBy(r => new RowKey(keys.Select(k => Evaluator.Evaluate(k, r)))))
       {
         var first = members.First();
