@@ -291,9 +291,9 @@ namespace Mindscape.LightSpeed.Querying
       bool swap = aliasTypes.ContainsKey(rhsAlias) && !aliasTypes.ContainsKey(lhsAlias);
       var newSide = swap ? condition.Lhs : condition.Rhs;
       string newAlias = swap ? lhsAlias : rhsAlias;
-      if (newSide.Alias == null && lhsAlias == rhsAlias)
+      if (newSide.Alias == null)
       {
-        // a self join named by type only: the new side takes the next alias of that type
+        // named by type only (a self join, a sub-query): the new side takes the next unbound alias of its type
         newAlias = query.Mappings.Where(m => m.Value.SelectionType == newSide.SelectionType && !aliasTypes.ContainsKey(m.Key)).Select(m => m.Key).FirstOrDefault() ?? newAlias;
       }
       bool alreadyBound = aliasTypes.ContainsKey(newAlias);

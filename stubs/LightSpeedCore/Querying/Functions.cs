@@ -41,6 +41,11 @@ namespace Mindscape.LightSpeed.Querying
         }
         return Convert.ToDecimal(a, CultureInfo.InvariantCulture).CompareTo(Convert.ToDecimal(b, CultureInfo.InvariantCulture));
       }
+      if (a is string && ((string)a).Length == 1 && (b is int || b is long))
+      {
+        // a character (one taken with SUBSTRING) against a C# char promoted to its code
+        return ((int)((string)a)[0]).CompareTo(Convert.ToInt32(b, CultureInfo.InvariantCulture));
+      }
       decimal parsed;
       if (a is string && IsNumber(b) && decimal.TryParse((string)a, NumberStyles.Any, CultureInfo.InvariantCulture, out parsed))
       {
