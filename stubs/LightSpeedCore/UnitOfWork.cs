@@ -190,6 +190,9 @@ namespace Mindscape.LightSpeed
 
     internal IList<Entity> Entities { get { return _entities; } }
 
+    // views by name: a query against a view reads the rows of the view's query instead of the whole table
+    public IDictionary<string, Query> Views { get; } = new Dictionary<string, Query>(StringComparer.OrdinalIgnoreCase);
+
     public override void Add(Entity entity)
     {
       if (entity == null || _entities.Contains(entity))

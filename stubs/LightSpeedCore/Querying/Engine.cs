@@ -261,6 +261,11 @@ namespace Mindscape.LightSpeed.Querying
         }
         return combined.Distinct().ToList();
       }
+      Query view;
+      if (query.ViewName != null && _unitOfWork.Views.TryGetValue(query.ViewName, out view))
+      {
+        return Find(view).Where(e => query.EntityType.IsInstanceOfType(e)).ToList();
+      }
       if (query.InnerQuery != null)
       {
         return Rows(query.InnerQuery, false).Select(r => AsType(r, query.EntityType)).Where(e => e != null).ToList();
