@@ -106,7 +106,8 @@ namespace Mindscape.LightSpeed.Linq.Tests
         public void QueryAViewOrAChildCollection()
         {
             var unitOfWork = Fixture.Create();
-            Assert.Equal("Ann,Bob,Cid,Dee,Eve", Names(unitOfWork.Query<Player>("PlayerView")));
+            ((UnitOfWork)unitOfWork).Views["Scorers"] = new Querying.Query(typeof(Player), Entity.Attribute("Goals") > 5);
+            Assert.Equal("Ann,Eve", Names(unitOfWork.Query<Player>("Scorers").Where(p => p.Age > 20)));
 
             var reds = unitOfWork.Query<Team>().Single(t => t.Name == "Reds");
             Assert.Equal("Ann,Bob", Names(reds.Query(t => t.Players)));
