@@ -83,6 +83,7 @@ namespace Mindscape.LightSpeed.Linq.Tests
             Assert.Equal(5L, _players.LongCount());
             Assert.Equal(5, _players.Select(p => p.Nickname).Count());
             Assert.Equal(3L, _players.LongCount(p => p.Goals > 5));
+            Assert.Equal(3, _players.Select(p => new { p.Name, p.Goals }).Count(a => a.Goals > 5));
             Assert.Equal(32, _players.Sum(p => p.Goals));
             Assert.Equal(13, _players.Where(p => p.TeamId == 1).Select(p => p.Goals).Sum());
             Assert.Equal(19, _players.Min(p => p.Age));

@@ -74,7 +74,7 @@ namespace Mindscape.LightSpeed.Linq.Utils
                 if (newExpression != null)
                 {
                     MethodInfo getMethod = ((PropertyInfo)member).GetGetMethod();
-                    int argIndex = newExpression.Members.IndexOf(getMethod);
+                    int argIndex = Math.Max(newExpression.Members.IndexOf(getMethod), newExpression.Members.IndexOf(member)); // .NET 4 lists properties
                     if (argIndex >= 0)
                     {
                         MemberExpression source = newExpression.Arguments[argIndex] as MemberExpression;
