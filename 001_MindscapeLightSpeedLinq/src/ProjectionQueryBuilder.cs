@@ -111,6 +111,15 @@ namespace Mindscape.LightSpeed.Linq
             return binary;
         }
 
+        protected override Expression VisitConditional(ConditionalExpression conditional)
+        {
+            _plan.Query.Projection.Add(CreateProjectionQueryExpression(conditional));
+
+            _builder = new ScalarBuilder(conditional.Type, IdentityFunc);
+
+            return conditional;
+        }
+
         protected override Expression VisitUnary(UnaryExpression unary)
         {
             if (unary.NodeType == ExpressionType.ArrayLength)
