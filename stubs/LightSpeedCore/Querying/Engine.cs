@@ -19,6 +19,9 @@ namespace Mindscape.LightSpeed.Querying
     public Dictionary<string, Type> AliasTypes { get; set; }
     public List<Row> Group { get; set; }
 
+    // the child each to-many path prefix (from a start entity) stands for while a criteria tree is tested
+    public Dictionary<(Entity, string), Entity> Bindings { get; set; }
+
     public IUnitOfWork UnitOfWork { get { return Engine.UnitOfWork; } }
     public IDictionary<string, object> Parameters { get { return Engine.Parameters; } }
 
@@ -54,6 +57,21 @@ namespace Mindscape.LightSpeed.Querying
     public Row For(Entity entity)
     {
       return new Row { Engine = Engine, Query = Query, Root = entity };
+    }
+
+    public Row WithBindings(Dictionary<(Entity, string), Entity> bindings)
+    {
+      Bindings = bindings;
+      return this;
+    }
+
+    public Row With((Entity, string) prefix, Entity child)
+    {
+      var row = Copy();
+      row.Group = Group;
+      row.Bindings = Bindings == null ? new Dictionary<(Entity, string), Entity>() : new Dictionary<(Entity, string), Entity>(Bindings);
+      row.Bindings[prefix] = child;
+      return row;
     }
 
     public Row Copy()

@@ -75,14 +75,86 @@ namespace Mindscape.LightSpeed.Querying
           && ((IAttributePathExpression)subexpression.Expression).Functions.Any(f => f.Name == "COUNT");
         return new[] { value ?? (isCount ? (object)0L : null) };
       }
-      IEnumerable<object> current = new object[] { row.Resolve(path) };
+      Entity start = row.Resolve(path);
+      bool bound = row.Bindings != null && !path.Functions.Any(f => Functions.IsAggregate(f.Name));
+      IEnumerable<object> current = new object[] { start };
       for (int i = 0; i < segments.Length; i++)
       {
         bool last = i == segments.Length - 1;
         string segment = segments[i];
+        Entity child;
+        if (bound && row.Bindings.TryGetValue((start, string.Join(".", segments, 0, i + 1)), out child))
+        {
+          current = new object[] { child };
+          continue;
+        }
         current = current.SelectMany(o => Step(o, segment, last, path, row.UnitOfWork)).ToList();
       }
       return current;
+    }
+
+    // a criteria tree holds for a row when some binding of its to-many path prefixes to one child each
+    // (or to none when there are no children) makes it true: conditions on the same collection meet in one child,
+    // as with a join; a negation quantifies the prefixes first seen inside it, giving NOT EXISTS
+    public static bool Holds(QueryExpression expression, Row row)
+    {
+      var prefix = FreePrefixes(expression, row).FirstOrDefault();
+      if (prefix.Item2 == null)
+      {
+        object value = expression.Evaluate(row);
+        return value is bool && (bool)value;
+      }
+      var children = Values(new IdentifierExpression(prefix.Item2), row.For(prefix.Item1).WithBindings(row.Bindings)).Cast<Entity>().ToList();
+      if (children.Count == 0)
+      {
+        children.Add(null);
+      }
+      return children.Any(child => Holds(expression, row.With(prefix, child)));
+    }
+
+    private static IEnumerable<(Entity, string)> FreePrefixes(QueryExpression expression, Row row)
+    {
+      var logical = expression as LogicalExpression;
+      if (logical != null)
+      {
+        return FreePrefixes(logical.Lhs, row).Concat(FreePrefixes(logical.Rhs, row));
+      }
+      var predicate = expression as PredicateExpression;
+      if (predicate != null)
+      {
+        return FreePrefixes(predicate.IdentifierExpression, row).Concat(predicate.RhsExpressions.SelectMany(r => FreePrefixes(r, row)));
+      }
+      var path = expression as AttributePathExpressionBase;
+      if (path == null || path.Functions.Any(f => Functions.IsAggregate(f.Name)))
+      {
+        return Enumerable.Empty<(Entity, string)>();
+      }
+      return PathPrefixes(path, row).Concat(path.Functions.SelectMany(f => f.Arguments).SelectMany(a => FreePrefixes(a, row)));
+    }
+
+    private static IEnumerable<(Entity, string)> PathPrefixes(IAttributePathExpression path, Row row)
+    {
+      Entity start = row.Resolve(path);
+      if (start == null)
+      {
+        yield break;
+      }
+      string[] segments = path.AttributePath.Split('.');
+      TypeModel model = TypeModel.GetTypeModel(start.GetType());
+      for (int i = 0; i < segments.Length && model != null; i++)
+      {
+        var association = model.FindFieldModel(segments[i]) as AssociationModel;
+        if (association == null)
+        {
+          yield break;
+        }
+        var prefix = (start, string.Join(".", segments, 0, i + 1));
+        if (association is ToManyModel && (row.Bindings == null || !row.Bindings.ContainsKey(prefix)))
+        {
+          yield return prefix;
+        }
+        model = association.TargetTypeModel;
+      }
     }
 
     private static IEnumerable<object> Step(object source, string segment, bool last, IAttributePathExpression path, IUnitOfWork unitOfWork)

@@ -71,7 +71,7 @@ namespace Mindscape.LightSpeed.Querying
 
     internal bool IsTrue(Row row)
     {
-      return Evaluate(row) is bool b && b;
+      return Evaluator.Holds(this, row);
     }
   }
 
