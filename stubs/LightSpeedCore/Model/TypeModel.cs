@@ -32,7 +32,7 @@ namespace Mindscape.LightSpeed.Model
       get
       {
         Type root = Type;
-        while (root.BaseType != null && root.BaseType.IsGenericType == false && root.BaseType != typeof(Entity) && !root.BaseType.IsAbstract)
+        while (root.BaseType != null && root.BaseType.IsGenericType == false && root.BaseType != typeof(Entity))
         {
           root = root.BaseType;
         }
@@ -57,7 +57,7 @@ namespace Mindscape.LightSpeed.Model
     public ThroughModel FindThroughModel(string name)
     {
       Build();
-      return _throughModels.FirstOrDefault(t => t.Property.Name == name);
+      return _throughModels.FirstOrDefault(t => t.Property != null && t.Property.Name == name);
     }
 
     public ThroughModel FindThroughModelTo(Type type)

@@ -180,7 +180,8 @@ namespace Mindscape.LightSpeed.Querying
         var property = entity.GetType().GetProperty(segment);
         if (property != null)
         {
-          return new[] { property.GetValue(entity) };
+          object value = property.GetValue(entity);
+          return value is IEnumerable<Entity> ? ((IEnumerable<Entity>)value).Cast<object>() : new[] { value };
         }
         if (path.EntityType != null && entity.GetType().IsAssignableFrom(path.EntityType))
         {
