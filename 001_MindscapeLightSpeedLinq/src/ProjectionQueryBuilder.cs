@@ -111,6 +111,15 @@ namespace Mindscape.LightSpeed.Linq
             return binary;
         }
 
+        protected override Expression VisitConditional(ConditionalExpression conditional)
+        {
+            _plan.Query.Projection.Add(CreateProjectionQueryExpression(conditional));
+
+            _builder = new ScalarBuilder(conditional.Type, IdentityFunc);
+
+            return conditional;
+        }
+
         protected override Expression VisitUnary(UnaryExpression unary)
         {
             if (unary.NodeType == ExpressionType.ArrayLength)
@@ -123,7 +132,10 @@ namespace Mindscape.LightSpeed.Linq
             }
             else
             {
-                return base.VisitUnary(unary);
+                Expression visited = base.VisitUnary(unary);
+                if (unary.NodeType == ExpressionType.Convert && _builder is ScalarBuilder)
+                    _builder = new ScalarBuilder(unary.Type, unary.Operand is MemberExpression ? MakeFieldMapper(_plan.EntityType, (MemberExpression)unary.Operand) : IdentityFunc);
+                return visited;
             }
         }
 
