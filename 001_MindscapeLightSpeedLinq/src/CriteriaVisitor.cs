@@ -154,7 +154,7 @@ namespace Mindscape.LightSpeed.Linq
 			}
 		}
 
-		private class ParameterSubstitutingVisitor : ExpressionVisitor
+		internal class ParameterSubstitutingVisitor : ExpressionVisitor
 		{
 			private readonly string _parameterName;
 			private readonly Expression _replacement;

@@ -65,9 +65,7 @@ namespace Mindscape.LightSpeed.Linq
 
         public object Execute(Expression expression)
         {
-            expression = new SubtreeEvaluator(new Nominator().Nominate(expression)).Visit(expression);
-
-            Expression result = new LinqQueryBuilder(this).Visit(expression);
+            Expression result = Build(expression);
             LinqQueryPlanExpression plan = result as LinqQueryPlanExpression;
             if (plan != null)
             {
@@ -75,6 +73,12 @@ namespace Mindscape.LightSpeed.Linq
             }
 
             return ((ConstantExpression)result).Value;
+        }
+
+        internal Expression Build(Expression expression)
+        {
+            expression = new SubtreeEvaluator(new Nominator().Nominate(expression)).Visit(expression);
+            return new LinqQueryBuilder(this).Visit(expression);
         }
 
         /// <summary>
