@@ -7,7 +7,7 @@ namespace Mindscape.LightSpeed.Linq
 	internal static class ExceptionUtils
 	{
 		internal static void ThrowOverloadNotSupported(SqoBase sqo) {
-			var exceptionMessage = StringUtils.FormatInvariant(Resources.UnsupportedSqoOverload, sqo.Name);
+			var exceptionMessage = StringUtils.FormatInvariant(Resources.UnsupportedSqoOverload, sqo.GetType().Name);
 			throw new NotSupportedException(exceptionMessage);
 		}
 	}

@@ -245,7 +245,7 @@ namespace Mindscape.LightSpeed.Linq
                     var targetMemberExpression = (memberInitExpression.Arguments[pos] as MemberExpression);
                     if (targetMemberExpression != null)
                     {
-                        var result = ExpressionUtils.MakeSourceAccessExpression(targetMemberExpression);
+                        var result = Utils.ExpressionUtils.MakeSourceAccessExpression(targetMemberExpression);
                         return result;
                     }
                 }
