@@ -14,6 +14,11 @@ namespace Mindscape.LightSpeed.Linq.Tests
             return new CompiledQueryParameters { { name, value } };
         }
 
+        public static string Shout(string text)
+        {
+            throw new InvalidOperationException("runs only on the server");
+        }
+
         [Fact]
         public void CompiledQueryRunsWithEachParameterValue()
         {
@@ -50,6 +55,14 @@ namespace Mindscape.LightSpeed.Linq.Tests
             var byName = players.Compile(q => q.Single(p => p.Name == CompiledQuery.Parameter<string>("name")));
             Assert.Equal(31, byName.Execute(_unitOfWork, Value("name", "Bob")).Age);
             Assert.Throws<InvalidOperationException>(() => byName.Execute(_unitOfWork, Value("name", "Zed")));
+        }
+
+        [Fact]
+        public void RegisteredServerFunctionReachesTheServer()
+        {
+            ServerFunctionDescriptor.Register(typeof(CompiledQueryTests).GetMethod("Shout"), "UPPER");
+            Assert.Equal("Cid", _unitOfWork.Query<Player>().Single(p => Shout(p.Name) == "CID").Name);
+            Assert.Equal("CID", _unitOfWork.Query<Player>().Where(p => p.Age < 20).Select(p => Shout(p.Name)).Single());
         }
     }
 }

@@ -9,7 +9,7 @@ namespace Mindscape.LightSpeed.Linq.Translations
 	{
 		public override QueryExpression Apply(QueryExpression applyTo, DataProvider provider, params QueryExpression[] arguments)
 		{
-			bool isExtensionMethod = applyTo == null && Member.IsDefined(typeof(System.Runtime.CompilerServices.ExtensionAttribute), false);
+			bool isExtensionMethod = applyTo == null && ((MethodBase)Member).IsStatic; // a registered plain static method applies to its first argument too
 			var rest = new List<QueryExpression>();
 
 			bool convertedFirst = false;
