@@ -32,6 +32,8 @@ namespace Mindscape.LightSpeed.Linq.Tests
 
             var teams = players.Where(p => p.Age > CompiledQuery.Parameter<int>("age")).OrderBy(p => p.Age).Select(p => p.Team.Name).Compile();
             Assert.Equal(new[] { "Reds", "Blues", "Reds" }, teams.Execute(_unitOfWork, Value("age", 24)));
+            var shouts = players.Where(p => p.Age > CompiledQuery.Parameter<int>("age")).OrderBy(p => p.Age).Select(p => new { p.Name, p.Age }).Select(x => x.Name + "!").Compile();
+            Assert.Equal(new[] { "Ann!", "Dee!", "Bob!" }, shouts.Execute(_unitOfWork, Value("age", 24)));
         }
 
         [Fact]
