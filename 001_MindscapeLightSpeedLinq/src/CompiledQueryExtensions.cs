@@ -39,12 +39,10 @@ namespace Mindscape.LightSpeed.Linq
 
         private static LinqQueryPlanExpression BuildPlan(IQueryable query, Expression expression, out LinqQueryProvider provider)
         {
-            Invariant.ArgumentNotNull(query, "query");
-
             provider = query.Provider as LinqQueryProvider;
             if (provider == null)
             {
-                throw new NotSupportedException("Only LightSpeed LINQ queries can be compiled");
+                throw new NotSupportedException("Only queries started from a unit of work can be compiled");
             }
 
             var plan = provider.Build(expression) as LinqQueryPlanExpression;
