@@ -95,7 +95,8 @@ namespace Mindscape.LightSpeed.Querying
 
     public IList<Entity> Find(Query query)
     {
-      return Rows(query, false).Select(r => r.Root).ToList();
+      var roots = Rows(query, false).Select(r => r.Root);
+      return (query.Distinct ? roots.Distinct() : roots).ToList();
     }
 
     public EntityTuple Find(Query query, EntityMap mappings)
