@@ -67,6 +67,12 @@ namespace Mindscape.LightSpeed.Linq
                 case "TakeWhile": return new TakeWhile(unitOfWork);
                 case "Single": return new Single(unitOfWork, false);
                 case "SingleOrDefault": return new Single(unitOfWork, true);
+                case "First": return new First(unitOfWork, false);
+                case "FirstOrDefault": return new First(unitOfWork, true);
+                case "Distinct": return new Distinct(unitOfWork);
+                case "GroupBy": return new GroupBy(unitOfWork);
+                case "DefaultIfEmpty": return new DefaultIfEmpty(unitOfWork);
+                case "Concat": return new Concat(unitOfWork);
                 case "Count": return new Count(unitOfWork);
                 case "LongCount": return new LongCount(unitOfWork);
                 case "Sum": return new Sum(unitOfWork);

@@ -128,7 +128,7 @@ namespace Mindscape.LightSpeed.Linq
                         return false;
                     case ExpressionType.Call:
                         MethodInfo method = ((MethodCallExpression)node).Method;
-                        return method.DeclaringType != typeof(Queryable) &&
+                        return method.DeclaringType != typeof(Queryable) && method.DeclaringType != typeof(LightSpeedQueryOperators) &&
                             !(method.DeclaringType == typeof(CompiledQuery) && method.Name == "Parameter");
                     default:
                         return true;
