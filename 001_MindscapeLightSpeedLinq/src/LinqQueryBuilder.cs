@@ -29,11 +29,23 @@ namespace Mindscape.LightSpeed.Linq
             }
 
             LinqQueryProvider provider = root.Provider as LinqQueryProvider ?? _provider;
-            return new SingleQueryPlan(new Query(root.ElementType) { ViewName = provider.ViewName })
+            return CreateRootPlan(root.ElementType, provider.ViewName);
+        }
+
+        private static SingleQueryPlan CreateRootPlan(System.Type elementType, string viewName)
+        {
+            return new SingleQueryPlan(new Query(elementType) { ViewName = viewName })
             {
                 Action = LinqQueryExecutionAction.Find,
-                ReturnType = root.ElementType
+                ReturnType = elementType
             };
+        }
+
+        // a child collection read by SelectMany's collection selector (t => t.Players) is a query over its entities
+        protected override Expression VisitMemberAccess(MemberExpression member)
+        {
+            System.Type elementType = Utils.TypeHelper.GetElementType(member.Type);
+            return elementType != member.Type && Utils.TypeHelper.IsEntityType(elementType) ? CreateRootPlan(elementType, null) : base.VisitMemberAccess(member);
         }
 
         protected override Expression VisitMethodCall(MethodCallExpression methodCall)
@@ -45,6 +57,17 @@ namespace Mindscape.LightSpeed.Linq
             }
 
             return sqo.Evaluate(this, methodCall);
+        }
+
+        // SelectMany's quoted collection selector (t => query) stands for the plan of the query it reads
+        protected override Expression VisitUnary(UnaryExpression unary)
+        {
+            return unary.NodeType == ExpressionType.Quote ? Visit(unary.Operand) : base.VisitUnary(unary);
+        }
+
+        protected override Expression VisitLambda(LambdaExpression lambda)
+        {
+            return Visit(lambda.Body);
         }
 
         private static SqoBase CreateSqo(MethodCallExpression methodCall, IUnitOfWork unitOfWork)

@@ -26,7 +26,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
         && typeof(LinqQuery<>).IsAssignableFrom(expression.Arguments[0].Type.GetGenericTypeDefinition())) {
         // special-case: first expression argument is already a LinqQuery<>, so create a new clean
         // query plan from that type instead of passing this down to it
-        queryPlan = new SingleQueryPlan(new Querying.Query() { EntityType = expression.Arguments[0].Type.GetGenericArguments()[0] }) { ReturnType = expression.Type };
+        queryPlan = new SingleQueryPlan(new Querying.Query() { EntityType = expression.Arguments[0].Type.GetGenericArguments()[0] }) { ReturnType = TypeHelper.GetElementType(expression.Type) };
       } else {
         queryPlan = visitor.Visit(expression.Arguments[0]) as LinqQueryPlanExpression;
         if (queryPlan.Action == LinqQueryExecutionAction.ProjectGrouping) {
