@@ -64,13 +64,14 @@ namespace Mindscape.LightSpeed.Linq.Tests
         }
 
         [Fact]
-        public void FirstTakesTheFirstRow()
+        public void FirstAndDefaultIfEmpty()
         {
             Assert.Equal("Dee", Players.OrderBy(p => p.Goals).First().Name);
             Assert.Equal("Bob", Players.OrderBy(p => p.Name).First(p => !p.Captain).Name);
             Assert.Equal(12, Players.OrderByDescending(p => p.Goals).Select(p => p.Goals).FirstOrDefault());
             Assert.Null(Players.FirstOrDefault(p => p.Goals > 50));
             Assert.Throws<InvalidOperationException>(() => Players.First(p => p.Goals > 50));
+            Assert.Equal(new[] { -1 }, Players.Where(p => p.Goals > 50).Select(p => p.Goals).DefaultIfEmpty(-1).ToArray());
         }
 
         [Fact]
@@ -81,6 +82,7 @@ namespace Mindscape.LightSpeed.Linq.Tests
             Assert.Equal("1:2,2:2,3:1", Join(Players.GroupBy(p => p.TeamId).Select(g => g.Key + ":" + g.Count())));
             var captains = Players.GroupBy(p => p.Captain).ToList().Single(g => g.Key);
             Assert.Equal("Ann,Dee", Join(captains.Select(p => p.Name)));
+            Assert.Equal("1=Ann/Bob,2=Cid/Dee,3=Eve", Join(Players.GroupBy(p => p.TeamId, p => p.Name).ToList().Select(g => g.Key + "=" + string.Join("/", g))));
             Assert.Equal("1:13,2:7,3:12", Join(Players.GroupBy(p => p.TeamId, (k, ps) => k + ":" + ps.Sum(p => p.Goals))));
             Assert.Equal("1,2", Join(Players.GroupBy(p => p.TeamId).Where(g => g.Count() > 1).Select(g => g.Key)));
         }
