@@ -59,17 +59,6 @@ namespace Mindscape.LightSpeed.Linq
             return sqo.Evaluate(this, methodCall);
         }
 
-        // SelectMany's quoted collection selector (t => query) stands for the plan of the query it reads
-        protected override Expression VisitUnary(UnaryExpression unary)
-        {
-            return unary.NodeType == ExpressionType.Quote ? Visit(unary.Operand) : base.VisitUnary(unary);
-        }
-
-        protected override Expression VisitLambda(LambdaExpression lambda)
-        {
-            return Visit(lambda.Body);
-        }
-
         private static SqoBase CreateSqo(MethodCallExpression methodCall, IUnitOfWork unitOfWork)
         {
             switch (methodCall.Method.Name)

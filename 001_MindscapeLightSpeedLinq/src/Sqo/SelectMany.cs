@@ -158,7 +158,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
 
             // Treat as normal outer join between 2 sets
 
-            var rhs = visitor.Visit(expression.Arguments[1]) as LinqQueryPlanExpression;
+            var rhs = visitor.Visit(TypeHelper.ExtractLambda(expression.Arguments[1]).Body) as LinqQueryPlanExpression;
 
             if (ContainsSubquery(expression.Arguments[1]))
             {
