@@ -85,6 +85,7 @@ namespace Mindscape.LightSpeed.Linq.Tests
             Assert.Equal("1=Ann/Bob,2=Cid/Dee,3=Eve", Join(Players.GroupBy(p => p.TeamId, p => p.Name).ToList().Select(g => g.Key + "=" + string.Join("/", g))));
             Assert.Equal("1:13,2:7,3:12", Join(Players.GroupBy(p => p.TeamId, (k, ps) => k + ":" + ps.Sum(p => p.Goals))));
             Assert.Equal("1,2", Join(Players.GroupBy(p => p.TeamId).Where(g => g.Count() > 1).Select(g => g.Key)));
+            Assert.Equal("1", Join(Players.Where(p => p.Age > 20).GroupBy(p => p.TeamId).Where(g => g.Count() > 1).Select(g => g.Key)));
         }
 
         [Fact]
