@@ -101,6 +101,11 @@ namespace Mindscape.LightSpeed.Querying
 
     public EntityTuple Find(Query query, EntityMap mappings)
     {
+      if (mappings.Count == 0)
+      {
+        mappings = new EntityMap();
+        mappings.Add(query.EntityType);
+      }
       var tuple = new EntityTuple(mappings);
       foreach (var row in Rows(query, false))
       {
