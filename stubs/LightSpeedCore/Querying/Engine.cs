@@ -95,11 +95,17 @@ namespace Mindscape.LightSpeed.Querying
 
     public IList<Entity> Find(Query query)
     {
-      return Rows(query, false).Select(r => r.Root).ToList();
+      var roots = Rows(query, false).Select(r => r.Root);
+      return (query.Distinct ? roots.Distinct() : roots).ToList();
     }
 
     public EntityTuple Find(Query query, EntityMap mappings)
     {
+      if (mappings.Count == 0)
+      {
+        mappings = new EntityMap();
+        mappings.Add(query.EntityType);
+      }
       var tuple = new EntityTuple(mappings);
       foreach (var row in Rows(query, false))
       {
