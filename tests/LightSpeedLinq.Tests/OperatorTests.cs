@@ -61,6 +61,8 @@ namespace Mindscape.LightSpeed.Linq.Tests
             var bob = Players.Single(p => p.Name == "Bob");
             Assert.True(Players.Contains(bob));
             Assert.False(Players.Where(p => p.Captain).Contains(bob));
+            Assert.True(Players.Select(p => p.Nickname).Contains("Evie"));
+            Assert.False(Players.Where(p => p.Captain).Select(p => p.Goals).Contains(7));
         }
 
         [Fact]

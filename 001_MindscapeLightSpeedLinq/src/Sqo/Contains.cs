@@ -6,7 +6,7 @@ using ExpressionVisitor = Mindscape.LightSpeed.Linq.Plan.ExpressionVisitor;
 
 namespace Mindscape.LightSpeed.Linq.Sqo
 {
-	/// <summary>Queryable.Contains(entity): the query has a row with the entity's Id.</summary>
+	/// <summary>Queryable.Contains(entity): the query has a row with the entity's Id (or, after a Select, with the value).</summary>
 	internal class Contains : ScalarCriteriaSqo
 	{
 		public Contains(IUnitOfWork unitOfWork) : base(unitOfWork) { }
@@ -14,12 +14,24 @@ namespace Mindscape.LightSpeed.Linq.Sqo
 		public override LinqQueryPlanExpression Evaluate(ExpressionVisitor visitor, MethodCallExpression expression)
 		{
 			LinqQueryPlanExpression plan = visitor.Visit(expression.Arguments[0]) as LinqQueryPlanExpression;
-			if (!(plan is SingleQueryPlan) || plan.Projectors.Count > 0)
+			if (!(plan is SingleQueryPlan) || plan.Projectors.Count > 1)
 				throw ExceptionBuilder.MethodNotSupportedInComplexQuery(expression.Method);
 
-			FieldModel idField = TypeModel.GetTypeModel(plan.EntityType).IdFieldModel;
-			PredicateExpression criteria = new PredicateExpression(new IdentifierExpression(plan.EntityType, idField.FieldName), RelationalOperator.EqualTo);
-			criteria.AddLiteralExpression(idField.GetValue(((ConstantExpression)expression.Arguments[1]).Value));
+			object value = ((ConstantExpression)expression.Arguments[1]).Value;
+			QueryExpression criteria;
+			if (plan.Projectors.Count == 1)
+			{
+				// Select(x => x.Member).Contains(value): some row's projected value equals it
+				Expression projected = plan.Projectors[0].Body;
+				criteria = ExtractCriteria(plan, Expression.Equal(projected, Expression.Constant(value, projected.Type)));
+			}
+			else
+			{
+				FieldModel idField = TypeModel.GetTypeModel(plan.EntityType).IdFieldModel;
+				PredicateExpression idCriteria = new PredicateExpression(new IdentifierExpression(plan.EntityType, idField.FieldName), RelationalOperator.EqualTo);
+				idCriteria.AddLiteralExpression(idField.GetValue(value));
+				criteria = idCriteria;
+			}
 
 			plan.Query.QueryExpression = plan.Query.QueryExpression == null ? criteria : plan.Query.QueryExpression & criteria;
 			plan.Action = LinqQueryExecutionAction.CheckAny;
