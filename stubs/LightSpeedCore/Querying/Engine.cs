@@ -156,7 +156,11 @@ namespace Mindscape.LightSpeed.Querying
 
     public IDataReader Project(Query query)
     {
+      // DISTINCT comes before the page, which is then taken from the distinct values
+      Page page = query.Distinct && query.Group == null ? query.Page : null;
+      query.Page = page == null ? query.Page : null;
       var rows = Rows(query, IsGrouped(query));
+      query.Page = page ?? query.Page;
       var table = new DataTable();
       IList<QueryExpression> columns = query.Projection;
       if (columns.Count == 0 && query.Group != null)
@@ -179,13 +183,18 @@ namespace Mindscape.LightSpeed.Querying
         table.Columns.Add(name, typeof(object));
       }
       var seen = new HashSet<RowKey>();
+      var kept = new List<object[]>();
       foreach (var row in rows)
       {
         var values = columns.Select(c => Evaluator.Evaluate(c, row) ?? DBNull.Value).ToArray();
         if (!query.Distinct || query.Group != null || seen.Add(new RowKey(values)))
         {
-          table.Rows.Add(values);
+          kept.Add(values);
         }
+      }
+      foreach (var values in page == null ? kept : page.Apply(kept))
+      {
+        table.Rows.Add(values);
       }
       return table.CreateDataReader();
     }
