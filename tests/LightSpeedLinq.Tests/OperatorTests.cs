@@ -79,7 +79,7 @@ namespace Mindscape.LightSpeed.Linq.Tests
         [Fact]
         public void DistinctAndGroupBy()
         {
-            //Assert.Equal("1,2,3", Join(Players.Select(p => p.TeamId).Distinct()));
+            Assert.Equal("2,3", Join(Players.OrderBy(p => p.TeamId).Select(p => p.TeamId).Distinct().Skip(1)));
             Assert.Equal("1,2,3", Join(Players.GroupBy(p => p.TeamId).Select(g => g.Key)));
             Assert.Equal("1:2,2:2,3:1", Join(Players.GroupBy(p => p.TeamId).Select(g => g.Key + ":" + g.Count())));
             var captains = Players.GroupBy(p => p.Captain).ToList().Single(g => g.Key);
