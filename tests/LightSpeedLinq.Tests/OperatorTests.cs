@@ -131,8 +131,7 @@ namespace Mindscape.LightSpeed.Linq.Tests
         [Fact]
         public void ProvidersOwnOperators()
         {
-            var notes = new Note { Text = "kept" };
-            _unitOfWork.Add(notes);
+            _unitOfWork.Add(new Note { Text = "kept" });
             var gone = new Note { Text = "gone" };
             _unitOfWork.Add(gone);
             ((UnitOfWork)_unitOfWork).Remove(gone);
