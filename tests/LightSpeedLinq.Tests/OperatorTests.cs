@@ -88,6 +88,7 @@ namespace Mindscape.LightSpeed.Linq.Tests
             Assert.Equal("1:13,2:7,3:12", Join(Players.GroupBy(p => p.TeamId, (k, ps) => k + ":" + ps.Sum(p => p.Goals))));
             Assert.Equal("1,2", Join(Players.GroupBy(p => p.TeamId).Where(g => g.Count() > 1).Select(g => g.Key)));
             Assert.Equal("1", Join(Players.Where(p => p.Age > 20).GroupBy(p => p.TeamId).Where(g => g.Count() > 1).Select(g => g.Key)));
+            Assert.Equal("1,3", Join(Players.Where(p => p.Age > 20).GroupBy(p => p.TeamId).Where(g => g.Any(p => p.Goals > 5)).Select(g => g.Key)));
         }
 
         [Fact]
