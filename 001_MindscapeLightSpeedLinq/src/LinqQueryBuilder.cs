@@ -29,11 +29,23 @@ namespace Mindscape.LightSpeed.Linq
             }
 
             LinqQueryProvider provider = root.Provider as LinqQueryProvider ?? _provider;
-            return new SingleQueryPlan(new Query(root.ElementType) { ViewName = provider.ViewName })
+            return CreateRootPlan(root.ElementType, provider.ViewName);
+        }
+
+        private static SingleQueryPlan CreateRootPlan(System.Type elementType, string viewName)
+        {
+            return new SingleQueryPlan(new Query(elementType) { ViewName = viewName })
             {
                 Action = LinqQueryExecutionAction.Find,
-                ReturnType = root.ElementType
+                ReturnType = elementType
             };
+        }
+
+        // a child collection read by SelectMany's collection selector (t => t.Players) is a query over its entities
+        protected override Expression VisitMemberAccess(MemberExpression member)
+        {
+            System.Type elementType = Utils.TypeHelper.GetElementType(member.Type);
+            return elementType != member.Type && Utils.TypeHelper.IsEntityType(elementType) ? CreateRootPlan(elementType, null) : base.VisitMemberAccess(member);
         }
 
         protected override Expression VisitMethodCall(MethodCallExpression methodCall)
@@ -67,6 +79,12 @@ namespace Mindscape.LightSpeed.Linq
                 case "TakeWhile": return new TakeWhile(unitOfWork);
                 case "Single": return new Single(unitOfWork, false);
                 case "SingleOrDefault": return new Single(unitOfWork, true);
+                case "First": return new First(unitOfWork, false);
+                case "FirstOrDefault": return new First(unitOfWork, true);
+                case "Distinct": return new Distinct(unitOfWork);
+                case "GroupBy": return new GroupBy(unitOfWork);
+                case "DefaultIfEmpty": return new DefaultIfEmpty(unitOfWork);
+                case "Concat": return new Concat(unitOfWork);
                 case "Count": return new Count(unitOfWork);
                 case "LongCount": return new LongCount(unitOfWork);
                 case "Sum": return new Sum(unitOfWork);
