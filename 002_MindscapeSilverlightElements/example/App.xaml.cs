@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Mindscape.SilverlightElements.Example
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace Mindscape.SilverlightElements.Example
+{
+    public partial class MainWindow : Window
+    {
+        public MainWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}
