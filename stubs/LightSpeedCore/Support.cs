@@ -17,7 +17,6 @@ namespace Mindscape.LightSpeed.Data
 {
   public class ProviderOptions
   {
-    public string Options { get; set; }
   }
 }
 

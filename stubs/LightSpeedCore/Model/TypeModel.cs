@@ -176,7 +176,6 @@ namespace Mindscape.LightSpeed.Model
   public interface IFieldConverter
   {
     object ConvertFromDatabase(object databaseValue);
-    object ConvertToDatabase(object value);
   }
 
   internal sealed class IdentityFieldConverter : IFieldConverter
@@ -186,11 +185,6 @@ namespace Mindscape.LightSpeed.Model
     public object ConvertFromDatabase(object databaseValue)
     {
       return databaseValue == DBNull.Value ? null : databaseValue;
-    }
-
-    public object ConvertToDatabase(object value)
-    {
-      return value;
     }
   }
 

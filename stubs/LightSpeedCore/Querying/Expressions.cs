@@ -104,11 +104,6 @@ namespace Mindscape.LightSpeed.Querying
     {
     }
 
-    public FunctionExpression(string name, IEnumerable<QueryExpression> arguments)
-      : this(name, 0, arguments)
-    {
-    }
-
     public FunctionExpression(string name, int implicitArgumentIndex, IEnumerable<QueryExpression> arguments)
     {
       Name = name;
@@ -451,11 +446,6 @@ namespace Mindscape.LightSpeed.Querying
     public QueryExpression Lhs { get; private set; }
     public LogicalOperator Operator { get; private set; }
     public QueryExpression Rhs { get; private set; }
-
-    public static QueryExpression Create(QueryExpression lhs, LogicalOperator op, QueryExpression rhs)
-    {
-      return new LogicalExpression(lhs, op, rhs);
-    }
 
     public override string ToString()
     {

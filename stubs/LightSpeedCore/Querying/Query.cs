@@ -105,11 +105,6 @@ namespace Mindscape.LightSpeed.Querying
       return new Order(expression, false, this);
     }
 
-    public Order AndBy(string attribute)
-    {
-      return AndBy(new IdentifierExpression(attribute));
-    }
-
     public Order Descending()
     {
       return new Order(Expression, true, Previous);
@@ -148,19 +143,9 @@ namespace Mindscape.LightSpeed.Querying
       return new Page(0, pageSize);
     }
 
-    public static Page At(int offset, int pageSize)
-    {
-      return new Page(offset, pageSize);
-    }
-
     public Page LimitTo(int pageSize)
     {
       return new Page(SkipCount, pageSize);
-    }
-
-    public Page AdvanceBy(int count)
-    {
-      return new Page(SkipCount + count, PageSize);
     }
 
     internal IEnumerable<T> Apply<T>(IEnumerable<T> rows)
@@ -470,16 +455,6 @@ namespace Mindscape.LightSpeed.Querying
 
   public class Hints
   {
-    private readonly List<string> _tableHints = new List<string>();
-
-    public string Comment { get; set; }
-    public IList<string> TableHints { get { return _tableHints; } }
-
-    public Hints AddTableHint(string hint)
-    {
-      _tableHints.Add(hint);
-      return this;
-    }
   }
 }
 
