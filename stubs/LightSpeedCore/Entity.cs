@@ -307,5 +307,10 @@ namespace Mindscape.LightSpeed
     public IList<Group> Columns { get { return _columns; } }
     public QueryExpression Having { get; set; }
     public Mindscape.LightSpeed.Querying.Group.QueryMode Mode { get; set; }
+
+    public static Group By(params IAttributePathExpression[] expressions)
+    {
+      return expressions.Length == 1 ? new Group(expressions[0]) : new Group(expressions);
+    }
   }
 }

@@ -145,13 +145,14 @@ namespace Mindscape.LightSpeed.Linq.Tests
             Assert.Equal("Ann,Eve", Join(Players.Select(p => p.Name)));
 
             var recording = new RecordingUnitOfWork();
-            var options = new ProviderOptions { Options = "fast" };
+            var options = new ProviderOptions();
+            Hints hinted = null;
             recording.Query<Team>().WithViewName("TeamView").WithAggregate("Squad").IncludeFiltered()
-                .WithHints(h => h.Comment = "hinted").WithProviderOptions(options).ToList();
+                .WithHints(h => hinted = h).WithProviderOptions(options).ToList();
             Assert.Equal("TeamView", recording.LastQuery.ViewName);
             Assert.Equal("Squad", recording.LastQuery.AggregateName);
             Assert.True(recording.LastQuery.IncludeFiltered);
-            Assert.Equal("hinted", recording.LastQuery.Hints.Comment);
+            Assert.Same(hinted, recording.LastQuery.Hints);
             Assert.Same(options, recording.LastQuery.ProviderOptions);
         }
 

@@ -148,6 +148,11 @@ namespace Mindscape.LightSpeed.Querying
       return new Page(SkipCount, pageSize);
     }
 
+    public Page AdvanceBy(int count)
+    {
+      return new Page(SkipCount + count, PageSize);
+    }
+
     internal IEnumerable<T> Apply<T>(IEnumerable<T> rows)
     {
       rows = rows.Skip(SkipCount);
