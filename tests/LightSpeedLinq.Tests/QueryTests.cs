@@ -43,6 +43,7 @@ namespace Mindscape.LightSpeed.Linq.Tests
             Assert.Equal("Cid", Names(_players.Where(p => p.Name.ToUpper() == "CID")));
             Assert.Equal("Cid", Names(_players.Where(p => p.Nickname.Length == 1)));
             Assert.Equal("Eve", Names(_players.Where(p => p.Name.Substring(1, 2) == "ve")));
+            Assert.Equal("Ann", Names(_players.Where(p => p.Name.Substring(p.Goals / 10, 2) == "nn")));
             Assert.Equal("Ann,Eve", Names(_players.Where(p => Math.Abs(p.Goals - 10) <= 2)));
             Assert.Equal("Ann", Names(_players.Where(p => p.Joined.Year == 2020)));
 

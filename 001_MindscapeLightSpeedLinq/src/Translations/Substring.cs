@@ -4,6 +4,7 @@ using System.Linq.Expressions;
 using Mindscape.LightSpeed.Querying;
 using System.Collections;
 using Mindscape.LightSpeed.Linq.Utils;
+using Mindscape.LightSpeed.Linq.Operators;
 
 namespace Mindscape.LightSpeed.Linq.Translations
 {
@@ -38,7 +39,7 @@ namespace Mindscape.LightSpeed.Linq.Translations
 			LiteralExpression literal = arguments[0] as LiteralExpression;
 			if (object.Equals(literal, null))
 			{
-				yield return arguments[0];
+				yield return TranslatableOperators.TranslateBinaryOperator(ExpressionType.Add, typeof(int)).Apply(arguments[0], new LiteralExpression(1), dataProvider);
 			}
 			else
 			{
