@@ -176,6 +176,18 @@ namespace Mindscape.LightSpeed.Linq
                 Func<object> evaluate = Expression.Lambda<Func<object>>(Expression.Convert(node, typeof(object))).Compile();
                 return Expression.Constant(evaluate(), node.Type);
             }
+
+            protected override Expression VisitMethodCall(MethodCallExpression node)
+            {
+                // C# 14 binds array.Contains(x) to MemoryExtensions.Contains over a span, which cannot become a constant
+                MethodCallExpression span = node.Method.DeclaringType == typeof(MemoryExtensions) && node.Method.Name == "Contains" && node.Arguments.Count == 2 ? node.Arguments[0] as MethodCallExpression : null;
+                if (span != null && span.Method.Name == "op_Implicit")
+                {
+                    return Visit(Expression.Call(typeof(Enumerable), "Contains", new[] { node.Arguments[1].Type }, span.Arguments[0], node.Arguments[1]));
+                }
+
+                return base.VisitMethodCall(node);
+            }
         }
     }
 }

@@ -58,6 +58,7 @@ namespace Mindscape.LightSpeed.Linq.Tests
 
             var ids = new List<int> { 1, 3 };
             Assert.Equal("Ann,Cid", Join(Players.Where(p => ids.Contains(p.Id)).Select(p => p.Name)));
+            Assert.Equal("Bob,Eve", Join(Players.Where(p => new[] { "Eve", "Bob" }.Contains(p.Name)).Select(p => p.Name)));
             var bob = Players.Single(p => p.Name == "Bob");
             Assert.True(Players.Contains(bob));
             Assert.False(Players.Where(p => p.Captain).Contains(bob));
