@@ -10,11 +10,9 @@ namespace System.Windows.Browser
 
         public ScriptObject EventObject { get; private set; }
 
-        internal bool DefaultPrevented { get; private set; }
-
+        // With no browser here there is no default action to prevent.
         public void PreventDefault()
         {
-            DefaultPrevented = true;
         }
     }
 }
