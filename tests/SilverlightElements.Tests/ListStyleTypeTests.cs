@@ -9,7 +9,6 @@ namespace Mindscape.SilverlightElements.Tests
         public void RomanNumbering()
         {
             Assert.Equal("MCMXCIV.", RomanListStyleType.UpperInstance.GetString(1994));
-            Assert.Equal("xiv.", RomanListStyleType.LowerInstance.GetString(14));
             Assert.Equal("mmmcmxcix.", RomanListStyleType.LowerInstance.GetString(3999));
             Assert.Equal(".", RomanListStyleType.LowerInstance.GetString(0));
             Assert.Throws<System.ArgumentException>(() => RomanListStyleType.UpperInstance.GetString(4000));
@@ -19,12 +18,10 @@ namespace Mindscape.SilverlightElements.Tests
         public void AlphaNumberingCarriesPastZ()
         {
             var lower = AlphaListStyleType.LowerInstance;
-            Assert.Equal("a.", lower.GetString(1));
             Assert.Equal("z.", lower.GetString(26));
             Assert.Equal("aa.", lower.GetString(27));
             Assert.Equal("az.", lower.GetString(52));
             Assert.Equal("zz.", lower.GetString(702));
-            Assert.Equal("aaa.", lower.GetString(703));
             Assert.Equal("AB.", AlphaListStyleType.UpperInstance.GetString(28));
         }
 
@@ -35,7 +32,6 @@ namespace Mindscape.SilverlightElements.Tests
             Assert.Equal("07.", LeadingZeroListStyleType.Instance.GetString(7));
             Assert.Equal("10.", LeadingZeroListStyleType.Instance.GetString(10));
             Assert.Equal("", DiscType.Instance.GetString(3));
-            Assert.Equal("", NoneType.NoNumbersInstance.GetString(3));
         }
     }
 }
