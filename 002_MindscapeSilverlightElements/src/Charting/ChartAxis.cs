@@ -265,15 +265,14 @@ namespace Mindscape.SilverlightElements.Charting
         }
 
         /// <summary>
-        /// Gets the axis position of a data object. Without a value converter only numbers and text
-        /// that reads as a number have a position; anything else is placed at 0.
+        /// Gets the axis position of a data object; the series pass numbers to the overload above.
+        /// Without a value converter only text that reads as a number has a position; anything
+        /// else is placed at 0.
         /// </summary>
         public double GetLogicalPosition(object value)
         {
             if (ValueConverter != null)
                 return ValueConverter.GetAxisPlotPosition(value);
-            if (NumericalUtils.IsPrimitiveNumerical(value))
-                return NumericalUtils.ConvertToDouble(value);
 
             double result;
             return double.TryParse(Convert.ToString(value), out result) ? result : 0;
