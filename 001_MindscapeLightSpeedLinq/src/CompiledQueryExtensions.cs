@@ -32,7 +32,7 @@ namespace Mindscape.LightSpeed.Linq
         {
             Invariant.ArgumentNotNull(scalar, "scalar");
 
-            Expression body = new CriteriaVisitor.ParameterSubstitutingVisitor(scalar.Parameters[0].Name, query.Expression).Visit(scalar.Body);
+            Expression body = CriteriaVisitor.Substitute(scalar, query.Expression);
             LinqQueryProvider provider;
             return BuildPlan(query, body, out provider).CompileScalar<TResult>(provider.UnitOfWork);
         }

@@ -154,7 +154,7 @@ namespace Mindscape.LightSpeed.Linq
 			}
 		}
 
-		internal class ParameterSubstitutingVisitor : ExpressionVisitor
+		private class ParameterSubstitutingVisitor : ExpressionVisitor
 		{
 			private readonly string _parameterName;
 			private readonly Expression _replacement;
