@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
 
 namespace Mindscape.LightSpeed.Linq.Plan
 {
@@ -17,7 +16,7 @@ namespace Mindscape.LightSpeed.Linq.Plan
                 return result;
             }
 
-            var distinct = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(elementType));
+            var distinct = TypeUtils.CreateListOfType(elementType);
             foreach (var item in list)
             {
                 if (!distinct.Contains(item))

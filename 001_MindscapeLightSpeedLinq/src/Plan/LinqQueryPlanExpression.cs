@@ -211,7 +211,7 @@ namespace Mindscape.LightSpeed.Linq.Plan
             foreach (var projector in projectors)
             {
                 Delegate projection = projector.Compile();
-                var projected = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(projector.Body.Type));
+                var projected = TypeUtils.CreateListOfType(projector.Body.Type);
                 foreach (var item in result)
                 {
                     projected.Add(projection.DynamicInvoke(item));
