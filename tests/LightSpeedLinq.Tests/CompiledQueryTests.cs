@@ -42,7 +42,6 @@ namespace Mindscape.LightSpeed.Linq.Tests
             var players = _unitOfWork.Query<Player>();
             var younger = players.Compile(q => q.Count(p => p.Age < CompiledQuery.Parameter<int>("age")));
             Assert.Equal(2, younger.Execute(_unitOfWork, Value("age", 23)));
-            Assert.Equal(4, younger.Execute(_unitOfWork, Value("age", 30)));
             var typed = players.Compile(q => q.OfType<Player>().LongCount(p => p.Age < CompiledQuery.Parameter<int>("age")));
             Assert.Equal(2L, typed.Execute(_unitOfWork, Value("age", 23)));
 

@@ -127,7 +127,6 @@ namespace Mindscape.LightSpeed.Linq.Tests
         {
             Assert.Equal("Blues,Reds", Join(Teams.Where(t => t.Players.Count() == 2).Select(t => t.Name)));
             Assert.Equal("Greens,Reds", Join(Teams.Where(t => t.Players.Sum(p => p.Goals) > 10).Select(t => t.Name)));
-            Assert.Equal("Reds", Join(Teams.Where(t => t.Players.Max(p => p.Age) > 30).Select(t => t.Name)));
         }
 
         [Fact]

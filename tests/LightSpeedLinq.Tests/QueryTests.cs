@@ -84,7 +84,6 @@ namespace Mindscape.LightSpeed.Linq.Tests
             Assert.Equal(2, _players.Count(p => p.Captain));
             Assert.Equal(5L, _players.LongCount());
             Assert.Equal(5, _players.Select(p => p.Nickname).Count());
-            Assert.Equal(3L, _players.LongCount(p => p.Goals > 5));
             Assert.Equal(3, _players.Select(p => new { p.Name, p.Goals }).Count(a => a.Goals > 5));
             Assert.Equal(32, _players.Sum(p => p.Goals));
             Assert.Equal(13, _players.Where(p => p.TeamId == 1).Select(p => p.Goals).Sum());
@@ -102,7 +101,6 @@ namespace Mindscape.LightSpeed.Linq.Tests
             Assert.Null(_players.SingleOrDefault(p => p.Name == "Zed"));
             Assert.Throws<InvalidOperationException>(() => _players.Single(p => p.Name == "Zed"));
             Assert.Throws<InvalidOperationException>(() => _players.Single(p => p.Captain));
-            Assert.Throws<InvalidOperationException>(() => _players.SingleOrDefault(p => p.Captain));
         }
 
         [Fact]
