@@ -40,10 +40,9 @@ namespace Mindscape.LightSpeed.Linq.Tests
         private IQueryable<Player> Players { get { return _unitOfWork.Query<Player>(); } }
         private IQueryable<Team> Teams { get { return _unitOfWork.Query<Team>(); } }
 
-        private static string Join<T>(IEnumerable<T> values, bool sort = true)
+        private static string Join<T>(IEnumerable<T> values)
         {
-            var list = values.ToList().Select(v => Convert.ToString(v));
-            return string.Join(",", sort ? list.OrderBy(v => v) : list);
+            return string.Join(",", values.ToList().Select(v => Convert.ToString(v)).OrderBy(v => v));
         }
 
         [Fact]
