@@ -88,7 +88,7 @@ namespace Mindscape.LightSpeed.Linq.Plan
                     {
                         if (KeySelectionFilter != null)
                         {
-                            _innerPlan.Query.QueryExpression = _innerPlan.Query.QueryExpression == null ? KeySelectionFilter : _innerPlan.Query.QueryExpression & KeySelectionFilter;
+                            _innerPlan.AddCriteria(KeySelectionFilter);
                         }
 
                         return System.Convert.ToInt32(unitOfWork.Count(_innerPlan.Query));
@@ -98,7 +98,7 @@ namespace Mindscape.LightSpeed.Linq.Plan
                     {
                         if (KeySelectionFilter != null)
                         {
-                            _innerPlan.Query.QueryExpression = _innerPlan.Query.QueryExpression == null ? KeySelectionFilter : _innerPlan.Query.QueryExpression & KeySelectionFilter;
+                            _innerPlan.AddCriteria(KeySelectionFilter);
                         }
 
                         return System.Convert.ToInt64(unitOfWork.Count(_innerPlan.Query));
@@ -112,7 +112,7 @@ namespace Mindscape.LightSpeed.Linq.Plan
             {
                 if (KeySelectionFilter != null)
                 {
-                    _innerPlan.Query.QueryExpression = _innerPlan.Query.QueryExpression == null ? KeySelectionFilter : _innerPlan.Query.QueryExpression & KeySelectionFilter;
+                    _innerPlan.AddCriteria(KeySelectionFilter);
                 }
 
                 reader = unitOfWork.Project(_innerPlan.Query);

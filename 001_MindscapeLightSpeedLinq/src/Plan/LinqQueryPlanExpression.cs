@@ -119,6 +119,11 @@ namespace Mindscape.LightSpeed.Linq.Plan
             Query.Join = Query.Join == null ? join : Query.Join.And(join);
         }
 
+        internal void AddCriteria(QueryExpression criteria)
+        {
+            Query.QueryExpression = Query.QueryExpression == null ? criteria : Query.QueryExpression & criteria;
+        }
+
         /// <summary>
         /// Merges a Skip or Take into the query's page, keeping the order in which LINQ applies them.
         /// </summary>

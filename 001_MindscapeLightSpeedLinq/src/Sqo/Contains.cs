@@ -33,7 +33,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
 				criteria = idCriteria;
 			}
 
-			plan.Query.QueryExpression = plan.Query.QueryExpression == null ? criteria : plan.Query.QueryExpression & criteria;
+			plan.AddCriteria(criteria);
 			plan.Action = LinqQueryExecutionAction.CheckAny;
 			return plan;
 		}
