@@ -7,7 +7,6 @@ namespace Mindscape.LightSpeed.Linq.Tests
         private readonly EntityCollection<Player> _players = new EntityCollection<Player>();
 
         public string Name { get; set; }
-        public string City { get; set; }
         public EntityCollection<Player> Players { get { return Get(_players); } }
     }
 
@@ -31,9 +30,9 @@ namespace Mindscape.LightSpeed.Linq.Tests
         public static IUnitOfWork Create(DataProvider provider = DataProvider.SqlServer2005)
         {
             IUnitOfWork unitOfWork = new UnitOfWork(new LightSpeedContext { DataProvider = provider });
-            var reds = new Team { Name = "Reds", City = "Leeds" };
+            var reds = new Team { Name = "Reds" };
             var blues = new Team { Name = "Blues" };
-            var greens = new Team { Name = "Greens", City = "York" };
+            var greens = new Team { Name = "Greens" };
             foreach (var entity in new Entity[] { reds, blues, greens,
                 new Player { Name = "Ann", Nickname = "Annie", Goals = 10, Age = 25, Captain = true, Joined = new DateTime(2020, 1, 10), Team = reds },
                 new Player { Name = "Bob", Goals = 3, Age = 31, Joined = new DateTime(2019, 6, 1), Team = reds },
