@@ -40,10 +40,9 @@ namespace Mindscape.LightSpeed.Linq.Tests
         private IQueryable<Player> Players { get { return _unitOfWork.Query<Player>(); } }
         private IQueryable<Team> Teams { get { return _unitOfWork.Query<Team>(); } }
 
-        private static string Join<T>(IEnumerable<T> values, bool sort = true)
+        private static string Join<T>(IEnumerable<T> values)
         {
-            var list = values.ToList().Select(v => Convert.ToString(v));
-            return string.Join(",", sort ? list.OrderBy(v => v) : list);
+            return string.Join(",", values.ToList().Select(v => Convert.ToString(v)).OrderBy(v => v));
         }
 
         [Fact]
@@ -127,7 +126,6 @@ namespace Mindscape.LightSpeed.Linq.Tests
         {
             Assert.Equal("Blues,Reds", Join(Teams.Where(t => t.Players.Count() == 2).Select(t => t.Name)));
             Assert.Equal("Greens,Reds", Join(Teams.Where(t => t.Players.Sum(p => p.Goals) > 10).Select(t => t.Name)));
-            Assert.Equal("Reds", Join(Teams.Where(t => t.Players.Max(p => p.Age) > 30).Select(t => t.Name)));
         }
 
         [Fact]

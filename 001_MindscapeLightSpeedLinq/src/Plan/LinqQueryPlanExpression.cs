@@ -119,6 +119,11 @@ namespace Mindscape.LightSpeed.Linq.Plan
             Query.Join = Query.Join == null ? join : Query.Join.And(join);
         }
 
+        internal void AddCriteria(QueryExpression criteria)
+        {
+            Query.QueryExpression = Query.QueryExpression == null ? criteria : Query.QueryExpression & criteria;
+        }
+
         /// <summary>
         /// Merges a Skip or Take into the query's page, keeping the order in which LINQ applies them.
         /// </summary>
@@ -211,7 +216,7 @@ namespace Mindscape.LightSpeed.Linq.Plan
             foreach (var projector in projectors)
             {
                 Delegate projection = projector.Compile();
-                var projected = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(projector.Body.Type));
+                var projected = TypeUtils.CreateListOfType(projector.Body.Type);
                 foreach (var item in result)
                 {
                     projected.Add(projection.DynamicInvoke(item));
