@@ -108,28 +108,6 @@ namespace Mindscape.LightSpeed.Querying
     }
   }
 
-  // functions by the names the LINQ provider puts on function chains; others can be added with Register
-  public static class ServerFunctions
-  {
-    private static readonly Dictionary<string, Func<IList<object>, object>> _registered = new Dictionary<string, Func<IList<object>, object>>(StringComparer.OrdinalIgnoreCase);
-
-    public static void Register(string name, Func<IList<object>, object> function)
-    {
-      lock (_registered)
-      {
-        _registered[name] = function;
-      }
-    }
-
-    internal static bool TryGet(string name, out Func<IList<object>, object> function)
-    {
-      lock (_registered)
-      {
-        return _registered.TryGetValue(name, out function);
-      }
-    }
-  }
-
   internal static class Functions
   {
     public static bool IsAggregate(string name)
@@ -181,11 +159,6 @@ namespace Mindscape.LightSpeed.Querying
 
     public static object Apply(string name, IList<object> args)
     {
-      Func<IList<object>, object> registered;
-      if (ServerFunctions.TryGet(name, out registered))
-      {
-        return registered(args);
-      }
       string upper = name.ToUpperInvariant();
       switch (upper)
       {
@@ -301,7 +274,7 @@ namespace Mindscape.LightSpeed.Querying
         case "CONVERT":
           return Cast(args[1], Convert.ToString(args[0], CultureInfo.InvariantCulture));
       }
-      throw new NotSupportedException("The in-memory core does not know the function " + name + "; register it with ServerFunctions.Register");
+      throw new NotSupportedException("The in-memory core does not know the function " + name);
     }
 
     private static string Str(object value)
