@@ -12,7 +12,6 @@ namespace Mindscape.LightSpeed
   {
     New,
     Default,
-    Modified,
     Deleted
   }
 

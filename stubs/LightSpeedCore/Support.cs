@@ -8,7 +8,6 @@ namespace Mindscape.LightSpeed.Logging
 {
   public enum DatabaseOperationKind
   {
-    Query,
     DataReaderClosed
   }
 }
