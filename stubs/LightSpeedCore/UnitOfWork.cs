@@ -74,11 +74,6 @@ namespace Mindscape.LightSpeed
 
     public DataProvider DataProvider { get; set; }
     public DataProviderAdapter DataProviderAdapter { get; private set; }
-
-    public UnitOfWork CreateUnitOfWork()
-    {
-      return new UnitOfWork(this);
-    }
   }
 
   public class DataProviderAdapter
