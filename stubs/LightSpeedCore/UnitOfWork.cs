@@ -112,14 +112,9 @@ namespace Mindscape.LightSpeed
 
   public class ConnectionStrategy
   {
-    public int DataReadersClosed { get; private set; }
-
+    // with no connection there is nothing to release
     public void NotifyDatabaseOperationComplete(DatabaseOperationKind kind, bool success)
     {
-      if (kind == DatabaseOperationKind.DataReaderClosed)
-      {
-        DataReadersClosed++;
-      }
     }
   }
 
