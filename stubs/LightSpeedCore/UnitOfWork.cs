@@ -118,7 +118,7 @@ namespace Mindscape.LightSpeed
     }
   }
 
-  public interface IUnitOfWork : IDisposable
+  public interface IUnitOfWork
   {
     LightSpeedContext Context { get; }
     void Add(Entity entity);
@@ -153,10 +153,6 @@ namespace Mindscape.LightSpeed
     public abstract object Calculate(string function, IdentifierExpression attribute, Query query);
     public abstract IDataReader Project(Query query);
     public abstract void Remove(Query query);
-
-    public virtual void Dispose()
-    {
-    }
   }
 
   // holds entities of any number of types in memory and answers queries over them
