@@ -31,11 +31,6 @@ namespace Mindscape.LightSpeed.Querying
   {
     public abstract T Execute(IUnitOfWork unitOfWork, CompiledQueryParameters parameters);
 
-    public T Execute(IUnitOfWork unitOfWork)
-    {
-      return Execute(unitOfWork, new CompiledQueryParameters());
-    }
-
     object ICompiledQuery.Execute(IUnitOfWork unitOfWork, CompiledQueryParameters parameters)
     {
       return Execute(unitOfWork, parameters);
