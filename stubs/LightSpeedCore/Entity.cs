@@ -137,7 +137,6 @@ namespace Mindscape.LightSpeed
         var collection = model.GetValue(this) as IEntityCollection;
         if (collection != null)
         {
-          collection.Owner = this;
           foreach (Entity child in collection.Cast<Entity>().ToList())
           {
             model.ReverseAssociationModel.FKFieldModel.SetValue(child, IdValue);
@@ -183,30 +182,11 @@ namespace Mindscape.LightSpeed
   public interface IEntityCollection : IList
   {
     bool IsLazy { get; set; }
-    Entity Owner { get; set; }
   }
 
   public class EntityCollection<T> : List<T>, IEntityCollection where T : Entity
   {
     public bool IsLazy { get; set; }
-    public Entity Owner { get; set; }
-
-    public new void Add(T item)
-    {
-      base.Add(item);
-      if (Owner != null && Owner.UnitOfWork != null)
-      {
-        var model = TypeModel.GetTypeModel(Owner.GetType()).AssociationModels.First(m => ReferenceEquals(m.GetValue(Owner), this));
-        model.ReverseAssociationModel.FKFieldModel.SetValue(item, Owner.IdValue);
-        Owner.UnitOfWork.Add(item);
-      }
-    }
-
-    int IList.Add(object value)
-    {
-      base.Add((T)value);
-      return Count - 1;
-    }
   }
 
   // many-to-many association through a join entity; declared as a field beside the two to-many collections
