@@ -414,30 +414,25 @@ namespace Mindscape.LightSpeed.Querying
 
   public class QuerySubexpression
   {
-    internal QuerySubexpression(string name, QueryExpression expression, string joinColumn, bool isAggregate)
+    internal QuerySubexpression(string name, QueryExpression expression)
     {
       Name = name;
       Expression = expression;
-      JoinColumn = joinColumn;
-      IsAggregate = isAggregate;
     }
 
     public string Name { get; private set; }
     public QueryExpression Expression { get; private set; }
-    public string JoinColumn { get; private set; }
-    public bool IsAggregate { get; private set; }
   }
 
-  public class QuerySubexpressionCollection : IEnumerable<QuerySubexpression>
+  public class QuerySubexpressionCollection
   {
     private readonly List<QuerySubexpression> _items = new List<QuerySubexpression>();
 
-    public int Count { get { return _items.Count; } }
-
+    // the engine follows the expression's own path from the parent, so the join column and the flag are not kept
     public QuerySubexpression Add(string name, QueryExpression expression, string joinColumn, bool isAggregate)
     {
       _items.RemoveAll(s => s.Name == name);
-      var subexpression = new QuerySubexpression(name, expression, joinColumn, isAggregate);
+      var subexpression = new QuerySubexpression(name, expression);
       _items.Add(subexpression);
       return subexpression;
     }
@@ -445,16 +440,6 @@ namespace Mindscape.LightSpeed.Querying
     public QuerySubexpression this[string name]
     {
       get { return _items.FirstOrDefault(s => s.Name == name); }
-    }
-
-    public IEnumerator<QuerySubexpression> GetEnumerator()
-    {
-      return _items.GetEnumerator();
-    }
-
-    IEnumerator IEnumerable.GetEnumerator()
-    {
-      return GetEnumerator();
     }
   }
 
