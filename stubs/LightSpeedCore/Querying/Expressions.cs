@@ -170,8 +170,6 @@ namespace Mindscape.LightSpeed.Querying
     {
       return Evaluator.EvaluateAttribute(this, row);
     }
-
-    internal List<FunctionExpression> FunctionList { get { return _functions; } }
   }
 
   public class IdentifierExpression : AttributePathExpressionBase, IFunctionWrappableExpression
