@@ -333,16 +333,6 @@ namespace Mindscape.LightSpeed.Querying
       return BuildExpression(path, RelationalOperator.GreaterThan, new[] { value });
     }
 
-    public static QueryExpression operator <=(PathExpression path, object value)
-    {
-      return BuildExpression(path, RelationalOperator.LessThanOrEqualTo, new[] { value });
-    }
-
-    public static QueryExpression operator >=(PathExpression path, object value)
-    {
-      return BuildExpression(path, RelationalOperator.GreaterThanOrEqualTo, new[] { value });
-    }
-
     public override bool Equals(object obj)
     {
       return base.Equals(obj);
