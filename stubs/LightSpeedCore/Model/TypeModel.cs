@@ -78,12 +78,12 @@ namespace Mindscape.LightSpeed.Model
 
     public AliasedTypeModel AsAliased(string alias)
     {
-      return new AliasedTypeModel(this, alias);
+      return new AliasedTypeModel(this);
     }
 
     public AliasedTypeModel AsDefaultAlias(LightSpeedContext context)
     {
-      return new AliasedTypeModel(this, GetTableName(context));
+      return new AliasedTypeModel(this);
     }
 
     private void Build()
@@ -161,16 +161,15 @@ namespace Mindscape.LightSpeed.Model
     }
   }
 
+  // the alias names no column here: readers are read by field name
   public class AliasedTypeModel
   {
-    internal AliasedTypeModel(TypeModel typeModel, string alias)
+    internal AliasedTypeModel(TypeModel typeModel)
     {
       TypeModel = typeModel;
-      Alias = alias;
     }
 
     public TypeModel TypeModel { get; private set; }
-    public string Alias { get; private set; }
   }
 
   public interface IFieldConverter
