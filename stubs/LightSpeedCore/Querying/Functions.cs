@@ -316,14 +316,6 @@ namespace Mindscape.LightSpeed.Querying
       {
         return Date(value).Date;
       }
-      if (type.StartsWith("DECIMAL", StringComparison.Ordinal) || type.StartsWith("NUMERIC", StringComparison.Ordinal))
-      {
-        return Convert.ToDecimal(value, CultureInfo.InvariantCulture);
-      }
-      if (type == "FLOAT" || type == "REAL" || type.StartsWith("DOUBLE", StringComparison.Ordinal))
-      {
-        return Convert.ToDouble(value, CultureInfo.InvariantCulture);
-      }
       throw new NotSupportedException("The in-memory core cannot CAST to " + typeName);
     }
 
@@ -333,30 +325,22 @@ namespace Mindscape.LightSpeed.Querying
       {
         case "year":
         case "yyyy":
-        case "yy":
           return date.Year;
         case "month":
         case "mm":
-        case "m":
           return date.Month;
         case "day":
         case "dd":
-        case "d":
           return date.Day;
         case "hour":
         case "hh":
           return date.Hour;
         case "minute":
         case "mi":
-        case "n":
           return date.Minute;
         case "second":
         case "ss":
-        case "s":
           return date.Second;
-        case "millisecond":
-        case "ms":
-          return date.Millisecond;
         default:
           throw new NotSupportedException("Unknown date part " + unit);
       }
@@ -388,25 +372,18 @@ namespace Mindscape.LightSpeed.Querying
       switch (unit.ToLowerInvariant())
       {
         case "yyyy":
-        case "year":
           return date.AddYears((int)amount);
         case "mm":
-        case "month":
           return date.AddMonths((int)amount);
         case "dd":
-        case "day":
           return date.AddDays(amount);
         case "hour":
-        case "hh":
           return date.AddHours(amount);
         case "minute":
-        case "mi":
           return date.AddMinutes(amount);
         case "second":
-        case "ss":
           return date.AddSeconds(amount);
         case "ms":
-        case "millisecond":
           return date.AddMilliseconds(amount);
         default:
           throw new NotSupportedException("Unknown DATEADD unit " + unit);
