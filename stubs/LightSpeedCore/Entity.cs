@@ -282,7 +282,7 @@ namespace Mindscape.LightSpeed
       Expression = _columns.Count == 0 ? null : _columns[0].Expression;
     }
 
-    public IAttributePathExpression Expression { get; set; }
+    public IAttributePathExpression Expression { get; private set; }
     public IList<Group> Columns { get { return _columns; } }
     public QueryExpression Having { get; set; }
     public Mindscape.LightSpeed.Querying.Group.QueryMode Mode { get; set; }

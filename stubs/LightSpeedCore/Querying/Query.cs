@@ -181,7 +181,7 @@ namespace Mindscape.LightSpeed.Querying
 
     public JoinType JoinType { get; set; }
     public IList<JoinCondition> Conditions { get { return _conditions; } }
-    public Join Previous { get; set; }
+    public Join Previous { get; private set; }
 
     public static Join Inner(Type lhsType, Type rhsType, string lhsColumn, string rhsColumn)
     {
