@@ -150,13 +150,8 @@ namespace Mindscape.LightSpeed
 
   public abstract class Entity<TId> : Entity
   {
-    private TId _id;
-
-    public TId Id
-    {
-      get { return _id; }
-      set { _id = value; }
-    }
+    // the unit of work assigns it
+    public TId Id { get; private set; }
   }
 
   public interface IEntityHolder
