@@ -26,7 +26,6 @@ namespace Mindscape.LightSpeed
     internal object IdValue
     {
       get { return TypeModel.GetTypeModel(GetType()).IdFieldModel.GetValue(this); }
-      set { TypeModel.GetTypeModel(GetType()).IdFieldModel.SetValue(this, value); }
     }
 
     internal bool IsSoftDeleted
