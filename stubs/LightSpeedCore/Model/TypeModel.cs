@@ -199,7 +199,7 @@ namespace Mindscape.LightSpeed.Model
     }
 
     public string FieldName { get; private set; }
-    public virtual Type FieldType { get { return _field.FieldType; } }
+    public Type FieldType { get { return _field.FieldType; } }
     public TypeModel OwningTypeModel { get; private set; }
 
     public string GetColumnName(LightSpeedContext context)
