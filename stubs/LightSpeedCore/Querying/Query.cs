@@ -296,7 +296,7 @@ namespace Mindscape.LightSpeed.Querying
     public override bool Equals(object obj)
     {
       var other = obj as Selectable;
-      return other != null && !(other is QuerySelectable) && !(this is QuerySelectable) && other.SelectionType == SelectionType;
+      return other != null && !(other is QuerySelectable) && other.SelectionType == SelectionType;
     }
 
     public override int GetHashCode()
@@ -379,7 +379,7 @@ namespace Mindscape.LightSpeed.Querying
 
     public void Remove(Selectable selectable)
     {
-      _entries.RemoveAll(e => e.Value.Equals(selectable) || ReferenceEquals(e.Value, selectable));
+      _entries.RemoveAll(e => e.Value.Equals(selectable));
     }
 
     public void Remove(string alias)
