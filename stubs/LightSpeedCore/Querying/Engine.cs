@@ -313,9 +313,10 @@ namespace Mindscape.LightSpeed.Querying
       {
         return row.Root;
       }
-      if (row.Aliases != null && row.Aliases.Values.Any(type.IsInstanceOfType))
+      var bound = row.Aliases == null ? null : row.Aliases.Values.FirstOrDefault(type.IsInstanceOfType);
+      if (bound != null)
       {
-        return row.Aliases.Values.First(type.IsInstanceOfType);
+        return bound;
       }
       var association = TypeModel.GetTypeModel(row.Root.GetType()).AssociationModels.FirstOrDefault(a => a is ToOneModel && type.IsAssignableFrom(a.TargetType));
       return association == null ? null : Evaluator.Related(row.Root, association.FieldName, UnitOfWork).FirstOrDefault();
