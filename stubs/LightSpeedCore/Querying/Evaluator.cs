@@ -70,10 +70,7 @@ namespace Mindscape.LightSpeed.Querying
         var subexpression = row.Query.Subexpressions[segments[0]];
         var subRow = row.For(row.Resolve(path));
         subRow.Query = null;
-        object value = Evaluate(subexpression.Expression, subRow);
-        bool isCount = subexpression.Expression is IAttributePathExpression
-          && ((IAttributePathExpression)subexpression.Expression).Functions.Any(f => f.Name == "COUNT");
-        return new[] { value ?? (isCount ? (object)0L : null) };
+        return new[] { Evaluate(subexpression.Expression, subRow) };
       }
       Entity start = row.Resolve(path);
       bool bound = row.Bindings != null && !path.Functions.Any(f => Functions.IsAggregate(f.Name));
