@@ -12,7 +12,6 @@ namespace Mindscape.LightSpeed
   {
     New,
     Default,
-    Modified,
     Deleted
   }
 
@@ -27,7 +26,6 @@ namespace Mindscape.LightSpeed
     internal object IdValue
     {
       get { return TypeModel.GetTypeModel(GetType()).IdFieldModel.GetValue(this); }
-      set { TypeModel.GetTypeModel(GetType()).IdFieldModel.SetValue(this, value); }
     }
 
     internal bool IsSoftDeleted
@@ -138,7 +136,6 @@ namespace Mindscape.LightSpeed
         var collection = model.GetValue(this) as IEntityCollection;
         if (collection != null)
         {
-          collection.Owner = this;
           foreach (Entity child in collection.Cast<Entity>().ToList())
           {
             model.ReverseAssociationModel.FKFieldModel.SetValue(child, IdValue);
@@ -152,13 +149,8 @@ namespace Mindscape.LightSpeed
 
   public abstract class Entity<TId> : Entity
   {
-    private TId _id;
-
-    public TId Id
-    {
-      get { return _id; }
-      set { _id = value; }
-    }
+    // the unit of work assigns it
+    public TId Id { get; private set; }
   }
 
   public interface IEntityHolder
@@ -184,30 +176,11 @@ namespace Mindscape.LightSpeed
   public interface IEntityCollection : IList
   {
     bool IsLazy { get; set; }
-    Entity Owner { get; set; }
   }
 
   public class EntityCollection<T> : List<T>, IEntityCollection where T : Entity
   {
     public bool IsLazy { get; set; }
-    public Entity Owner { get; set; }
-
-    public new void Add(T item)
-    {
-      base.Add(item);
-      if (Owner != null && Owner.UnitOfWork != null)
-      {
-        var model = TypeModel.GetTypeModel(Owner.GetType()).AssociationModels.First(m => ReferenceEquals(m.GetValue(Owner), this));
-        model.ReverseAssociationModel.FKFieldModel.SetValue(item, Owner.IdValue);
-        Owner.UnitOfWork.Add(item);
-      }
-    }
-
-    int IList.Add(object value)
-    {
-      base.Add((T)value);
-      return Count - 1;
-    }
   }
 
   // many-to-many association through a join entity; declared as a field beside the two to-many collections
@@ -303,7 +276,7 @@ namespace Mindscape.LightSpeed
       Expression = _columns.Count == 0 ? null : _columns[0].Expression;
     }
 
-    public IAttributePathExpression Expression { get; set; }
+    public IAttributePathExpression Expression { get; private set; }
     public IList<Group> Columns { get { return _columns; } }
     public QueryExpression Having { get; set; }
     public Mindscape.LightSpeed.Querying.Group.QueryMode Mode { get; set; }

@@ -19,10 +19,8 @@ namespace Mindscape.LightSpeed
     ElementaryThings,
     Firebird,
     Firebird21,
-    FirebirdSql,
     MySQL,
     MySql41,
-    MySql5,
     Npgsql20,
     Npgsql26,
     OdpNet11,
@@ -30,7 +28,6 @@ namespace Mindscape.LightSpeed
     Oracle9,
     Oracle9Odp,
     Oracle9i,
-    Oracle10g,
     OracleOdp,
     PostgreSql8,
     PostgreSql9,
@@ -40,7 +37,6 @@ namespace Mindscape.LightSpeed
     SQLite3,
     Sqlite,
     SqlAzure12,
-    SqlCe,
     SqlCeServer,
     SqlServer,
     SqlServer2000,
@@ -78,11 +74,6 @@ namespace Mindscape.LightSpeed
 
     public DataProvider DataProvider { get; set; }
     public DataProviderAdapter DataProviderAdapter { get; private set; }
-
-    public UnitOfWork CreateUnitOfWork()
-    {
-      return new UnitOfWork(this);
-    }
   }
 
   public class DataProviderAdapter
@@ -121,18 +112,13 @@ namespace Mindscape.LightSpeed
 
   public class ConnectionStrategy
   {
-    public int DataReadersClosed { get; private set; }
-
+    // with no connection there is nothing to release
     public void NotifyDatabaseOperationComplete(DatabaseOperationKind kind, bool success)
     {
-      if (kind == DatabaseOperationKind.DataReaderClosed)
-      {
-        DataReadersClosed++;
-      }
     }
   }
 
-  public interface IUnitOfWork : IDisposable
+  public interface IUnitOfWork
   {
     LightSpeedContext Context { get; }
     void Add(Entity entity);
@@ -167,10 +153,6 @@ namespace Mindscape.LightSpeed
     public abstract object Calculate(string function, IdentifierExpression attribute, Query query);
     public abstract IDataReader Project(Query query);
     public abstract void Remove(Query query);
-
-    public virtual void Dispose()
-    {
-    }
   }
 
   // holds entities of any number of types in memory and answers queries over them

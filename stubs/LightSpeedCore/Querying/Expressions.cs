@@ -170,8 +170,6 @@ namespace Mindscape.LightSpeed.Querying
     {
       return Evaluator.EvaluateAttribute(this, row);
     }
-
-    internal List<FunctionExpression> FunctionList { get { return _functions; } }
   }
 
   public class IdentifierExpression : AttributePathExpressionBase, IFunctionWrappableExpression
@@ -333,16 +331,6 @@ namespace Mindscape.LightSpeed.Querying
     public static QueryExpression operator >(PathExpression path, object value)
     {
       return BuildExpression(path, RelationalOperator.GreaterThan, new[] { value });
-    }
-
-    public static QueryExpression operator <=(PathExpression path, object value)
-    {
-      return BuildExpression(path, RelationalOperator.LessThanOrEqualTo, new[] { value });
-    }
-
-    public static QueryExpression operator >=(PathExpression path, object value)
-    {
-      return BuildExpression(path, RelationalOperator.GreaterThanOrEqualTo, new[] { value });
     }
 
     public override bool Equals(object obj)

@@ -108,28 +108,6 @@ namespace Mindscape.LightSpeed.Querying
     }
   }
 
-  // functions by the names the LINQ provider puts on function chains; others can be added with Register
-  public static class ServerFunctions
-  {
-    private static readonly Dictionary<string, Func<IList<object>, object>> _registered = new Dictionary<string, Func<IList<object>, object>>(StringComparer.OrdinalIgnoreCase);
-
-    public static void Register(string name, Func<IList<object>, object> function)
-    {
-      lock (_registered)
-      {
-        _registered[name] = function;
-      }
-    }
-
-    internal static bool TryGet(string name, out Func<IList<object>, object> function)
-    {
-      lock (_registered)
-      {
-        return _registered.TryGetValue(name, out function);
-      }
-    }
-  }
-
   internal static class Functions
   {
     public static bool IsAggregate(string name)
@@ -181,11 +159,6 @@ namespace Mindscape.LightSpeed.Querying
 
     public static object Apply(string name, IList<object> args)
     {
-      Func<IList<object>, object> registered;
-      if (ServerFunctions.TryGet(name, out registered))
-      {
-        return registered(args);
-      }
       string upper = name.ToUpperInvariant();
       switch (upper)
       {
@@ -301,7 +274,7 @@ namespace Mindscape.LightSpeed.Querying
         case "CONVERT":
           return Cast(args[1], Convert.ToString(args[0], CultureInfo.InvariantCulture));
       }
-      throw new NotSupportedException("The in-memory core does not know the function " + name + "; register it with ServerFunctions.Register");
+      throw new NotSupportedException("The in-memory core does not know the function " + name);
     }
 
     private static string Str(object value)
@@ -343,14 +316,6 @@ namespace Mindscape.LightSpeed.Querying
       {
         return Date(value).Date;
       }
-      if (type.StartsWith("DECIMAL", StringComparison.Ordinal) || type.StartsWith("NUMERIC", StringComparison.Ordinal))
-      {
-        return Convert.ToDecimal(value, CultureInfo.InvariantCulture);
-      }
-      if (type == "FLOAT" || type == "REAL" || type.StartsWith("DOUBLE", StringComparison.Ordinal))
-      {
-        return Convert.ToDouble(value, CultureInfo.InvariantCulture);
-      }
       throw new NotSupportedException("The in-memory core cannot CAST to " + typeName);
     }
 
@@ -360,30 +325,22 @@ namespace Mindscape.LightSpeed.Querying
       {
         case "year":
         case "yyyy":
-        case "yy":
           return date.Year;
         case "month":
         case "mm":
-        case "m":
           return date.Month;
         case "day":
         case "dd":
-        case "d":
           return date.Day;
         case "hour":
         case "hh":
           return date.Hour;
         case "minute":
         case "mi":
-        case "n":
           return date.Minute;
         case "second":
         case "ss":
-        case "s":
           return date.Second;
-        case "millisecond":
-        case "ms":
-          return date.Millisecond;
         default:
           throw new NotSupportedException("Unknown date part " + unit);
       }
@@ -415,25 +372,18 @@ namespace Mindscape.LightSpeed.Querying
       switch (unit.ToLowerInvariant())
       {
         case "yyyy":
-        case "year":
           return date.AddYears((int)amount);
         case "mm":
-        case "month":
           return date.AddMonths((int)amount);
         case "dd":
-        case "day":
           return date.AddDays(amount);
         case "hour":
-        case "hh":
           return date.AddHours(amount);
         case "minute":
-        case "mi":
           return date.AddMinutes(amount);
         case "second":
-        case "ss":
           return date.AddSeconds(amount);
         case "ms":
-        case "millisecond":
           return date.AddMilliseconds(amount);
         default:
           throw new NotSupportedException("Unknown DATEADD unit " + unit);
