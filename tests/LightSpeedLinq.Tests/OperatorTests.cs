@@ -89,6 +89,8 @@ namespace Mindscape.LightSpeed.Linq.Tests
             Assert.Equal("1,2", Join(Players.GroupBy(p => p.TeamId).Where(g => g.Count() > 1).Select(g => g.Key)));
             Assert.Equal("1", Join(Players.Where(p => p.Age > 20).GroupBy(p => p.TeamId).Where(g => g.Count() > 1).Select(g => g.Key)));
             Assert.Equal("1,3", Join(Players.Where(p => p.Age > 20).GroupBy(p => p.TeamId).Where(g => g.Any(p => p.Goals > 5)).Select(g => g.Key)));
+            Assert.Equal("1", Join(Players.GroupBy(p => p.TeamId).Where(g => g.Sum(p => p.Goals) > 12).Select(g => g.Key)));
+            Assert.Equal("1,3", Join(Players.GroupBy(p => p.TeamId).Where(g => g.Average(p => p.Goals) > 5).Select(g => g.Key)));
         }
 
         [Fact]

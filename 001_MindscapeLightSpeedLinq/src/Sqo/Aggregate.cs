@@ -193,6 +193,10 @@ namespace Mindscape.LightSpeed.Linq.Sqo
 			QueryExpression criteriaExpression	= ExtractCriteria(plan, arguments[0]);
 			IAttributePathExpression target		= (IAttributePathExpression) criteriaExpression;
 
+			// "GroupBy(...).Where(g => g.Sum(...) > x)": the aggregate is over each group's rows
+			if (collectionBeingAggregatedOver == null && plan is GroupResultsPlan)
+				return ((IdentifierExpression) criteriaExpression).AddFunction(GetSqlFunction(_unitOfWork.Context.DataProvider), 0);
+
             PathExpression pathExpression	= new PathExpression(collectionBeingAggregatedOver.AttributePath + "." + target.AttributePath);
 
             Type entityType						= collectionBeingAggregatedOver.EntityType;

@@ -383,6 +383,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
                         case "SUM":
                         case "MIN":
                         case "MAX":
+                        case "AVG":
                             return true;
                     }
                 }
