@@ -20,6 +20,31 @@ namespace Mindscape.SilverlightElements.Charting
     {
     }
 
+#if POLAR
+    /// <summary>
+    /// Reloads with the specified chart.
+    /// </summary>
+    /// <param name="chart">The chart.</param>
+    public void Reload( PieChart chart )
+    {
+      Items.Clear();
+
+      IList<string> labels = new List<string>();
+
+      foreach (var pieSeries in chart.Series)
+      {
+        foreach (var legendItem in pieSeries.LegendItems)
+        {
+          if (!labels.Contains( legendItem.LegendLabel ))
+          {
+            labels.Add(legendItem.LegendLabel);
+            Items.Add( legendItem );
+          }
+        }
+      }
+    }
+#endif
+
     /// <summary>
     /// Reloads with the specified chart.
     /// </summary>
@@ -33,6 +58,22 @@ namespace Mindscape.SilverlightElements.Charting
         Items.Add( legendItem );
       }
     }
+
+#if POLAR
+    /// <summary>
+    /// Reloads with the specified chart.
+    /// </summary>
+    /// <param name="chart">The chart.</param>
+    public void Reload( PolarChart chart )
+    {
+      Items.Clear();
+
+      foreach (var legendItem in from s in chart.Series from li in s.LegendItems select li)
+      {
+        Items.Add( legendItem );
+      }
+    }
+#endif
   }
 
   #endregion

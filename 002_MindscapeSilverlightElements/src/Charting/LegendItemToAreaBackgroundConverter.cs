@@ -1,5 +1,6 @@
 /*
- * Converts a legend item into the fill brush shown for an area series in the legend. The
+ * Converts a legend item into the fill brush shown for an area or radar series in the legend. A
+ * Cartesian AreaSeries is checked first and a RadarSeries only when that fails. In each case the
  * series' AreaStyle is applied to a scratch Path. If the style gives no Fill, the series' own area
  * brush is used instead.
  */
@@ -37,9 +38,27 @@ namespace Mindscape.SilverlightElements.Charting
 						path.Fill = areaSeries.GetAreaBrush();
 					}
 				}
+#if POLAR
+				else
+				{
+					RadarSeries radarSeries = item.PolarSeries as RadarSeries;
+					if (radarSeries != null)
+					{
+						if (radarSeries.AreaStyle != null)
+						{
+							path.Style = radarSeries.AreaStyle;
+						}
+						if (path.Fill == null)
+						{
+							path.Fill = radarSeries.GetAreaBrush();
+						}
+					}
+				}
+#endif
 				newBackground = path.Fill;
 			}
-			// Null when the value is not a LegendItem or the series is not an area series.
+			// Null when the value is not a LegendItem or the series is neither an area nor a radar
+			// series.
 			return newBackground;
 		}
 

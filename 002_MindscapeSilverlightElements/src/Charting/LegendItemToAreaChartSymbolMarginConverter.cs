@@ -1,5 +1,5 @@
 /*
- * Gives the margin for the legend symbol of an area series. The top and bottom margins
+ * Gives the margin for the legend symbol of an area or radar series. The top and bottom margins
  * come from the series' symbol style, and the left and right are fixed at -1 and 1.
  */
 using System;
@@ -29,8 +29,20 @@ namespace Mindscape.SilverlightElements.Charting
 					// pixel to the left.
 					margin = new Thickness(-1, symbol.Margin.Top, 1, symbol.Margin.Bottom);
 				}
+#if POLAR
+				else
+				{
+					RadarSeries radarSeries = item.PolarSeries as RadarSeries;
+					if (radarSeries != null)
+					{
+						PolarChartSymbol polarSymbol = new PolarChartSymbol();
+						polarSymbol.Style = radarSeries.SymbolStyle;
+						margin = new Thickness(-1, polarSymbol.Margin.Top, 1, polarSymbol.Margin.Bottom);
+					}
+				}
+#endif
 			}
-			// An all-zero Thickness when no area series applies.
+			// An all-zero Thickness when no area or radar series applies.
 			return margin;
 		}
 

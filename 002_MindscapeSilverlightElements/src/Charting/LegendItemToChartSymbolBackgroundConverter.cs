@@ -1,6 +1,7 @@
 /*
  * Works out the legend symbol fill for point series. The series' SymbolStyle is applied to a
- * scratch symbol, and the series' SeriesBrush is used when the style sets no Background.
+ * scratch symbol, and the series' SeriesBrush is used when the style sets no Background. Cartesian
+ * series are tried first, then polar ones.
  */
 using System;
 using System.Windows.Media;
@@ -19,6 +20,7 @@ namespace Mindscape.SilverlightElements.Charting
 			Brush newBackground = null;
 			if (item != null)
 			{
+				// The polar branch runs only when DataSeries is not a PointSeriesBase.
 				PointSeriesBase pointSeries = item.DataSeries as PointSeriesBase;
 				if (pointSeries != null)
 				{
@@ -31,6 +33,22 @@ namespace Mindscape.SilverlightElements.Charting
 					}
 					newBackground = symbol.Background;
 				}
+#if POLAR
+				else
+				{
+					PolarPointSeriesBase polarSeries = item.PolarSeries as PolarPointSeriesBase;
+					if (polarSeries != null)
+					{
+						PolarChartSymbol symbol = new PolarChartSymbol();
+						symbol.Style = polarSeries.SymbolStyle;
+						if (symbol.Background == null)
+						{
+							symbol.Background = polarSeries.SeriesBrush;
+						}
+						newBackground = symbol.Background;
+					}
+				}
+#endif
 			}
 			// Null for a non-LegendItem value or a series of another kind.
 			return newBackground;

@@ -1,6 +1,7 @@
 /*
  * Works out the legend symbol border brush for point series. The series' SymbolStyle is applied to
  * a scratch symbol, and the series' SeriesBrush is used when the style sets no BorderBrush.
+ * Cartesian point series are tried before polar ones.
  */
 using System;
 using System.Windows.Data;
@@ -20,6 +21,7 @@ namespace Mindscape.SilverlightElements.Charting
 			Brush newBorder = null;
 			if (item != null)
 			{
+				// The polar branch runs only when DataSeries is not a PointSeriesBase.
 				PointSeriesBase pointSeries = item.DataSeries as PointSeriesBase;
 				if (pointSeries != null)
 				{
@@ -32,6 +34,22 @@ namespace Mindscape.SilverlightElements.Charting
 					}
 					newBorder = symbol.BorderBrush;
 				}
+#if POLAR
+				else
+				{
+					PolarPointSeriesBase polarSeries = item.PolarSeries as PolarPointSeriesBase;
+					if (polarSeries != null)
+					{
+						PolarChartSymbol symbol = new PolarChartSymbol();
+						symbol.Style = polarSeries.SymbolStyle;
+						if (symbol.BorderBrush == null)
+						{
+							symbol.BorderBrush = polarSeries.SeriesBrush;
+						}
+						newBorder = symbol.BorderBrush;
+					}
+				}
+#endif
 			}
 			// Null for a non-LegendItem value or a series of another kind.
 			return newBorder;

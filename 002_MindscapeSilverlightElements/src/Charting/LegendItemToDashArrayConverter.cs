@@ -20,6 +20,8 @@ namespace Mindscape.SilverlightElements.Charting
 			if (item != null)
 			{
 				LineAreaSeriesBase lineSeries = item.DataSeries as LineAreaSeriesBase;
+				// A Cartesian line series with a null DashArray also drops into the polar branch,
+				// which checks PolarSeries instead.
 				if (lineSeries != null && lineSeries.DashArray != null)
 				{
 					foreach (double d in lineSeries.DashArray)
@@ -27,6 +29,19 @@ namespace Mindscape.SilverlightElements.Charting
 						DoubleColl.Add(d);
 					}
 				}
+#if POLAR
+				else
+				{
+					PolarLineAreaSeriesBase polarSeries = item.PolarSeries as PolarLineAreaSeriesBase;
+					if (polarSeries != null && polarSeries.DashArray != null)
+					{
+						foreach (double d in polarSeries.DashArray)
+						{
+							DoubleColl.Add(d);
+						}
+					}
+				}
+#endif
 			}
 			// An empty collection when nothing applies; an empty dash array draws a solid stroke.
 			return DoubleColl;

@@ -1,6 +1,7 @@
 /*
  * Gives the stroke brush for a legend line. The series' LineStyle is applied to a scratch Path,
- * and SeriesBrush is used when the style sets no Stroke.
+ * and SeriesBrush is used when the style sets no Stroke. Cartesian line or area series are checked
+ * first, then polar ones.
  */
 using System;
 using System.Windows.Media;
@@ -32,6 +33,20 @@ namespace Mindscape.SilverlightElements.Charting
 						path.Stroke = lineSeries.SeriesBrush;
 					}
 				}
+#if POLAR
+				else
+				{
+					PolarLineAreaSeriesBase polarSeries = item.PolarSeries as PolarLineAreaSeriesBase;
+					if (polarSeries != null)
+					{
+						path.Style = polarSeries.LineStyle;
+						if (path.Stroke == null)
+						{
+							path.Stroke = polarSeries.SeriesBrush;
+						}
+					}
+				}
+#endif
 				newStroke = path.Stroke;
 			}
 			// Null for a non-LegendItem value or a series that is not a line or area type.

@@ -115,6 +115,113 @@ namespace Mindscape.SilverlightElements.Charting
       }
     }
 
+#if POLAR
+    internal static void AnalyseStackedSeries( PolarSeries series, Dictionary<double, double> previousCache,
+                                               Dictionary<double, double> cache )
+    {
+      if (( series.ItemsSource == null ) || ( series.ItemsSource.Count <= 0 ))
+      {
+        return;
+      }
+
+      if (( series.ThetaAxis == null ) && ( series.RhoAxis == null ))
+      {
+        return;
+      }
+
+      var xvc = series.ThetaAxis.ValueConverter;
+      var yvc = series.RhoAxis.ValueConverter;
+      var useConverter = (( xvc != null ) || ( yvc != null ));
+
+      double minX = double.MaxValue;
+      double maxX = double.MinValue;
+      double minY = double.MaxValue;
+      double maxY = double.MinValue;
+      var differential = 0.0;
+      double previousTheta = 0;
+      int index = 0;
+      foreach (object o in series.ItemsSource)
+      {
+        var p = (( useConverter )) ? series.GetPoint( o, xvc, yvc ) : series.GetPoint( o );
+        if (( series.ReverseAxes ))
+        {
+          p = new PolarPoint(p.Theta, p.Rho);
+        }
+
+        if (( previousCache != null ))
+        {
+          double previousRho;
+          previousCache.TryGetValue( p.Theta, out previousRho );
+
+          p.Rho += previousRho;
+        }
+
+        if (( cache != null ))
+        {
+          cache[p.Theta] = p.Rho;
+        }
+
+        minX = Math.Min( p.Theta, minX );
+        maxX = Math.Max( p.Theta, maxX );
+        if (( p.Rho < minY ))
+        {
+          minY = p.Rho;
+        }
+
+        if (( p.Rho > maxY ))
+        {
+          maxY = p.Rho;
+        }
+
+        index++;
+        differential = p.Theta - previousTheta;
+        previousTheta = p.Theta;
+      }
+
+      var thetaAxis = series.RhoAxis;
+      var rhoAxis = series.ThetaAxis;
+      
+      if (( series.Series[0] == series ))
+      {
+        if (( rhoAxis != null ) && ( rhoAxis.IsAuto ))
+        {
+          rhoAxis.Minimum = Math.Round( minX );
+          rhoAxis.Maximum = Math.Round( maxX + differential );
+        }
+
+        if (( thetaAxis != null ) && ( thetaAxis.IsAuto ))
+        {
+          if (( minY >= 0 ))
+          {
+            minY += 1;
+          }
+
+          thetaAxis.Minimum = Math.Min( 0, Math.Floor( minY ) - 1 );
+          thetaAxis.Maximum = Math.Round( maxY ) + 1;
+        }
+      }
+      else
+      {
+        if (( rhoAxis != null ) && ( rhoAxis.IsAuto ))
+        {
+          rhoAxis.Minimum = Math.Min( rhoAxis.Minimum, Math.Round( minX ) );
+          rhoAxis.Maximum = Math.Max( rhoAxis.Maximum, Math.Round( maxX + differential ) );
+        }
+
+        if (( thetaAxis != null ) && ( thetaAxis.IsAuto ))
+        {
+          if (( minY >= 0 ))
+          {
+            minY += 1;
+          }
+
+          thetaAxis.Minimum = Math.Min( thetaAxis.Minimum, Math.Min( 0, Math.Floor( minY ) - 1 ) );
+          thetaAxis.Maximum = Math.Max( thetaAxis.Maximum, Math.Round( maxY ) + 1 );
+        }
+      }
+    }
+#endif
+
     #endregion
   }
 }
