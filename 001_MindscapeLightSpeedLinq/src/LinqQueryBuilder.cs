@@ -85,15 +85,6 @@ namespace Mindscape.LightSpeed.Linq
                 case "GroupBy": return new GroupBy(unitOfWork);
                 case "DefaultIfEmpty": return new DefaultIfEmpty(unitOfWork);
                 case "Concat": return new Concat(unitOfWork);
-                case "Count": return new Count(unitOfWork);
-                case "LongCount": return new LongCount(unitOfWork);
-                case "Sum": return new Sum(unitOfWork);
-                case "Min": return new Min(unitOfWork);
-                case "Max": return new Max(unitOfWork);
-                case "Average": return new Average(unitOfWork);
-                case "Any": return new Any(unitOfWork);
-                case "All": return new All(unitOfWork);
-                case "Contains": return new Contains(unitOfWork);
                 case "Union": return new Union(unitOfWork);
                 case "Intersect": return new Intersect(unitOfWork);
                 case "OfType": return new OfType(unitOfWork);
@@ -105,7 +96,7 @@ namespace Mindscape.LightSpeed.Linq
                 case "WithHints": return new WithHints(unitOfWork);
                 case "WithProviderOptions": return new WithProviderOptions(unitOfWork);
                 case "Remove": return new Remove(unitOfWork);
-                default: return null;
+                default: return ScalarCriteriaSqo.GetTranslator(methodCall.Method, unitOfWork);
             }
         }
     }
