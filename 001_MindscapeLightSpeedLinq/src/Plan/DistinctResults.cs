@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using Mindscape.LightSpeed.Linq.Utils;
 
 namespace Mindscape.LightSpeed.Linq.Plan
 {
@@ -16,15 +17,7 @@ namespace Mindscape.LightSpeed.Linq.Plan
                 return result;
             }
 
-            var distinct = TypeUtils.CreateListOfType(elementType);
-            foreach (var item in list)
-            {
-                if (!distinct.Contains(item))
-                {
-                    distinct.Add(item);
-                }
-            }
-            return distinct;
+            return SetHelper.Union(elementType, list, new object[0]);
         }
     }
 }
