@@ -184,26 +184,8 @@ namespace Mindscape.LightSpeed
   }
 
   // many-to-many association through a join entity; declared as a field beside the two to-many collections
-  public class ThroughAssociation<TThrough, TTarget> : IEnumerable<TTarget> where TThrough : Entity where TTarget : Entity
+  public class ThroughAssociation<TThrough, TTarget> where TThrough : Entity where TTarget : Entity
   {
-    private readonly EntityCollection<TThrough> _through;
-
-    public ThroughAssociation(EntityCollection<TThrough> through)
-    {
-      _through = through;
-    }
-
-    public IEnumerator<TTarget> GetEnumerator()
-    {
-      var model = TypeModel.GetTypeModel(typeof(TThrough)).AssociationModels.First(m => m is ToOneModel && typeof(TTarget).IsAssignableFrom(m.TargetType));
-      return _through.Where(t => t.UnitOfWork != null)
-        .Select(t => (TTarget)t.UnitOfWork.FindById(typeof(TTarget), model.FKFieldModel.GetValue(t))).Where(t => t != null).GetEnumerator();
-    }
-
-    IEnumerator IEnumerable.GetEnumerator()
-    {
-      return GetEnumerator();
-    }
   }
 
   // row-aligned lists of entities, one per selectable of a joined query

@@ -80,4 +80,3 @@ namespace Mindscape.LightSpeed.Mapping
 namespace Mindscape.LightSpeed.Caching { internal static class NamespaceMarker { } }
 namespace Mindscape.LightSpeed.Loading { internal static class NamespaceMarker { } }
 namespace Mindscape.LightSpeed.Translation { internal static class NamespaceMarker { } }
-namespace Mindscape.LightSpeed.Reflection { internal static class NamespaceMarker { } }

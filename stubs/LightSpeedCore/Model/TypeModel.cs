@@ -154,11 +154,6 @@ namespace Mindscape.LightSpeed.Model
       name = name.TrimStart('_');
       return name.Length == 0 ? null : char.ToUpperInvariant(name[0]) + name.Substring(1);
     }
-
-    public override string ToString()
-    {
-      return Type.Name;
-    }
   }
 
   // the alias names no column here: readers are read by field name
@@ -231,11 +226,6 @@ namespace Mindscape.LightSpeed.Model
     public IFieldConverter GetConverter()
     {
       return IdentityFieldConverter.Instance;
-    }
-
-    public override string ToString()
-    {
-      return OwningTypeModel + "." + FieldName;
     }
   }
 

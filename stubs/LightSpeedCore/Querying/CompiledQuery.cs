@@ -76,10 +76,5 @@ namespace Mindscape.LightSpeed.Querying
       }
       return value;
     }
-
-    public override string ToString()
-    {
-      return "@" + Name;
-    }
   }
 }

@@ -114,11 +114,6 @@ namespace Mindscape.LightSpeed.Querying
     public string Name { get; private set; }
     public int ImplicitArgumentIndex { get; private set; }
     public IEnumerable<QueryExpression> Arguments { get { return _arguments; } }
-
-    public override string ToString()
-    {
-      return Name + "(" + string.Join(", ", _arguments) + ")";
-    }
   }
 
   // common part of IdentifierExpression and PathExpression
@@ -158,12 +153,6 @@ namespace Mindscape.LightSpeed.Querying
     public override int GetHashCode()
     {
       return (AttributePath ?? string.Empty).GetHashCode();
-    }
-
-    public override string ToString()
-    {
-      string text = (EntityTypeAlias ?? (EntityType == null ? null : EntityType.Name)) + "." + AttributePath;
-      return _functions.Aggregate(text, (s, f) => f.Name + "[" + s + "](" + string.Join(", ", f.Arguments) + ")");
     }
 
     internal override object Evaluate(Row row)
@@ -375,11 +364,6 @@ namespace Mindscape.LightSpeed.Querying
       return Value == null ? 0 : Value.GetHashCode();
     }
 
-    public override string ToString()
-    {
-      return Value == null ? "NULL" : Value is string ? "'" + Value + "'" : Value.ToString();
-    }
-
     internal override object Evaluate(Row row)
     {
       var deferred = Value as DeferredValue;
@@ -411,11 +395,6 @@ namespace Mindscape.LightSpeed.Querying
       _rhsExpressions.Add(expression);
     }
 
-    public override string ToString()
-    {
-      return IdentifierExpression + " " + Operator + " " + string.Join(", ", _rhsExpressions);
-    }
-
     internal override object Evaluate(Row row)
     {
       return Evaluator.EvaluatePredicate(this, row);
@@ -435,11 +414,6 @@ namespace Mindscape.LightSpeed.Querying
     public LogicalOperator Operator { get; private set; }
     public QueryExpression Rhs { get; private set; }
 
-    public override string ToString()
-    {
-      return "(" + Lhs + " " + Operator + " " + Rhs + ")";
-    }
-
     internal override object Evaluate(Row row)
     {
       return Operator == LogicalOperator.And ? Lhs.IsTrue(row) && Rhs.IsTrue(row) : Lhs.IsTrue(row) || Rhs.IsTrue(row);
@@ -454,11 +428,6 @@ namespace Mindscape.LightSpeed.Querying
     }
 
     public QueryExpression QueryExpression { get; private set; }
-
-    public override string ToString()
-    {
-      return "NOT " + QueryExpression;
-    }
 
     internal override object Evaluate(Row row)
     {
@@ -478,11 +447,6 @@ namespace Mindscape.LightSpeed.Querying
 
     public IList<IdentifierExpression> TraversalExpressions { get { return _traversals; } }
     public QueryExpression TargetExpression { get; set; }
-
-    public override string ToString()
-    {
-      return "EXISTS " + string.Join(".", _traversals.Select(t => t.Name)) + " (" + TargetExpression + ")";
-    }
 
     internal override object Evaluate(Row row)
     {
@@ -504,11 +468,6 @@ namespace Mindscape.LightSpeed.Querying
       _path = path;
     }
 
-    public override string ToString()
-    {
-      return "EXISTS " + _path;
-    }
-
     internal override object Evaluate(Row row)
     {
       return Evaluator.Values(_path, row).Any(v => v != null);
@@ -523,11 +482,6 @@ namespace Mindscape.LightSpeed.Querying
     public TypeTestExpression(Type type)
     {
       _type = type;
-    }
-
-    public override string ToString()
-    {
-      return "IS " + _type.Name;
     }
 
     internal override object Evaluate(Row row)

@@ -70,11 +70,6 @@ namespace Mindscape.LightSpeed.Querying
     {
       return new DelegateCompiledQuery<IDataReader>((uow, parameters) => uow.Engine(parameters).Project(this));
     }
-
-    public override string ToString()
-    {
-      return "FROM " + (EntityType == null ? "?" : EntityType.Name) + (QueryExpression == null ? string.Empty : " WHERE " + QueryExpression);
-    }
   }
 
   public class Order
