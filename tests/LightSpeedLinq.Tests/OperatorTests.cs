@@ -146,6 +146,7 @@ namespace Mindscape.LightSpeed.Linq.Tests
             Assert.Equal("Ann,Eve", Join(Players.Select(p => p.Name)));
 
             var recording = new RecordingUnitOfWork();
+            recording.Views["TeamView"] = new Query(typeof(Team));
             var options = new ProviderOptions();
             Hints hinted = null;
             recording.Query<Team>().WithViewName("TeamView").WithAggregate("Squad").IncludeFiltered()

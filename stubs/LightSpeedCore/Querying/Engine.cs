@@ -294,9 +294,13 @@ namespace Mindscape.LightSpeed.Querying
         }
         return combined.Distinct().ToList();
       }
-      Query view;
-      if (query.ViewName != null && _unitOfWork.Views.TryGetValue(query.ViewName, out view))
+      if (query.ViewName != null)
       {
+        Query view;
+        if (!_unitOfWork.Views.TryGetValue(query.ViewName, out view))
+        {
+          throw new LightSpeedException("Unknown view " + query.ViewName);
+        }
         return Find(view).Where(e => query.EntityType.IsInstanceOfType(e)).ToList();
       }
       if (query.InnerQuery != null)
