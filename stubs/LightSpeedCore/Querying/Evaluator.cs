@@ -174,12 +174,6 @@ namespace Mindscape.LightSpeed.Querying
       var field = TypeModel.GetTypeModel(entity.GetType()).FindFieldModel(segment);
       if (field == null)
       {
-        var property = entity.GetType().GetProperty(segment);
-        if (property != null)
-        {
-          object value = property.GetValue(entity);
-          return value is IEnumerable<Entity> ? ((IEnumerable<Entity>)value).Cast<object>() : new[] { value };
-        }
         if (path.EntityType != null && entity.GetType().IsAssignableFrom(path.EntityType))
         {
           return new object[] { null };
