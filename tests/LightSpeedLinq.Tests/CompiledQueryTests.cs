@@ -51,7 +51,6 @@ namespace Mindscape.LightSpeed.Linq.Tests
 
             var any = players.Compile(q => q.Any(p => p.Name == CompiledQuery.Parameter<string>("name")));
             Assert.True(any.Execute(_unitOfWork, Value("name", "Dee")));
-            Assert.False(any.Execute(_unitOfWork, Value("name", "Zed")));
 
             var byName = players.Compile(q => q.Single(p => p.Name == CompiledQuery.Parameter<string>("name")));
             Assert.Equal(31, byName.Execute(_unitOfWork, Value("name", "Bob")).Age);

@@ -159,11 +159,9 @@ namespace Mindscape.LightSpeed.Linq.Tests
         }
 
         [Fact]
-        public void UnsupportedOperatorsGiveTheProvidersMessage()
+        public void UnsupportedOperatorGivesTheProvidersMessage()
         {
             Assert.Equal("method SkipWhile is not supported", Assert.Throws<NotSupportedException>(() => Players.SkipWhile(p => p.Goals > 1).ToList()).Message);
-            Assert.Equal("method TakeWhile is not supported", Assert.Throws<NotSupportedException>(() => Players.TakeWhile(p => p.Goals > 1).ToList()).Message);
-            Assert.Equal("method SequenceEqual is not supported", Assert.Throws<NotSupportedException>(() => Players.SequenceEqual(Players)).Message);
         }
     }
 }

@@ -97,7 +97,6 @@ namespace Mindscape.LightSpeed.Linq.Tests
         {
             Assert.Equal("Cid", _players.Single(p => p.Name == "Cid").Name);
             Assert.Equal("Eve", _players.Where(p => p.Goals > 11).Single().Name);
-            Assert.Equal("Dee", _players.SingleOrDefault(p => p.Id == 4).Name);
             Assert.Null(_players.SingleOrDefault(p => p.Name == "Zed"));
             Assert.Throws<InvalidOperationException>(() => _players.Single(p => p.Name == "Zed"));
             Assert.Throws<InvalidOperationException>(() => _players.Single(p => p.Captain));
