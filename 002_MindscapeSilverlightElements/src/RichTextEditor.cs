@@ -172,7 +172,8 @@ namespace Mindscape.SilverlightElements
     #region Attaching and detaching event handlers
     private void AttachEventHandlers(SingleBlockEditor editor)
     {
-      editor.KeyDown += new KeyEventHandler(RichTextEditor_KeyDown);
+      // With handled events too: WPF's box marks Enter handled (see SingleBlockEditor.Editor_KeyDown)
+      editor.AddHandler(KeyDownEvent, new KeyEventHandler(RichTextEditor_KeyDown), true);
       editor.OverflowedWithBackspace += new RoutedEventHandler(RichTextEditor_OverflowedWithBackspace);
       editor.OverflowedWithDelete += new RoutedEventHandler(RichTextEditor_OverflowedWithDelete);
     }
@@ -189,7 +190,7 @@ namespace Mindscape.SilverlightElements
         SingleBlockEditor editor = paragraph.TextEditor;
 
         // Detach event listeners
-        editor.KeyDown -= RichTextEditor_KeyDown;
+        editor.RemoveHandler(KeyDownEvent, new KeyEventHandler(RichTextEditor_KeyDown));
         editor.OverflowedWithBackspace -= RichTextEditor_OverflowedWithBackspace;
         editor.OverflowedWithDelete -= RichTextEditor_OverflowedWithDelete;
         RemoveAt(index);

@@ -152,14 +152,15 @@ namespace Mindscape.SilverlightElements.Internal
 		{
 			multiEditor.OverflowedWithBackspace += RichTextEditor_OverflowedWithBackspace;
 			multiEditor.OverflowedWithDelete += RichTextEditor_OverflowedWithDelete;
-			multiEditor.KeyDown += RichTextEditor_KeyDown;
+			// With handled events too: WPF's box marks Enter handled (see SingleBlockEditor.Editor_KeyDown)
+			multiEditor.AddHandler(KeyDownEvent, new KeyEventHandler(RichTextEditor_KeyDown), true);
 		}
 
 		private void DetatchEventHandlers(RichTextEditor multiEditor)
 		{
 			multiEditor.OverflowedWithBackspace -= RichTextEditor_OverflowedWithBackspace;
 			multiEditor.OverflowedWithDelete -= RichTextEditor_OverflowedWithDelete;
-			multiEditor.KeyDown -= RichTextEditor_KeyDown;
+			multiEditor.RemoveHandler(KeyDownEvent, new KeyEventHandler(RichTextEditor_KeyDown));
 		}
 
 		protected override IContainerEditor FindElementAtPoint(Point p, out int index)

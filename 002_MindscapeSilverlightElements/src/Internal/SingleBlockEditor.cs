@@ -93,14 +93,16 @@ namespace Mindscape.SilverlightElements.Internal
       _input.Focus();
       _input.KeyPressed += new KeyEventHandler(this.Input_KeyDown);
       _input.KeyUp += new KeyEventHandler(this.Input_KeyUp);
-      _input.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.Input_TextChanged);
+      // Silverlight raised TextChanged after the key events, and the Ctrl+V branch of Input_KeyDown reads
+      // the pasted text then; WPF raises it inside the box's own key handling, so it is handled later
+      _input.TextChanged += (sender, e) => this.Dispatcher.BeginInvoke(new Action(() => this.Input_TextChanged(sender, e)));
       _input.LostFocus += new RoutedEventHandler(this.Input_LostFocus);
       _input.GotFocus += new RoutedEventHandler(this.Input_GotFocus);
       _input.AcceptsReturn = true;
 
       this.GotFocus += new RoutedEventHandler(this.Editor_GotFocus);
       this.MouseLeftButtonDown += new MouseButtonEventHandler(this.Editor_MouseLeftButtonDown);
-      this.KeyDown += new KeyEventHandler(this.Editor_KeyDown);
+      this.AddHandler(KeyDownEvent, new KeyEventHandler(this.Editor_KeyDown), true);
 
       TextLine firstLine = new TextLine();
       _focusedLine = firstLine;
@@ -176,11 +178,17 @@ namespace Mindscape.SilverlightElements.Internal
     /// </summary>
     private void Editor_KeyDown(object sender, KeyEventArgs e)
     {
+      // WPF's box marks its editing keys handled: the KeyPressed listeners see the key unhandled, as in
+      // Silverlight, and the controls outside the editor still see it handled
+      bool handled = e.Handled;
+      e.Handled = false;
       KeyEventHandler handler = this.KeyPressed;
       if (handler != null)
       {
         handler(this, e);
       }
+
+      e.Handled |= handled;
     }
 
     /// <summary>
@@ -979,10 +987,11 @@ namespace Mindscape.SilverlightElements.Internal
     /// </summary>
     private class KeyEventTextBox : TextBox
     {
-      protected override void OnKeyDown(KeyEventArgs e)
+      public KeyEventTextBox()
       {
-        base.OnKeyDown(e);
-        this.OnKeyPressed(e);
+        // WPF's TextBox handles its editing keys before OnKeyDown, which then never runs for them; this
+        // handler runs after the box for every key, as OnKeyDown did in Silverlight
+        this.AddHandler(KeyDownEvent, new KeyEventHandler((sender, e) => this.OnKeyPressed(e)), true);
       }
 
       public event KeyEventHandler KeyPressed;
