@@ -994,6 +994,18 @@ namespace Mindscape.SilverlightElements.Internal
         this.AddHandler(KeyDownEvent, new KeyEventHandler((sender, e) => this.OnKeyPressed(e)), true);
       }
 
+      protected override void OnPreviewKeyDown(KeyEventArgs e)
+      {
+        base.OnPreviewKeyDown(e);
+
+        // WPF's box breaks the line on Enter as on Shift+Enter: here only Shift+Enter does, and Enter is
+        // left to the editor that starts a new paragraph or list item
+        if (e.Key == Key.Enter && !_holdingShift)
+        {
+          e.Handled = true;
+        }
+      }
+
       public event KeyEventHandler KeyPressed;
 
       private void OnKeyPressed(KeyEventArgs e)
@@ -2844,7 +2856,8 @@ namespace Mindscape.SilverlightElements.Internal
 
     private void Input_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
     {
-      string text = _input.Text;
+      // WPF's box breaks a line with "\r\n" where Silverlight's used "\r"
+      string text = _input.Text.Replace("\r\n", "\r");
       if (string.IsNullOrEmpty(text) || _holdingCtrl)
       {
         // Still have to set text content so user can't save a paste event to a string variable for example
