@@ -50,7 +50,22 @@ namespace Mindscape.SilverlightElements
 
     void MultiRichTextEditor_LostMouseCapture(object sender, MouseEventArgs e)
     {
-      this.CaptureMouse();
+      // Silverlight grants the capture only while the left button is down and ends it when the button
+      // is released; WPF grants it always and keeps it
+      if (e.LeftButton == MouseButtonState.Pressed)
+      {
+        this.CaptureMouse();
+      }
+    }
+
+    /// <summary>
+    /// Called before the MouseLeftButtonUp event occurs; ends the capture taken while the button was down.
+    /// </summary>
+    /// <param name="e">Event data for the event.</param>
+    protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+    {
+      base.OnMouseLeftButtonUp(e);
+      this.ReleaseMouseCapture();
     }
 
     /// <summary>

@@ -239,7 +239,11 @@ namespace Mindscape.SilverlightElements.Internal
 
         private void TextLine_MouseEnter(object sender, MouseEventArgs e)
         {
-            CaptureMouse();
+            // Silverlight grants the capture only while the left button is down; WPF grants it always
+            if (e.LeftButton == MouseButtonState.Pressed)
+            {
+                CaptureMouse();
+            }
         }
 
         internal Border GetCaret()
@@ -400,7 +404,7 @@ namespace Mindscape.SilverlightElements.Internal
 
         private void TextLine_MouseLeave(object sender, MouseEventArgs e)
         {
-            if (IsMousePressed)
+            if (IsMousePressed && e.LeftButton == MouseButtonState.Pressed)
             {
                 CaptureMouse();
             }
