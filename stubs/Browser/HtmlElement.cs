@@ -1,6 +1,7 @@
 // Stands in for the browser host's DOM node: an element, or a text node (no tag name, its text in
 // "data"). Setting "innerHTML" parses the HTML with HtmlAgilityPack; "style" reads the style
-// attribute as the DOM's style object does, one camel-cased property per CSS property.
+// attribute as the DOM's style object does, one camel-cased property per CSS property, and reports
+// a colour as "rgb(r, g, b)" whatever form the HTML gave it in, as a browser does.
 using System.Collections.ObjectModel;
 using System.Linq;
 using HtmlAgilityPack;
@@ -68,9 +69,24 @@ namespace System.Windows.Browser
                     continue;
                 string[] words = declaration.Substring(0, colon).Trim().ToLowerInvariant().Split('-');
                 string property = words[0] + string.Concat(words.Skip(1).Select(w => w.Length == 0 ? w : char.ToUpperInvariant(w[0]) + w.Substring(1)));
-                style.SetProperty(property, declaration.Substring(colon + 1).Trim());
+                string value = declaration.Substring(colon + 1).Trim();
+                style.SetProperty(property, property == "color" || property.EndsWith("Color") ? BrowserColour(value) : value);
             }
             return style;
+        }
+
+        // A colour System.Drawing does not read (rgb() itself among them) is kept as written.
+        private static string BrowserColour(string css)
+        {
+            try
+            {
+                System.Drawing.Color colour = System.Drawing.ColorTranslator.FromHtml(css);
+                return "rgb(" + colour.R + ", " + colour.G + ", " + colour.B + ")";
+            }
+            catch (Exception)
+            {
+                return css;
+            }
         }
     }
 }

@@ -28,6 +28,16 @@ namespace Mindscape.SilverlightElements.Tests
         }
 
         [Fact]
+        public void StyleColoursReachLoadHtmlAsRgbWhateverFormTheHtmlUsed()
+        {
+            // LoadHtml's ParseColour reads only rgb(r, g, b), the form a browser reports
+            var p = (HtmlParseTag)HtmlParser.Parse("<p><span style=\"color: #00f; background-color: blue\">c</span></p>").Single();
+            var span = (HtmlParseTag)p.Children.Single();
+            Assert.Equal("rgb(0, 0, 255)", span.Styles["color"]);
+            Assert.Equal("rgb(0, 0, 255)", span.Styles["backgroundColor"]);
+        }
+
+        [Fact]
         public void TagBuilderWritesEncodedAttributesStylesChildrenAndBreaks()
         {
             var link = new TagBuilder("a").WithAttribute("href", "x?a=1&b=\"<>\"").WithStyle("color", "red");
