@@ -788,6 +788,7 @@ namespace Mindscape.SilverlightElements
             case "OL":
               IListStyleType olStyleType = GetOrderedListStyleType(tag);
               var listEditor = new RichTextListEditor(olStyleType, ListType.Ordered);
+              AttachRichTextListHandlers(listEditor);
               AddItem(listEditor);
               Write(tag, listEditor);
               list = listEditor;
@@ -795,6 +796,7 @@ namespace Mindscape.SilverlightElements
             case "UL":
               IListStyleType ulStyleType = GetUnorderedListStyleType(tag);
               var ulListEditor = new RichTextListEditor(ulStyleType, ListType.Unordered);
+              AttachRichTextListHandlers(ulListEditor);
               AddItem(ulListEditor);
               Write(tag, ulListEditor);
               list = ulListEditor;
