@@ -50,7 +50,22 @@ namespace Mindscape.SilverlightElements
 
     void MultiRichTextEditor_LostMouseCapture(object sender, MouseEventArgs e)
     {
-      this.CaptureMouse();
+      // Silverlight grants the capture only while the left button is down and ends it when the button
+      // is released; WPF grants it always and keeps it
+      if (e.LeftButton == MouseButtonState.Pressed)
+      {
+        this.CaptureMouse();
+      }
+    }
+
+    /// <summary>
+    /// Called before the MouseLeftButtonUp event occurs; ends the capture taken while the button was down.
+    /// </summary>
+    /// <param name="e">Event data for the event.</param>
+    protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+    {
+      base.OnMouseLeftButtonUp(e);
+      this.ReleaseMouseCapture();
     }
 
     /// <summary>
@@ -172,7 +187,8 @@ namespace Mindscape.SilverlightElements
     #region Attaching and detaching event handlers
     private void AttachEventHandlers(SingleBlockEditor editor)
     {
-      editor.KeyDown += new KeyEventHandler(RichTextEditor_KeyDown);
+      // With handled events too: WPF's box marks Enter handled (see SingleBlockEditor.Editor_KeyDown)
+      editor.AddHandler(KeyDownEvent, new KeyEventHandler(RichTextEditor_KeyDown), true);
       editor.OverflowedWithBackspace += new RoutedEventHandler(RichTextEditor_OverflowedWithBackspace);
       editor.OverflowedWithDelete += new RoutedEventHandler(RichTextEditor_OverflowedWithDelete);
     }
@@ -189,7 +205,7 @@ namespace Mindscape.SilverlightElements
         SingleBlockEditor editor = paragraph.TextEditor;
 
         // Detach event listeners
-        editor.KeyDown -= RichTextEditor_KeyDown;
+        editor.RemoveHandler(KeyDownEvent, new KeyEventHandler(RichTextEditor_KeyDown));
         editor.OverflowedWithBackspace -= RichTextEditor_OverflowedWithBackspace;
         editor.OverflowedWithDelete -= RichTextEditor_OverflowedWithDelete;
         RemoveAt(index);
@@ -772,6 +788,7 @@ namespace Mindscape.SilverlightElements
             case "OL":
               IListStyleType olStyleType = GetOrderedListStyleType(tag);
               var listEditor = new RichTextListEditor(olStyleType, ListType.Ordered);
+              AttachRichTextListHandlers(listEditor);
               AddItem(listEditor);
               Write(tag, listEditor);
               list = listEditor;
@@ -779,6 +796,7 @@ namespace Mindscape.SilverlightElements
             case "UL":
               IListStyleType ulStyleType = GetUnorderedListStyleType(tag);
               var ulListEditor = new RichTextListEditor(ulStyleType, ListType.Unordered);
+              AttachRichTextListHandlers(ulListEditor);
               AddItem(ulListEditor);
               Write(tag, ulListEditor);
               list = ulListEditor;
