@@ -1,8 +1,7 @@
 /*
  * Shows a list of menu items and separators inside a templated popup and closes it when the user
- * clicks outside the menu or on an item. When the popup opens with a PlacementTarget set, its
- * child is moved into a new Canvas. Four transparent click-catching canvases around the menu set
- * IsOpen to false. When the popup closes, the original child is put back. Item and separator
+ * clicks outside the menu or on an item. When the popup opens with a PlacementTarget set, a press
+ * elsewhere in the window sets IsOpen to false while the popup stays open. Item and separator
  * styles flow from this control to its items when items are added and whenever either style
  * changes. Setting IsOpen to false collapses every submenu.
  */
@@ -37,11 +36,11 @@ namespace Mindscape.SilverlightElements
             DependencyProperty.Register("PlacementTarget", typeof(UIElement), typeof(ContextMenu), new PropertyMetadata(OnPlacementTargetChanged));
 
         /// <summary>
-        /// Both fields are set only through the template and the popup's events; _popupElement
-        /// holds the popup's own child while it sits inside the wrapper canvas.
+        /// Both fields are set only through the template and the popup's events; _window is the
+        /// window whose presses close the menu while the popup is open.
         /// </summary>
         private Popup _popup;
-        private UIElement _popupElement;
+        private Window _window;
         #endregion
 
         #region Constructors
@@ -71,120 +70,37 @@ namespace Mindscape.SilverlightElements
 
         void Popup_Closed(object sender, EventArgs e)
         {
-            // The handler acts only when a PlacementTarget exists and Popup_Opened has already
-            // saved an element to restore.
-            if (this.PlacementTarget != null && _popupElement != null)
+            // Acts only when Popup_Opened has hooked a window.
+            if (_window != null)
             {
-                Canvas parent = _popup.Child as Canvas;
-                UIElement child = null;
-
-                // A count of 5 identifies the wrapper built in Popup_Opened: four click canvases
-                // plus the menu element.
-                if (parent != null && parent.Children.Count == 5)
-                {
-                    foreach (UIElement element in parent.Children)
-                    {
-                        Canvas canvas = element as Canvas;
-
-                        if (canvas != null)
-                        {
-                            // Removing with a new delegate works because delegate equality
-                            // compares the target and the method.
-                            canvas.MouseLeftButtonDown -= new MouseButtonEventHandler(Canvas_MouseLeftButtonDown);
-                        }
-                        else
-                        {
-                            child = element;
-                        }
-                    }
-
-                    // The one child that is not a Canvas is the original popup content; it is
-                    // detached from the wrapper before it becomes the popup child again, since an
-                    // element can have only one parent.
-                    if (child != null)
-                    {
-                        parent.Children.Remove(child);
-                        _popup.Child = child;
-                    }
-                }
+                _window.PreviewMouseLeftButtonDown -= Window_PreviewMouseLeftButtonDown;
             }
         }
 
         /// <summary>
-        /// Runs only when PlacementTarget is set; otherwise the popup keeps its child unchanged and
-        /// outside clicks do not close it.
+        /// Runs only when PlacementTarget is set; otherwise outside clicks do not close the menu.
+        /// A WPF popup is a window sized to its child, so no click catcher put into it could reach
+        /// past the menu: the window the menu is in takes the presses outside it.
         /// </summary>
         void Popup_Opened(object sender, EventArgs e)
         {
             if (this.PlacementTarget != null)
             {
-                _popupElement = _popup.Child;
-
-                Canvas canvas = new Canvas();
-                // Alpha 0 keeps the canvases invisible, but a non-null background still makes them
-                // receive mouse clicks, which a null background would not.
-                Brush brush = new SolidColorBrush(Color.FromArgb(0, 0, 0, 0));
-
-                canvas.Background = brush;
-
-                Canvas topCanvas = new Canvas() { Background = brush };
-                Canvas leftCanvas = new Canvas() { Background = brush };
-                Canvas rightCanvas = new Canvas() { Background = brush };
-                Canvas bottomCanvas = new Canvas() { Background = brush };
-
-                topCanvas.MouseLeftButtonDown += new MouseButtonEventHandler(Canvas_MouseLeftButtonDown);
-                leftCanvas.MouseLeftButtonDown += new MouseButtonEventHandler(Canvas_MouseLeftButtonDown);
-                rightCanvas.MouseLeftButtonDown += new MouseButtonEventHandler(Canvas_MouseLeftButtonDown);
-                bottomCanvas.MouseLeftButtonDown += new MouseButtonEventHandler(Canvas_MouseLeftButtonDown);
-
-                var renderSize = this.PlacementTarget.RenderSize;
-                double renderWidth = renderSize.Width;
-                // renderHeight is the target height minus the popup height; for a target 30 high
-                // and a popup 100 high it is -70.
-                double renderHeight = this.PlacementTarget.RenderSize.Height - _popup.ActualHeight;
-
-                topCanvas.Height = 10000;
-                topCanvas.Width = renderWidth;
-                // With renderHeight -70, Top is -9930, so the 10000-high top canvas spans y from
-                // -9930 to 70.
-                Canvas.SetTop(topCanvas, -10000 - renderHeight);
-
-                leftCanvas.Width = 10000;
-                leftCanvas.Height = 10000;
-                Canvas.SetLeft(leftCanvas, -10000);
-                // This puts a 10000 square to the left of x = 0, running vertically from -5000 to
-                // 5000.
-                Canvas.SetTop(leftCanvas, -5000);
-
-                rightCanvas.Width = 10000;
-                rightCanvas.Height = 10000;
-                // The right canvas starts where the target's width ends and covers the same
-                // vertical band as the left canvas.
-                Canvas.SetLeft(rightCanvas, renderWidth);
-                Canvas.SetTop(rightCanvas, -5000);
-
-                // No position is set, so the bottom canvas sits at the wrapper origin.
-                bottomCanvas.Width = renderWidth;
-                bottomCanvas.Height = 10000;
-
-                // The wrapper replaces the popup child before the menu element is added to it,
-                // because _popupElement must first be released by the popup.
-                _popup.Child = canvas;
-
-                canvas.Children.Add(topCanvas);
-                canvas.Children.Add(leftCanvas);
-                canvas.Children.Add(bottomCanvas);
-                canvas.Children.Add(rightCanvas);
-
-                // The menu element is added last, so it draws above the click canvases and
-                // receives clicks itself.
-                canvas.Children.Add(_popupElement);
+                _window = Window.GetWindow(this);
+                _window.PreviewMouseLeftButtonDown += Window_PreviewMouseLeftButtonDown;
             }
         }
 
-        void Canvas_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        /// <summary>
+        /// The menu's drop-down counts as under the mouse through the popup; a press anywhere else
+        /// in the window closes the menu.
+        /// </summary>
+        void Window_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            IsOpen = false;
+            if (!IsMouseOver)
+            {
+                IsOpen = false;
+            }
         }
 
         protected override void OnItemsChanged(NotifyCollectionChangedEventArgs e) {
@@ -389,7 +305,7 @@ namespace Mindscape.SilverlightElements
         }
 
         /// <summary>
-        /// When null, Popup_Opened and Popup_Closed skip the wrapper canvases entirely.
+        /// When null, Popup_Opened hooks no window, so outside clicks leave the menu open.
         /// </summary>
         public UIElement PlacementTarget
         {

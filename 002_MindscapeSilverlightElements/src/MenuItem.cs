@@ -2,10 +2,10 @@
  * Implements a menu entry whose look and behaviour follow one of four roles, chosen by whether it
  * has child items and whether it sits inside a Popup. OnItemsChanged sets the role of the item and
  * of each new child, and the Role setter swaps in the matching template. A top-level header then
- * hooks its PART_Popup so that, while the popup is open, a large transparent canvas catches
- * outside clicks and closes the submenu. Mouse handlers highlight, open and close submenus, toggle
- * checking on leaf items and raise Click. A submenu leaf that does not stay open raises
- * ChildClick, which each parent forwards upward.
+ * hooks its PART_Popup so that, while the popup is open, a press elsewhere in the window closes
+ * the submenu. Mouse handlers highlight, open and close submenus, toggle checking on leaf items
+ * and raise Click. A submenu leaf that does not stay open raises ChildClick, which each parent
+ * forwards upward.
  */
 using System;
 using System.Collections;
@@ -70,10 +70,9 @@ namespace Mindscape.SilverlightElements
         /// </summary>
         private Popup _popup;
         /// <summary>
-        /// Holds the popup's own content while it is temporarily wrapped in the click-catching
-        /// canvas; Popup_Closed does nothing while it is null.
+        /// The window whose presses close the submenu while the popup is open.
         /// </summary>
-        private UIElement _popupElement;
+        private Window _window;
 
         #region Constructor
 
@@ -461,82 +460,34 @@ namespace Mindscape.SilverlightElements
         }
 
         /// <summary>
-        /// Undoes Popup_Opened: the wrapper canvas should hold exactly the click catcher and the
-        /// original content, anything else is left alone.
+        /// Undoes Popup_Opened.
         /// </summary>
         private void Popup_Closed(object sender, EventArgs e)
         {
-            if (_popupElement != null)
-            {
-                Canvas canvas = _popup.Child as Canvas;
-                UIElement originalElement = null;
-                if (canvas != null && canvas.Children.Count == 2)
-                {
-                    foreach (UIElement element in canvas.Children)
-                    {
-                        Canvas inputCanvas = element as Canvas;
-                        
-                        // The child that is a Canvas is taken as the click catcher and unhooked;
-                        // the other child is taken as the original content.
-                        if (inputCanvas != null)
-                        {
-                            inputCanvas.MouseLeftButtonDown -= Canvas_MouseLeftButtonDown;
-                        }
-                        else
-                        {
-                            originalElement = element;
-                        }
-                    }
-                    if (originalElement != null)
-                    {
-                        canvas.Children.Remove(originalElement);
-                        // The original content must leave the wrapper canvas before it becomes the
-                        // popup's child again, because an element can have only one parent.
-                        _popup.Child = originalElement;
-                    }
-                }
-            }
+            _window.PreviewMouseLeftButtonDown -= Window_PreviewMouseLeftButtonDown;
         }
 
         /// <summary>
-        /// Wraps the popup's content so clicks that land outside it, but still within the popup's
-        /// layer, reach a catcher that closes the submenu.
+        /// A WPF popup is a window sized to its child, so no click catcher put into it could reach
+        /// past its content: the window the header is in takes the presses outside the content.
         /// </summary>
         private void Popup_Opened(object sender, EventArgs e)
         {
-            _popupElement = _popup.Child;
-            Canvas canvas = new Canvas();
-            // Alpha 0 gives a fully transparent brush; unlike a null background, a transparent one
-            // still receives mouse hits.
-            Brush brush = new SolidColorBrush(new Color { A = 0, R = 0, G = 0, B = 0 });
-            canvas.Background = brush;
-
-            Canvas rectangle = new Canvas
-            {
-                Background = brush,
-            }; 
-            rectangle.MouseLeftButtonDown += Canvas_MouseLeftButtonDown;
-            // The catcher is 10000 by 10000 and moved 5000 to the left, so horizontally it reaches
-            // 5000 either side of the popup's left edge and downward from its top.
-            rectangle.Width = 10000;
-            rectangle.Height = 10000;
-            Canvas.SetLeft(rectangle, -5000);
-            // The wrapper replaces the content first, freeing _popupElement to be added to the
-            // canvas below.
-            _popup.Child = canvas;
-            // The catcher is added before the content so the content draws on top and keeps its
-            // own clicks; only clicks that miss it fall through to the catcher.
-            canvas.Children.Add(rectangle);
-            canvas.Children.Add(_popupElement);
+            _window = Window.GetWindow(this);
+            _window.PreviewMouseLeftButtonDown += Window_PreviewMouseLeftButtonDown;
         }
 
         /// <summary>
-        /// Any click on the catcher closes this header's submenu and drops its highlight.
+        /// A press anywhere in the window but on this header or its drop-down, which counts as
+        /// under the mouse through the popup, closes this header's submenu and drops its highlight.
         /// </summary>
-        private void Canvas_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void Window_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            IsSubmenuOpen = false;
-            IsHighlighted = false;
+            if (!IsMouseOver)
+            {
+                IsSubmenuOpen = false;
+                IsHighlighted = false;
+            }
         }
 
         /// <summary>
@@ -637,7 +588,9 @@ namespace Mindscape.SilverlightElements
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {
             base.OnMouseLeftButtonDown(e);
-            if (Role == MenuItemRole.TopLevelHeader)
+            // In WPF a press in the drop-down bubbles up to the header through the popup, which
+            // then is under the mouse; only a press on the header itself toggles it.
+            if (Role == MenuItemRole.TopLevelHeader && (_popup == null || !_popup.IsMouseOver))
             {
                 // Only top-level headers toggle on press; submenu headers open by hover in
                 // OnMouseEnter.
