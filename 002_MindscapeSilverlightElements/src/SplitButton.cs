@@ -17,6 +17,9 @@ namespace Mindscape.SilverlightElements
     {
       DefaultStyleKey = typeof(SplitButton);
       LicensingUtils.NotifyTrialVersion();
+      // In WPF the Click of the template's drop-down toggle, or of a drop-down item, bubbles up to
+      // this button; only this button's own Click goes on to its Click handlers.
+      AddHandler(ClickEvent, new RoutedEventHandler((sender, e) => e.Handled = e.OriginalSource != this));
     }
 
     protected override void OnLostFocus(RoutedEventArgs e)
