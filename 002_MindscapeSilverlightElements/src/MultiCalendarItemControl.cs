@@ -7,6 +7,7 @@ namespace Mindscape.SilverlightElements
 	public class MultiCalendarItemControl : HeaderedContentControl
 	{
 		private ICommand _goToLargerViewModeCommand;
+		private ICommand _goToSmallerViewModeCommand;
 
 		public ICommand GoToLargerViewModeCommand
 		{
@@ -26,6 +27,31 @@ namespace Mindscape.SilverlightElements
 			if (calendar != null)
 			{
 				calendar.IncrementViewMode(Content as MultiCalendarItem);
+			}
+		}
+
+		/// <summary>
+		/// Takes the month given as the command parameter, a month of the year view, back to the
+		/// month view.
+		/// </summary>
+		public ICommand GoToSmallerViewModeCommand
+		{
+			get
+			{
+				if (_goToSmallerViewModeCommand == null)
+				{
+					_goToSmallerViewModeCommand = new DelegateCommand<MultiCalendarItem>(month => GoToSmallerViewMode(month));
+				}
+				return _goToSmallerViewModeCommand;
+			}
+		}
+
+		private void GoToSmallerViewMode(MultiCalendarItem month)
+		{
+			MultiCalendar calendar = VisualTreeUtils.FindAncestor<MultiCalendar>(this);
+			if (calendar != null)
+			{
+				calendar.DecreaseViewMode(month);
 			}
 		}
 
