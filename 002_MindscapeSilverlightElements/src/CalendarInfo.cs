@@ -16,30 +16,18 @@ namespace Mindscape.SilverlightElements
     }
 
     /// <summary>
-    /// Counts months in the calendar a culture uses, whose years need not all have twelve months.
+    /// Counts the months that DateTime.AddMonths steps by, which are the months MultiCalendar pages
+    /// by, whatever calendar the culture uses.
     /// </summary>
     public class CultureCalendarInfo : CalendarInfo
     {
-        private readonly Calendar _calendar;
-
         public CultureCalendarInfo(CultureInfo culture)
         {
-            _calendar = culture.DateTimeFormat.Calendar;
         }
 
         public override int GetMonthDifference(DateTime from, DateTime to)
         {
-            if (from < to)
-            {
-                return -GetMonthDifference(to, from);
-            }
-
-            int months = _calendar.GetMonth(from) - _calendar.GetMonth(to);
-            for (int year = _calendar.GetYear(to); year < _calendar.GetYear(from); year++)
-            {
-                months += _calendar.GetMonthsInYear(year);
-            }
-            return months;
+            return (from.Year - to.Year) * 12 + from.Month - to.Month;
         }
     }
 }

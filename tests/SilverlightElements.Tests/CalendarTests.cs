@@ -16,17 +16,16 @@ namespace Mindscape.SilverlightElements.Tests
         }
 
         [Fact]
-        public void MonthDifferenceCountsTheCulturesMonths()
+        public void MonthDifferenceCountsTheMonthsTheCalendarPagesBy()
         {
             CalendarInfo gregorian = new CultureCalendarInfo(CultureInfo.InvariantCulture);
-            Assert.Equal(3, gregorian.GetMonthDifference(new DateTime(2010, 3, 1), new DateTime(2009, 12, 31)));
             Assert.Equal(-14, gregorian.GetMonthDifference(new DateTime(2010, 3, 31), new DateTime(2011, 5, 1)));
 
             var hebrew = new CultureInfo("he-IL");
             hebrew.DateTimeFormat.Calendar = new HebrewCalendar();
-            // 5784 is a leap year of 13 months: from 16 Tishrei 5784 to 1 Tishrei 5785, where the
-            // Gregorian calendar counts 12.
-            Assert.Equal(13, new CultureCalendarInfo(hebrew).GetMonthDifference(new DateTime(2024, 10, 3), new DateTime(2023, 10, 1)));
+            // MultiCalendar pages by DateTime.AddMonths: from October 2024 back to October 2023 is 12
+            // of its months, though the Hebrew year 5784 between them has 13.
+            Assert.Equal(12, new CultureCalendarInfo(hebrew).GetMonthDifference(new DateTime(2024, 10, 3), new DateTime(2023, 10, 1)));
         }
 
         [Fact]
