@@ -188,13 +188,16 @@ namespace Mindscape.SilverlightElements
         change = Math.Max(TickSpacing, SmallChange);
       }
 
+      // Handled, or WPF's keyboard navigation moves the focus on with the same arrow key.
       if (e.Key == Key.Right || e.Key == Key.Up)
       {
         SetValue(Value + change);
+        e.Handled = true;
       }
       else if (e.Key == Key.Left || e.Key == Key.Down)
       {
         SetValue(Value - change);
+        e.Handled = true;
       }
     }
 
