@@ -1,5 +1,5 @@
-// Stands in for the browser host's DOM objects that raise events. With no browser here nothing
-// raises them; attached handlers are kept until they are detached.
+// Stands in for the browser host's DOM objects that raise events. Attached handlers are kept until
+// they are detached; the page's document raises its wheel event (see HtmlPage).
 using System.Collections.Generic;
 
 namespace System.Windows.Browser
@@ -13,6 +13,7 @@ namespace System.Windows.Browser
             EventHandler<HtmlEventArgs> current;
             _handlers.TryGetValue(eventName, out current);
             _handlers[eventName] = current + handler;
+            PageWheel.Listen();
             return true;
         }
 
@@ -21,6 +22,13 @@ namespace System.Windows.Browser
             EventHandler<HtmlEventArgs> current;
             if (_handlers.TryGetValue(eventName, out current))
                 _handlers[eventName] = current - handler;
+        }
+
+        internal void RaiseEvent(string eventName, HtmlEventArgs args)
+        {
+            EventHandler<HtmlEventArgs> handler;
+            if (_handlers.TryGetValue(eventName, out handler) && handler != null)
+                handler(this, args);
         }
     }
 }

@@ -1,5 +1,8 @@
-// Stands in for the browser host's page: its window, its document and what it tells of the
-// browser. The host here is the .NET runtime, with no browser around it.
+// Stands in for the browser host's page: its window, its document, what it tells of the browser,
+// and its wheel input. The host here is the .NET runtime, with no browser around it, and the page
+// is the WPF window.
+using System.Windows.Input;
+
 namespace System.Windows.Browser
 {
     public static class HtmlPage
@@ -24,6 +27,30 @@ namespace System.Windows.Browser
         public string UserAgent
         {
             get { return string.Format("{0} (.NET {1})", Environment.OSVersion, Environment.Version); }
+        }
+    }
+
+    // A browser raises the document's wheel event, with the wheel's delta in wheelDelta, while the
+    // pointer is over the page; here the WPF window's wheel input raises it. WPF is listened to
+    // from the first attached handler on, so that the rest of the stand-in runs without it.
+    internal static class PageWheel
+    {
+        private static bool _listening;
+
+        internal static void Listen()
+        {
+            if (!_listening)
+            {
+                _listening = true;
+                EventManager.RegisterClassHandler(typeof(Window), UIElement.MouseWheelEvent, new MouseWheelEventHandler(OnMouseWheel), true);
+            }
+        }
+
+        private static void OnMouseWheel(object sender, MouseWheelEventArgs e)
+        {
+            ScriptObject eventObject = new ScriptObject();
+            eventObject.SetProperty("wheelDelta", (double)e.Delta);
+            HtmlPage.Document.RaiseEvent("onmousewheel", new HtmlEventArgs(eventObject));
         }
     }
 }
