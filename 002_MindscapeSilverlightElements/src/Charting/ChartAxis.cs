@@ -1,10 +1,10 @@
 /*
  * One axis of a chart. Minimum and Maximum hold the full range (set from the data while IsAuto is
  * true); ActualMinimum and ActualMaximum hold the visible range, which follows the full range when
- * that changes and which zooming and panning move on their own. Every change of the visible range
- * raises AxisUpdated. Logical values map linearly onto a physical length; a Horizontal axis (a Y
- * axis) counts physical positions from the top. Tick labels are placed on the template's label
- * canvas and read through the value converter when one is set.
+ * that changes and which zooming and panning move on their own. Every change of the visible range,
+ * and of the axis' length, raises AxisUpdated. Logical values map linearly onto a physical length;
+ * a Horizontal axis (a Y axis) counts physical positions from the top. Tick labels are placed on
+ * the template's label canvas and read through the value converter when one is set.
  */
 using System;
 using System.Windows;
@@ -80,7 +80,7 @@ namespace Mindscape.SilverlightElements.Charting
                                         new PropertyMetadata(OnValueConverterChanged));
 
         /// <summary>
-        /// Occurs when the visible range changes
+        /// Occurs when the visible range or the length changes
         /// </summary>
         public event EventHandler AxisUpdated;
 
@@ -202,8 +202,13 @@ namespace Mindscape.SilverlightElements.Charting
         {
             var axis = (ChartAxis) d;
             axis.OnPositionsChanged();
-            EventHandler handler = axis.AxisUpdated;
-            if (handler != null) handler(axis, EventArgs.Empty);
+            axis.OnAxisUpdated();
+        }
+
+        private void OnAxisUpdated()
+        {
+            EventHandler handler = AxisUpdated;
+            if (handler != null) handler(this, EventArgs.Empty);
         }
 
         private static void OnOrientationChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -304,9 +309,15 @@ namespace Mindscape.SilverlightElements.Charting
             OnPositionsChanged();
         }
 
+        /// <summary>
+        /// The label canvas runs the axis' length; a new length moves every position along it, as a
+        /// new visible range does. Its size across follows the labels.
+        /// </summary>
         private void LabelCanvas_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             OnPositionsChanged();
+            if (Orientation == Orientation.Vertical ? e.WidthChanged : e.HeightChanged)
+                OnAxisUpdated();
         }
 
         /// <summary>
