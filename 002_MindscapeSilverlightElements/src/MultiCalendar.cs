@@ -439,7 +439,7 @@ namespace Mindscape.SilverlightElements
                 }
 
                 _items.Clear();
-                _items.Add(new MultiCalendarMonthModel(month.Date.AddMonths(-indexOfItem), SelectedDates));
+                _items.Add(new MultiCalendarMonthModel(month.Date.AddMonths(-indexOfItem), SelectedDates) { Culture = Culture });
                 UpdateMonths();
 
                 ViewMode = MultiCalendarViewMode.Month;
