@@ -25,6 +25,7 @@ namespace Mindscape.LightSpeed.Linq
             if (Equals(expression as DeferredPathExpression, null) == false) return Visit((DeferredPathExpression)expression);
             if (Equals(expression as DeferredPredicateExpression, null) == false) return Visit((DeferredPredicateExpression)expression);
             if (Equals(expression as DeferredIdentifierExpression, null) == false) return Visit((DeferredIdentifierExpression)expression);
+            if (Equals(expression as IdentifierExpression, null) == false) return Visit((IdentifierExpression)expression);
             throw new InvalidOperationException(Resources.UnexpectedExpressionInSubexpression);
         }
 
