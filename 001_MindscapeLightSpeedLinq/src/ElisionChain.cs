@@ -43,8 +43,10 @@ namespace Mindscape.LightSpeed.Linq
 
             var paramName = ((ParameterExpression) TerminatingExpression).Name;
             var subExpression = MakeMemberExpression(MemberExpressions.Take(MemberExpressions.Count - 1), paramName);
-            var newParam = Expression.Parameter(subExpression.Expression.Type, paramName);
-            var elidedLambda = Expression.Lambda(subExpression, newParam);
+            Expression parameter = subExpression;
+            while (parameter.NodeType == ExpressionType.MemberAccess)
+                parameter = ((MemberExpression)parameter).Expression;
+            var elidedLambda = Expression.Lambda(subExpression, (ParameterExpression)parameter);
             return elidedLambda;
         }
 
