@@ -332,7 +332,7 @@ namespace Mindscape.LightSpeed.Linq
 
             protected override NewExpression VisitNew(NewExpression nex)
             {
-                int subhash = nex.Constructor.GetHashCode();
+                int subhash = nex.Constructor == null ? 0 : nex.Constructor.GetHashCode();
                 if (nex.Members != null)
                 {
                     foreach (MemberInfo member in nex.Members)
@@ -353,7 +353,7 @@ namespace Mindscape.LightSpeed.Linq
 
             protected override Expression VisitParameter(ParameterExpression parameter)
             {
-                UpdateHashCodeWith(parameter, parameter.Name.GetHashCode());
+                UpdateHashCodeWith(parameter, parameter.Name == null ? 0 : parameter.Name.GetHashCode());
                 return base.VisitParameter(parameter);
             }
 
