@@ -69,7 +69,7 @@ namespace Mindscape.LightSpeed.Linq
 
 				var getMethod = ((PropertyInfo)memberInfo).GetGetMethod();
 				var index = newEx.Members.IndexOf(getMethod);
-				if (index > 0) {
+				if (index >= 0) {
 					var member = newEx.Arguments[index] as MemberExpression;
 					if (member != null) {
 						var source = MakeSourceAccessExpression(member);
