@@ -1003,9 +1003,12 @@ namespace Mindscape.LightSpeed.Linq.Plan
                         if (attribute.StartsWith("Count"))
                         {
                             model = rootTypeModel.FindFieldModel(attribute.Substring(5));
-                            selector.GroupingFieldChain.Add(new GroupingField(model));
-                            selector.GroupingFieldChain.Add(new GroupingField(model.FieldType.GetProperty("Count", BindingFlags.Instance | BindingFlags.Public)));
-                            return selector;
+                            if (model != null)
+                            {
+                                selector.GroupingFieldChain.Add(new GroupingField(model));
+                                selector.GroupingFieldChain.Add(new GroupingField(model.FieldType.GetProperty("Count", BindingFlags.Instance | BindingFlags.Public)));
+                                return selector;
+                            }
                         }
 
                         if (model == null)
