@@ -28,7 +28,7 @@ namespace Mindscape.LightSpeed.Linq.Plan
             }
             else
             {
-                result = filterType.IsAssignableFrom(result.GetType()) ? result : null;
+                result = result != null && filterType.IsAssignableFrom(result.GetType()) ? result : null;
             }
 
             return result;
