@@ -347,7 +347,7 @@ namespace Mindscape.LightSpeed.Linq.Plan
           }
           if (me != null)
           {
-            return this.ContainsOnlyPropertiesOfEntityTypes(me.Expression);
+            return this.ContainsOnlyPropertiesOfEntityTypes(me);
           }
           return false;
         }
