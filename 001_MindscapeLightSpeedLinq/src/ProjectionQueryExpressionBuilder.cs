@@ -63,7 +63,7 @@ namespace Mindscape.LightSpeed.Linq
                 return false;
             }
             LiteralExpression literal = predicate.RhsExpressions[0] as LiteralExpression;
-            return literal != null && literal.Value is bool;
+            return literal != null && literal.Value is bool && predicate.Operator == RelationalOperator.EqualTo;
         }
 
         private QueryExpression MakeLogicalIntoProjection(QueryExpression queryExpression)
