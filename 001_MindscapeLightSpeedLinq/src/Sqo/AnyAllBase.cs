@@ -151,6 +151,8 @@ namespace Mindscape.LightSpeed.Linq.Sqo
 			PredicateExpression rhsPredicate = logex.Rhs as PredicateExpression;
 			LogicalExpression lhsLogical = logex.Lhs as LogicalExpression;
 			LogicalExpression rhsLogical = logex.Rhs as LogicalExpression;
+			string lhsPrefix = prefix;
+			string rhsPrefix = prefix;
 
 			if( lhsPredicate == null && logex.Lhs is LiftedPathExpression )
 			{
@@ -158,13 +160,18 @@ namespace Mindscape.LightSpeed.Linq.Sqo
 
 				foreach( IAttributePathExpression apex in ( ( LiftedPathExpression ) logex.Lhs ).TraversalExpressions )
 				{
-					prefix += apex.AttributePath + ".";
+					lhsPrefix += apex.AttributePath + ".";
 				}
 			}
 
 			if( rhsPredicate == null && logex.Rhs is LiftedPathExpression )
 			{
 				rhsPredicate = ( ( LiftedPathExpression ) logex.Rhs ).TargetExpression as PredicateExpression;
+
+				foreach( IAttributePathExpression apex in ( ( LiftedPathExpression ) logex.Rhs ).TraversalExpressions )
+				{
+					rhsPrefix += apex.AttributePath + ".";
+				}
 			}
 
 
@@ -173,11 +180,11 @@ namespace Mindscape.LightSpeed.Linq.Sqo
 
 			if( lhsLogical != null )
 			{
-				lhs = ApplyCriteriaForLogicalExpression( entityType, prefix, lhsLogical );
+				lhs = ApplyCriteriaForLogicalExpression( entityType, lhsPrefix, lhsLogical );
 			}
 			else if( lhsPredicate != null )
 			{
-				lhs = ApplyPrefixToPredicateExpression( entityType, prefix, lhsPredicate );
+				lhs = ApplyPrefixToPredicateExpression( entityType, lhsPrefix, lhsPredicate );
 			}
 			else
 			{
@@ -186,11 +193,11 @@ namespace Mindscape.LightSpeed.Linq.Sqo
 
 			if( rhsLogical != null )
 			{
-				rhs = ApplyCriteriaForLogicalExpression( entityType, prefix, rhsLogical );
+				rhs = ApplyCriteriaForLogicalExpression( entityType, rhsPrefix, rhsLogical );
 			}
 			else if( rhsPredicate != null )
 			{
-				rhs = ApplyPrefixToPredicateExpression( entityType, prefix, rhsPredicate );
+				rhs = ApplyPrefixToPredicateExpression( entityType, rhsPrefix, rhsPredicate );
 			}
 			else
 			{
