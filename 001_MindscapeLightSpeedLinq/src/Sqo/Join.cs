@@ -16,7 +16,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
 			var platform = visitor.Visit(expression.Arguments[0]) as LinqQueryPlanExpression;
 			var subject = visitor.Visit(expression.Arguments[1]) as LinqQueryPlanExpression;
 
-			if (platform.Query.IncludeDeleted && subject.Query.IncludeDeleted)
+			if (subject.Query.IncludeDeleted)
 				throw new LightSpeedException("You can only specify IncludeDeleted on the primary entity being used in this query");
 
 			var aliasMappings = ExtractAliasMappings(expression, platform, subject);
