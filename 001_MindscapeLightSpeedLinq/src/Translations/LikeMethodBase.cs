@@ -72,7 +72,7 @@ namespace Mindscape.LightSpeed.Linq.Translations
 		private static string EscapeVistaDB3(string original)
 		{
 			string escaped = original.Replace("[", "[[]");
-			escaped = escaped.Replace("\\", "\\");
+			escaped = escaped.Replace("\\", @"\\");
 			escaped = escaped.Replace(WildcardChar.ToString(), @"\" + WildcardChar);
 			escaped = escaped.Replace("_", @"\_");
 			return escaped;
