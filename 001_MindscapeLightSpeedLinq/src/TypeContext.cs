@@ -209,7 +209,7 @@ namespace Mindscape.LightSpeed.Linq
                 {
                     return e.Member.Name;
                 }
-                if (e.Expression.Type == InnerTypeContext.Type)
+                if (InnerTypeContext != null && e.Expression.Type == InnerTypeContext.Type)
                     return InnerTypeContext.ResolveMember(e.Member, targetType);
             }
             return null;
@@ -239,7 +239,7 @@ namespace Mindscape.LightSpeed.Linq
                 var memberInitExpression = InitialisingLambda.Body as NewExpression;
                 var getMethod = ((PropertyInfo) chain.MemberExpressions[0].Member).GetGetMethod();
                 int pos = memberInitExpression.Members.IndexOf(getMethod);
-                if (pos > 0)
+                if (pos >= 0)
                 {
                     // ensure that the targeted argument is a member access
                     var targetMemberExpression = (memberInitExpression.Arguments[pos] as MemberExpression);
