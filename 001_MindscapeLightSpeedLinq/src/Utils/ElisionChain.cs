@@ -37,7 +37,10 @@ namespace Mindscape.LightSpeed.Linq.Utils
 			string parameterName = ((ParameterExpression)TerminatingExpression).Name;
 
 			MemberExpression memberExpression = MakeMemberExpression(MemberExpressions.Take(MemberExpressions.Count - 1), parameterName);
-			ParameterExpression parameterExpression = Expression.Parameter(memberExpression.Expression.Type, parameterName);
+			Expression innermost = memberExpression;
+			while (innermost.NodeType == ExpressionType.MemberAccess)
+				innermost = ((MemberExpression)innermost).Expression;
+			ParameterExpression parameterExpression = (ParameterExpression)innermost;
 			LambdaExpression elidedLambda = Expression.Lambda(memberExpression, parameterExpression);
 
 			return elidedLambda;
