@@ -188,8 +188,13 @@ namespace Mindscape.SilverlightElements
         {
             base.OnItemsChanged(e);
 
-            // This set goes through OnPagePairIndexChanged like any other set.
+            // Leaves prepared for the old items are dropped first. With items left, this set goes
+            // through OnPagePairIndexChanged like any other set; with none, it is only recorded.
+            NullifyRightPage();
+            NullifyLeftPage();
+            _changingPagePairIndexInternal = Items.Count == 0;
             PagePairIndex = 0;
+            _changingPagePairIndexInternal = false;
             if (Items.Count > PagePairIndex)
             {
                 RightPage = BuildPage(PagePairIndex);
