@@ -145,6 +145,8 @@ namespace Mindscape.SilverlightElements.Charting
         /// </summary>
         private ObservableCollection<DataSeries> _series;
 
+        private readonly List<DataSeries> _hookedSeries = new List<DataSeries>();
+
         private Canvas _foregroundCanvas;
 
         private Canvas _mouseCanvas;
@@ -330,14 +332,15 @@ namespace Mindscape.SilverlightElements.Charting
         {
             // Handlers are removed from outgoing series, so a series taken out of the chart no
             // longer triggers legend reloads, selection tracking or rebuilds here.
-            if (e.OldItems != null)
+            if (e.OldItems != null || e.Action == NotifyCollectionChangedAction.Reset)
             {
-                foreach (DataSeries series in e.OldItems.OfType<DataSeries>())
+                foreach (DataSeries series in (e.OldItems != null ? e.OldItems.OfType<DataSeries>() : _hookedSeries.Except(Series)).ToList())
                 {
                     series.LegendItemsChanged -= DataSeries_LegendItemsChanged;
                     series.SelectedDataPointChanged -= DataSeries_SelectedDataPointChanged;
                     series.YAxisTitleChanged -= DataSeries_YAxisTitleChanged;
                     series.RebuildAll -= DataSeries_RebuildAll;
+                    _hookedSeries.Remove(series);
                 }
             }
             if (e.NewItems != null)
@@ -356,6 +359,7 @@ namespace Mindscape.SilverlightElements.Charting
                     series.SelectedDataPointChanged += DataSeries_SelectedDataPointChanged;
                     series.YAxisTitleChanged += DataSeries_YAxisTitleChanged;
                     series.RebuildAll += DataSeries_RebuildAll;
+                    _hookedSeries.Add(series);
                     
                     // A default title is given only if none is set and none is bound, so a binding
                     // that has not produced a value yet is not overwritten. The number is the
@@ -1397,6 +1401,7 @@ namespace Mindscape.SilverlightElements.Charting
                 // style the user supplied before choosing Center never sets the flag, so it stays.
                 if (LegendPosition != LegendPosition.Center && _isUsingDefaultCenterLegendStyle)
                 {
+                    _isUsingDefaultCenterLegendStyle = false;
                     LegendStyle = null;
                 }
             }
