@@ -217,8 +217,8 @@ namespace Mindscape.SilverlightElements.Charting
       {
         if (XAxis != null || YAxis != null)
         {
-          IAxisValueConverter xConverter = XAxis.ValueConverter;
-          IAxisValueConverter yConverter = YAxis.ValueConverter;
+          IAxisValueConverter xConverter = XAxis != null ? XAxis.ValueConverter : null;
+          IAxisValueConverter yConverter = YAxis != null ? YAxis.ValueConverter : null;
 
           bool hasValueConverter = (xConverter != null || yConverter != null);
 
@@ -507,14 +507,20 @@ namespace Mindscape.SilverlightElements.Charting
       {
         foreach (CartesianDataPoint dataPoint in _dataPointMap)
         {
-          dataPoint.CanHighlight = true;
+          if (dataPoint != null)
+          {
+            dataPoint.CanHighlight = true;
+          }
         }
       }
       else if (HighlightMode == DataPointHighlightMode.None)
       {
         foreach (CartesianDataPoint dataPoint in _dataPointMap)
         {
-          dataPoint.CanHighlight = false;
+          if (dataPoint != null)
+          {
+            dataPoint.CanHighlight = false;
+          }
         }
       }
     }
@@ -885,6 +891,10 @@ namespace Mindscape.SilverlightElements.Charting
         double smallestDelta = double.MaxValue;
         foreach (CartesianDataPoint dataPoint in _dataPointMap)
         {
+          if (dataPoint == null)
+          {
+            continue;
+          }
           double x = dataPoint.LogicalPoint.X;
           double delta = Math.Abs(logicalX - x);
 
@@ -1076,6 +1086,10 @@ namespace Mindscape.SilverlightElements.Charting
         case DataPointSelectionMode.All:
           foreach (CartesianDataPoint cartesianDataPoint in _dataPointMap)
           {
+            if (cartesianDataPoint == null)
+            {
+              continue;
+            }
             cartesianDataPoint.SetIsSelected(e.RequestedSelection);
             if (cartesianDataPoint.IsSelected)
             {
@@ -1113,7 +1127,10 @@ namespace Mindscape.SilverlightElements.Charting
     {
       foreach (DataPoint dataPoint in _dataPointMap)
       {
-        dataPoint.SetIsSelected(false);
+        if (dataPoint != null)
+        {
+          dataPoint.SetIsSelected(false);
+        }
       }
       SelectedDataPoint = null;
     }
