@@ -24,8 +24,8 @@ namespace Mindscape.SilverlightElements.Charting
         return;
       }
 
-      var xvc = series.XAxis.ValueConverter;
-      var yvc = series.YAxis.ValueConverter;
+      var xvc = (( series.XAxis != null )) ? series.XAxis.ValueConverter : null;
+      var yvc = (( series.YAxis != null )) ? series.YAxis.ValueConverter : null;
       var useConverter = (( xvc != null ) || ( yvc != null ));
 
       var minX = double.MaxValue;
@@ -129,8 +129,8 @@ namespace Mindscape.SilverlightElements.Charting
         return;
       }
 
-      var xvc = series.ThetaAxis.ValueConverter;
-      var yvc = series.RhoAxis.ValueConverter;
+      var xvc = (( series.ThetaAxis != null )) ? series.ThetaAxis.ValueConverter : null;
+      var yvc = (( series.RhoAxis != null )) ? series.RhoAxis.ValueConverter : null;
       var useConverter = (( xvc != null ) || ( yvc != null ));
 
       double minX = double.MaxValue;
