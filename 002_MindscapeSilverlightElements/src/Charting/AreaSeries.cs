@@ -278,7 +278,7 @@ namespace Mindscape.SilverlightElements.Charting
                 }
 
                 // make sure the largest and smallest data points are not skipped
-                if (LargestDataIndex > 0 && LargestDataIndex > i && i >= SmallestDataIndex && LargestDataIndex < i + IndexStep)
+                if (LargestDataIndex > 0 && LargestDataIndex > i && (i >= SmallestDataIndex || SmallestDataIndex > LargestDataIndex) && LargestDataIndex < i + IndexStep)
                 {
                     // For example, with i at 0, IndexStep 5, SmallestDataIndex 0 and
                     // LargestDataIndex 3, the next index becomes 3 instead of 5; from 3 neither

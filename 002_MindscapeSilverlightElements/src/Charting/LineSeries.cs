@@ -92,7 +92,7 @@ namespace Mindscape.SilverlightElements.Charting
                 // action to make sure our exact value could be iterated, thus includes to Plot.
                 if (LargestDataIndex > 0 &&
                     LargestDataIndex > i &&
-                    i >= SmallestDataIndex &&
+                    (i >= SmallestDataIndex || SmallestDataIndex > LargestDataIndex) &&
                     LargestDataIndex < i + IndexStep)
                     i = LargestDataIndex;
                 else if (SmallestDataIndex > 0 &&

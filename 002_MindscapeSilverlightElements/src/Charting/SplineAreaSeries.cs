@@ -149,7 +149,7 @@ namespace Mindscape.SilverlightElements.Charting
                     break;
                 }
 
-                if (LargestDataIndex > 0 && LargestDataIndex > index && index >= SmallestDataIndex && LargestDataIndex < index + IndexStep)
+                if (LargestDataIndex > 0 && LargestDataIndex > index && (index >= SmallestDataIndex || SmallestDataIndex > LargestDataIndex) && LargestDataIndex < index + IndexStep)
                 {
                     index = LargestDataIndex;
                 }

@@ -155,7 +155,7 @@ namespace Mindscape.SilverlightElements.Charting
 
                 // This stops the step from skipping the extreme points. With i = 4, IndexStep = 4,
                 // SmallestDataIndex = 2 and LargestDataIndex = 6, the next i is 6 instead of 8.
-                if (LargestDataIndex > 0 && LargestDataIndex > i && i >= SmallestDataIndex && LargestDataIndex < i + IndexStep)
+                if (LargestDataIndex > 0 && LargestDataIndex > i && (i >= SmallestDataIndex || SmallestDataIndex > LargestDataIndex) && LargestDataIndex < i + IndexStep)
                 {
                     i = LargestDataIndex;
                 }

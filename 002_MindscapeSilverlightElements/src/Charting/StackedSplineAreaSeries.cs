@@ -160,7 +160,7 @@ namespace Mindscape.SilverlightElements.Charting
                 // This lands on the largest or smallest data index when it lies inside the next
                 // step. For example, with i = 4 and IndexStep = 4, a LargestDataIndex of 6 is
                 // visited instead of 8.
-                if (LargestDataIndex > 0 && LargestDataIndex > i && i >= SmallestDataIndex && LargestDataIndex < i + IndexStep)
+                if (LargestDataIndex > 0 && LargestDataIndex > i && (i >= SmallestDataIndex || SmallestDataIndex > LargestDataIndex) && LargestDataIndex < i + IndexStep)
                 {
                     i = LargestDataIndex;
                 }

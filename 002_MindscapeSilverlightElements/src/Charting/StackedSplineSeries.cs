@@ -115,7 +115,7 @@ namespace Mindscape.SilverlightElements.Charting
           break;
         }
 
-        if (( LargestDataIndex > 0 ) && ( LargestDataIndex > i ) && ( i >= SmallestDataIndex ) && ( LargestDataIndex < i + IndexStep ))
+        if (( LargestDataIndex > 0 ) && ( LargestDataIndex > i ) && ( ( i >= SmallestDataIndex ) || ( SmallestDataIndex > LargestDataIndex ) ) && ( LargestDataIndex < i + IndexStep ))
         {
           i = LargestDataIndex;
         }
