@@ -136,11 +136,12 @@ namespace Mindscape.SilverlightElements
         }
 
         /// <summary>
-        /// Only MouseEnter is removed; ChildClick stays attached.
+        /// Removes both the MouseEnter and the ChildClick handlers.
         /// </summary>
         private void RemoveEventHandlers(MenuItem item)
         {
             item.MouseEnter -= new MouseEventHandler(MenuItem_MouseEnter);
+            item.ChildClick -= new RoutedEventHandler(Item_ChildClick);
         }
 
         private void AttachEventHandlers(MenuItem item)
@@ -273,7 +274,7 @@ namespace Mindscape.SilverlightElements
                         menuItem.Role = MenuItemRole.SubmenuItem;
                     }
 
-                    // Removing MouseEnter first keeps that handler from being attached twice when
+                    // Removing the handlers first keeps them from being attached twice when
                     // ItemStyle changes more than once.
                     RemoveEventHandlers(menuItem);
                     AttachEventHandlers(menuItem);
