@@ -4,6 +4,7 @@
  * space left after earlier children, and arrange shrinks a working rectangle the same way.
  * Changing a child's Dock finds the enclosing DockPanel and re-arranges it.
  */
+using System;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -28,6 +29,7 @@ namespace Mindscape.SilverlightElements
     protected override Size MeasureOverride(Size availableSize)
     {
       var size = new Size(availableSize.Width, availableSize.Height);
+      double usedWidth = 0, usedHeight = 0, desiredWidth = 0, desiredHeight = 0;
 
       foreach (UIElement child in Children)
       {
@@ -42,21 +44,29 @@ namespace Mindscape.SilverlightElements
         {
           case Dock.Top:
             size.Height -= childDesired.Height;
+            desiredWidth = Math.Max(desiredWidth, usedWidth + childDesired.Width);
+            usedHeight += childDesired.Height;
             break;
           case Dock.Left:
             size.Width -= childDesired.Width;
+            desiredHeight = Math.Max(desiredHeight, usedHeight + childDesired.Height);
+            usedWidth += childDesired.Width;
             break;
           case Dock.Right:
             size.Width -= childDesired.Width;
+            desiredHeight = Math.Max(desiredHeight, usedHeight + childDesired.Height);
+            usedWidth += childDesired.Width;
             break;
           case Dock.Bottom:
             size.Height -= childDesired.Height;
+            desiredWidth = Math.Max(desiredWidth, usedWidth + childDesired.Width);
+            usedHeight += childDesired.Height;
             break;
         }
       }
 
-      // The panel always asks for the whole available size, whatever its children want.
-      return availableSize;
+      // The panel asks for the size its docked children need.
+      return new Size(Math.Max(desiredWidth, usedWidth), Math.Max(desiredHeight, usedHeight));
     }
 
     protected override Size ArrangeOverride(Size finalSize)
