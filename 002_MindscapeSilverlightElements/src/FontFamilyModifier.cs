@@ -14,7 +14,7 @@ namespace Mindscape.SilverlightElements
 
         public bool HasFormat(Run run)
         {
-            return run.FontFamily == _fontFamily;
+            return run.FontFamily == _fontFamily || (run.FontFamily != null && _fontFamily != null && run.FontFamily.Source == _fontFamily.Source);
         }
 
         public void ApplyFormat(Run run)
