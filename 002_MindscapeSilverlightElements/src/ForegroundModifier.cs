@@ -29,7 +29,7 @@ namespace Mindscape.SilverlightElements
         public void ApplyFormat(Run run)
         {
             Brush foreground = _foreground;
-            if (_foreground.Equals(_defaultBrush))
+            if (_foreground.Equals(_defaultBrush) && Formats.GetHyperlink(run) != null)
             {
                 foreground = _hyperlinkForeground;
             }
