@@ -126,6 +126,8 @@ namespace Mindscape.SilverlightElements
 
         protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
         {
+            base.OnMouseLeftButtonUp(e);
+
             if (Role == GridViewColumnHeaderRole.Padding)
             {
                 return;
