@@ -876,6 +876,7 @@ namespace Mindscape.SilverlightElements
             return DiscType.Instance;
           case "SQUARE":
             return SquareType.Instance;
+          case "CIRCLE":
           case "ROUND":
             return RoundType.Instance;
         }

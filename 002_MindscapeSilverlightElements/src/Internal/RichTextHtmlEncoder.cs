@@ -22,7 +22,7 @@ namespace Mindscape.SilverlightElements.Internal
             }
             else if(type is RoundType)
             {
-                listStyleType = "round";
+                listStyleType = "circle";
             }
             else if(type is DecimalListStyleType)
             {
