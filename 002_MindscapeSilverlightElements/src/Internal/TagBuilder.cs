@@ -71,7 +71,7 @@ namespace Mindscape.SilverlightElements.Internal
             {
                 if (attribute.Value == null)
                 {
-                    builder.Append(attribute.Key);
+                    builder.Append(" ").Append(attribute.Key);
                 }
                 else
                 {
