@@ -1057,11 +1057,19 @@ namespace Mindscape.SilverlightElements.Internal
                 Run lesserRun = _output.Inlines.ElementAt(middle - 1) as Run;
                 RunCacheInfo cache;
                 _runPositions.TryGetValue(lesserRun, out cache);
-                leastUpperBound = cache.Position;
+                if (cache != null)
+                {
+                    leastUpperBound = cache.Position;
+                }
+            }
+            if (!_runPositions.ContainsKey(midRun))
+            {
+                _dirtyRunIndex = 0;
+                UpdateDirtyRuns();
             }
             RunCacheInfo middleCache;
             _runPositions.TryGetValue(midRun, out middleCache);
-            double greatestLowerBound = middleCache.Position;
+            double greatestLowerBound = middleCache == null ? leastUpperBound : middleCache.Position;
 
             if (start == end)
             {
@@ -1278,6 +1286,10 @@ namespace Mindscape.SilverlightElements.Internal
                                     {
                                         space = currentRun.Text.Substring(0, len).LastIndexOf(' ');
                                     }
+                                }
+                                if (space == -1)
+                                {
+                                    break;
                                 }
                             }
                             if (imageCut)
@@ -1505,6 +1517,7 @@ namespace Mindscape.SilverlightElements.Internal
             if (image != null)
             {
                 image.SizeChanged -= Image_SizeChanged;
+                image.InlineAlignmentChanged -= Image_InlineAlignmentChanged;
                 _elementLayer.Children.Remove(image);
             }
         }
