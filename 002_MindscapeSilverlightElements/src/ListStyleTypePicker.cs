@@ -34,6 +34,7 @@ namespace Mindscape.SilverlightElements
             _comboBox.ItemsSource = this.ItemsSource;
             _comboBox.SelectionChanged += ComboBox_SelectionChanged;
             _toggleButton = GetTemplateChild("PART_ToggleButton") as ToggleButton;
+            _toggleButton.IsChecked = this.IsChecked;
             _toggleButton.Click += ToggleButton_Click;
         }
 
