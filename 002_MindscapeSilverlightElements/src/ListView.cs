@@ -193,7 +193,8 @@ namespace Mindscape.SilverlightElements
                                             // current minimum: a 60-wide cell raises a minimum of
                                             // 50 to 75, and a later 40-wide cell leaves 75
                                             // unchanged.
-                                            Columns[i].MinimumFitWidth = Math.Max(cellContet.DesiredSize.Width + 10 + 5, Columns[i].MinimumFitWidth);
+                                            if (cellContet != null)
+                                                Columns[i].MinimumFitWidth = Math.Max(cellContet.DesiredSize.Width + 10 + 5, Columns[i].MinimumFitWidth);
                                         }
                                     }
                                 }
@@ -212,7 +213,7 @@ namespace Mindscape.SilverlightElements
         private void SetMinimumColumnWidthsFromHeader()
         {
             ListViewHeaderRow headerRow = this.GetDescendant<ListViewHeaderRow>();
-            ItemsPresenter headerPresenter = headerRow.GetDescendant<ItemsPresenter>();
+            ItemsPresenter headerPresenter = headerRow != null ? headerRow.GetDescendant<ItemsPresenter>() : null;
             if (headerPresenter != null)
             {
                 if (VisualTreeHelper.GetChildrenCount(headerPresenter) > 0)
@@ -235,7 +236,8 @@ namespace Mindscape.SilverlightElements
                                             ContentPresenter headerContent = VisualTreeHelper.GetChild(header, 0) as ContentPresenter;
                                             // Same rule as for cells, so header and cell
                                             // measurements share one running maximum per column.
-                                            Columns[i].MinimumFitWidth = Math.Max(headerContent.DesiredSize.Width + 10 + 5, Columns[i].MinimumFitWidth);
+                                            if (headerContent != null)
+                                                Columns[i].MinimumFitWidth = Math.Max(headerContent.DesiredSize.Width + 10 + 5, Columns[i].MinimumFitWidth);
                                         }
                                     }
                                 }
