@@ -131,10 +131,20 @@ namespace Mindscape.SilverlightElements
         }
 
         /// <summary>
+        /// Columns collection whose CollectionChanged event is currently subscribed.
+        /// </summary>
+        private INotifyCollectionChanged _observedColumns;
+
+        /// <summary>
         /// Called when the columns collection of this item has been replaced.
         /// </summary>
         protected override void OnColumnsChanged()
         {            
+            if (_observedColumns != null)
+            {
+                _observedColumns.CollectionChanged -= Columns_CollectionChanged;
+            }
+            _observedColumns = Columns;
             if (Columns != null)
             {
                 // Hooks the new collection so that later edits reach Columns_CollectionChanged.
