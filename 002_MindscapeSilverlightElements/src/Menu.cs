@@ -1,6 +1,7 @@
 namespace Mindscape.SilverlightElements
 {
     using System.Collections.Specialized;
+    using System.Linq;
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;
@@ -22,7 +23,7 @@ namespace Mindscape.SilverlightElements
 
             if (e.NewItems != null)
             {
-                foreach (MenuItem menuItem in e.NewItems)
+                foreach (MenuItem menuItem in e.NewItems.OfType<MenuItem>())
                 {
                     menuItem.Style = MenuItemStyle;
 
@@ -32,7 +33,7 @@ namespace Mindscape.SilverlightElements
 
             if (e.OldItems != null)
             {
-                foreach (MenuItem menuItem in e.OldItems)
+                foreach (MenuItem menuItem in e.OldItems.OfType<MenuItem>())
                 {
                     RemoveEventHandlers(menuItem);
                 }
@@ -60,7 +61,7 @@ namespace Mindscape.SilverlightElements
 
         private void MenuItem_SubmenuOpened(object sender, RoutedEventArgs e)
         {
-            foreach (MenuItem menuItem in Items)
+            foreach (MenuItem menuItem in Items.OfType<MenuItem>())
             {
                 if (menuItem != sender)
                 {
@@ -90,7 +91,7 @@ namespace Mindscape.SilverlightElements
 
         internal void CloseAll()
         {
-            foreach (MenuItem menuItem in Items)
+            foreach (MenuItem menuItem in Items.OfType<MenuItem>())
             {
                 MenuItem.CloseSubmenu(menuItem);
             }
