@@ -552,9 +552,10 @@ namespace Mindscape.SilverlightElements
                     // Example: with one top-level menu open, hovering a TopLevelHeader stops at
                     // the open item and opens its own submenu, while hovering a TopLevelItem
                     // closes every open menu instead.
-                    foreach (MenuItem item in menu.Items)
+                    foreach (var obj in menu.Items)
                     {
-                        if (item.IsSubmenuOpen)
+                        MenuItem item = obj as MenuItem;
+                        if (item != null && item.IsSubmenuOpen)
                         {
                             if (Role != MenuItemRole.TopLevelItem)
                             {
