@@ -119,13 +119,14 @@ namespace Mindscape.SilverlightElements
         }
 
         /// <summary>
-        /// Only month models carry a culture, so this loop assumes Month view; new months created
-        /// later copy Culture when they are added.
+        /// Only month models carry a culture, so this loop only runs in Month view; new months
+        /// created later copy Culture when they are added.
         /// </summary>
         void OnCultureChanged()
         {
-            foreach (MultiCalendarMonthModel model in _items)
-                model.Culture = Culture;
+            if (ViewMode == MultiCalendarViewMode.Month)
+                foreach (MultiCalendarMonthModel model in _items)
+                    model.Culture = Culture;
         }
 
         #endregion
@@ -684,6 +685,7 @@ namespace Mindscape.SilverlightElements
             CreatePreviousSelection();
             if (SelectedDates.Count > 0)
             {
+                _nextSelection = null;
                 DateTime target = delta > 0 ? SelectedDates.LatestDate.Value : SelectedDates.EarliestDate.Value;
                 if (SelectedDates.Count == 1)
                 {
@@ -1210,7 +1212,7 @@ namespace Mindscape.SilverlightElements
                 else if (SelectionMode != CalendarSelectionMode.SingleRange && !IsHoldingShift())
                     SelectedDates.IsSelectionReversed = day.IsSelected;
                 DateTime startingDate = day.Date;
-                if (IsHoldingShift() && SelectionMode != CalendarSelectionMode.SingleDate)
+                if (IsHoldingShift() && SelectionMode != CalendarSelectionMode.SingleDate && _selectionStart != DateTime.MinValue)
                     startingDate = _selectionStart;
                 SelectedDates.AddDateRange(startingDate, day.Date);
                 _selectionStart = startingDate;
