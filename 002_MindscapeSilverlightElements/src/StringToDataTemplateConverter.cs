@@ -35,7 +35,7 @@ namespace Mindscape.SilverlightElements
             // We accept either just strings, or enums etc converted to strings.
             //
 
-            var stringValueToConvert = value as string;
+            var stringValueToConvert = value != null ? value.ToString() : null;
 
             foreach (StringTemplate stringTemplate in this._stringTemplateMap)
             {
