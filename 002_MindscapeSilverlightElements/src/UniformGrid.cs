@@ -107,9 +107,12 @@ namespace Mindscape.SilverlightElements
 					maxRowWidth = Math.Max(maxRowWidth, child.DesiredSize.Width);
 				}
 
-				// Reports the width of the widest child and passes the height constraint back
-				// unchanged.
-				return new Size(maxRowWidth, constraint.Height);
+				// Reports the width of the widest child and passes the height constraint back,
+				// reporting an unbounded height as 0 as the row does with width.
+				return new Size(
+					maxRowWidth,
+					constraint.Height.Equals(Double.PositiveInfinity) ? 0 : constraint.Height
+				);
 			}
 		}
         #endregion
