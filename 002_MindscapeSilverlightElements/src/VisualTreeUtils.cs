@@ -165,12 +165,12 @@ namespace Mindscape.SilverlightElements
                 DependencyObject child = VisualTreeHelper.GetChild(startingFrom, i);
 
                 T match = child as T;
-                // At the first matching child the list gathered so far is returned, so that
-                // child's subtree and the siblings after it are not visited.
+                // A matching child is added and its subtree is not visited; the siblings after it
+                // are still searched.
                 if (match != null)
                 {
                     matches.Add(match);
-                    return matches;
+                    continue;
                 }
 
                 IList<T> childMatches = new List<T>();
