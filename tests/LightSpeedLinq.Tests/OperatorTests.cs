@@ -101,6 +101,7 @@ namespace Mindscape.LightSpeed.Linq.Tests
             Assert.Equal("Ann,Bob", Join(Teams.Where(t => t.Name == "Reds").SelectMany(t => t.Players).Select(p => p.Name)));
             Assert.Equal("{ Name = Greens, P = Eve }", Join(Teams.SelectMany(t => t.Players, (t, p) => new { t.Name, P = p.Name }).Where(x => x.P == "Eve")));
             Assert.Equal("{ Name = Reds, P = Ann },{ Name = Reds, P = Eve }", Join(Teams.Where(t => t.Name == "Reds").SelectMany(t => Players.Where(p => p.Goals > 9), (t, p) => new { t.Name, P = p.Name })));
+            Assert.Throws<LightSpeedException>(() => Players.Join(Teams.IncludeDeleted(), p => p.TeamId, t => t.Id, (p, t) => p.Name).ToList());
             _unitOfWork.Add(new Team { Name = "Whites" });
             var left = from t in Teams
                        join p in Players on t.Id equals p.TeamId into ps

@@ -49,6 +49,10 @@ namespace Mindscape.LightSpeed.Linq.Tests
 
             var sqlServer = Fixture.Create(DataProvider.SqlServer).Query<Player>();
             Assert.Equal("Eve", Names(sqlServer.Where(p => p.Joined.AddDays(200) > new DateTime(2022, 1, 1))));
+
+            var vistaDb = Fixture.Create(DataProvider.VistaDB3);
+            vistaDb.Add(new Player { Name = @"A\B" });
+            Assert.Equal(@"A\B", Names(vistaDb.Query<Player>().Where(p => p.Name.StartsWith(@"A\"))));
         }
 
         [Fact]
@@ -70,6 +74,7 @@ namespace Mindscape.LightSpeed.Linq.Tests
             Assert.Equal(new[] { "Ann", "Bob", "Cid", "Dee", "Eve" }, _players.OrderBy(p => p.Name).Select(p => p.Name).ToArray());
             Assert.Equal(new[] { 19.0, 22.0 }, _players.Where(p => p.Age < 25).OrderBy(p => p.Age).Select(p => (double)p.Age).ToArray());
             Assert.Equal(new[] { "C", "Bob", "Cid", "C", "Eve" }, _players.OrderBy(p => p.Name).Select(p => p.Captain ? "C" : p.Name).ToArray());
+            Assert.Equal(new[] { false, true, true, false, true }, _players.OrderBy(p => p.Name).Select(p => new { p.Name, Free = p.Captain != true }).ToList().Select(x => x.Free).ToArray());
             Assert.Equal(new[] { 45, 28 }, _players.Where(p => p.Captain).OrderBy(p => p.Name).Select(p => p.Goals * 2 + p.Age).ToArray());
             var cid = _players.Where(p => p.Name == "Cid").Select(p => new { p.Name, Double = p.Goals * 2 }).Single();
             Assert.Equal(new { Name = "Cid", Double = 14 }, cid);
