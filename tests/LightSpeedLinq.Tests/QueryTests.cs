@@ -39,6 +39,7 @@ namespace Mindscape.LightSpeed.Linq.Tests
             Assert.Equal("Bob", Names(_players.Where(p => p.Name + "!" == "Bob!")));
             Assert.Equal("Bob,Eve", Names(_players.Where(p => (p.Captain ? p.Goals : p.Age) > 20)));
             Assert.Equal("Eve", Names(_players.Where(p => p.Name.StartsWith("E"))));
+            Assert.Equal("", Names(_players.Where(p => p.Name.StartsWith("[AB]"))));
             Assert.Equal("Bob", Names(_players.Where(p => p.Name.Contains("o"))));
             Assert.Equal("Cid", Names(_players.Where(p => p.Name.ToUpper() == "CID")));
             Assert.Equal("Cid", Names(_players.Where(p => p.Nickname.Length == 1)));

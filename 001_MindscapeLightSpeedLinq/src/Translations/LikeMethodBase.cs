@@ -41,9 +41,14 @@ namespace Mindscape.LightSpeed.Linq.Translations
 			switch (dataProvider)
 			{
 				case DataProvider.SqlServer2000:
+				case DataProvider.SqlServer2005:
 				case DataProvider.SqlServer2008:
 				case DataProvider.SqlServerCE:
 				case DataProvider.SqlServer2012:
+				case DataProvider.SqlServerCE35:
+				case DataProvider.SqlServerCE40:
+				case DataProvider.SqlServerAzure:
+				case DataProvider.SqlAzure12:
 					return EscapeSqlServer(original);
 				case DataProvider.VistaDB3:
 					return EscapeVistaDB3(original);
