@@ -137,10 +137,7 @@ namespace Mindscape.LightSpeed.Linq.Sqo
 				if (associationModel != null)
 				{
 					string newAlias = plan.Query.Mappings.NextAlias;
-					if (plan.Query.Mappings[associationModel.TargetType] != null)
-					{
-						plan.Query.Mappings.Add(associationModel.TargetType, newAlias);
-					}
+					plan.Query.Mappings.Add(associationModel.TargetType, newAlias);
 					
 					Querying.Join join = Querying.Join.Inner(typeModel.Type, associationModel.TargetType, associationModel.FKFieldModel.FieldName, associationModel.ReverseAssociationModel.ChildFieldName);
 					foreach (JoinCondition condition in join.Conditions)
