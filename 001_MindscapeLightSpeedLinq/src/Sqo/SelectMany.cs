@@ -220,6 +220,10 @@ namespace Mindscape.LightSpeed.Linq.Sqo
                         lhs.RangeVariables = savedRangeVariables;
 
                         var association = TypeModel.GetTypeModel(lhs.EntityType).AssociationModels.FirstOrDefault(am => am.FieldName.Equals(attrPath.AttributePath, StringComparison.OrdinalIgnoreCase));
+                        if (association == null)
+                        {
+                            throw new NotSupportedException("SelectMany over " + attrPath.AttributePath + " is not supported: it is not a direct association");
+                        }
 
                         var otherSide = association.ReverseAssociationModel;
 
