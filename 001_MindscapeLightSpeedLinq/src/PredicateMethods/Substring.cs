@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq.Expressions;
+using Mindscape.LightSpeed.Linq.Operators;
 using Mindscape.LightSpeed.Querying;
 
 namespace Mindscape.LightSpeed.Linq.PredicateMethods
@@ -29,7 +31,7 @@ namespace Mindscape.LightSpeed.Linq.PredicateMethods
 		protected override IEnumerable<QueryExpression> GetArguments(DataProvider dataProvider, IList<QueryExpression> arguments)
 		{
 			LiteralExpression literal = arguments[0] as LiteralExpression;
-			if (object.Equals(literal, null)) yield return arguments[0];
+			if (object.Equals(literal, null)) yield return TranslatableOperators.TranslateBinaryOperator(ExpressionType.Add, typeof(int)).Apply(arguments[0], new LiteralExpression(1), dataProvider);
 			else
 			{
 				int clrStartIndex = (int)literal.Value;
