@@ -345,7 +345,7 @@ namespace Mindscape.SilverlightElements.Internal
       currentIndex = CalculateSubIndex(currentIndex, out lineIndex);
       TextLine line = this.GetTextLine(lineIndex);
 
-      if (lineIndex > 0)
+      if (lineIndex > 0 && line.Text.Length > 0)
       {
         char c = line.Text[Math.Min(Math.Max(0, currentIndex - 1), line.Text.Length - 1)];
 
