@@ -1303,6 +1303,7 @@ namespace Mindscape.SilverlightElements.Internal
         _selectionEndIndex = _focusedLine.CaretIndex;
 
         this.UpdateSelection();
+        this.ApplyFormatting(this.ApplyHyperlinkToLine, hyperlink);
       }
 
       this.CurrentHyperlink = hyperlink;
