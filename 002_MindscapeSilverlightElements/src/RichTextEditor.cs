@@ -962,9 +962,11 @@ namespace Mindscape.SilverlightElements
         switch (_style.Key.ToUpper(CultureInfo.InvariantCulture))
         {
           case "FONTSIZE":
-            fontSizeString = new string(_style.Value.OfType<char>().TakeWhile(new Func<char, bool>(char.IsDigit)).ToArray());
-            fontSize = double.Parse(fontSizeString);
-            sbe.ApplyFontSize(fontSize);
+            fontSizeString = new string(_style.Value.OfType<char>().TakeWhile(ch => char.IsDigit(ch) || ch == '.').ToArray());
+            if (double.TryParse(fontSizeString, NumberStyles.Float, CultureInfo.InvariantCulture, out fontSize))
+            {
+              sbe.ApplyFontSize(fontSize);
+            }
             break;
           case "FONTFAMILY":
             var fF = new FontFamily(_style.Value);
