@@ -231,7 +231,7 @@ namespace Mindscape.SilverlightElements.Charting
           {
             // Converters are applied only when an axis has one, otherwise raw logical points are
             // used.
-            Point p = hasValueConverter ? GetPoint(o, xConverter, yConverter) : GetPoint(o);
+            Point p = hasValueConverter ? GetPoint(o, xConverter, yConverter, index) : GetPoint(o, index);
             if (ReverseAxes)
             {
               p = new Point(p.Y, p.X);
@@ -335,7 +335,7 @@ namespace Mindscape.SilverlightElements.Charting
 
       if (ItemsSource != null && index < ItemsSource.Count && p == null)
       {
-        p = GetPoint(ItemsSource[index]);
+        p = GetPoint(ItemsSource[index], index);
       }
       if (p.HasValue)
       {
@@ -348,7 +348,7 @@ namespace Mindscape.SilverlightElements.Charting
     /// Point items are returned as they are, without axis conversion; other items are wrapped in a
     /// temporary data point that is never stored in the map.
     /// </summary>
-    internal Point GetPoint(object data)
+    internal Point GetPoint(object data, int index = -1)
     {
       Point result = new Point();
       if (data is Point)
@@ -359,7 +359,7 @@ namespace Mindscape.SilverlightElements.Charting
       {
         CartesianDataPoint dataPoint = new CartesianDataPoint();
         dataPoint.DataContext = data;
-        result = GetPoint(dataPoint, ReverseAxes);
+        result = GetPoint(dataPoint, ReverseAxes, index);
       }
 
       return result;
@@ -369,7 +369,7 @@ namespace Mindscape.SilverlightElements.Charting
     /// Like the one-argument overload, but Point items are moved onto the plot through each axis
     /// converter that is present.
     /// </summary>
-    internal Point GetPoint(object data, IAxisValueConverter xConverter, IAxisValueConverter yConverter)
+    internal Point GetPoint(object data, IAxisValueConverter xConverter, IAxisValueConverter yConverter, int index = -1)
     {
       Point result = new Point();
       if (data is Point)
@@ -388,7 +388,7 @@ namespace Mindscape.SilverlightElements.Charting
       {
         CartesianDataPoint dataPoint = new CartesianDataPoint();
         dataPoint.DataContext = data;
-        result = GetPoint(dataPoint, ReverseAxes);
+        result = GetPoint(dataPoint, ReverseAxes, index);
       }
 
       return result;
@@ -818,7 +818,7 @@ namespace Mindscape.SilverlightElements.Charting
     {
       CartesianDataPoint dataPoint = new CartesianDataPoint();
       dataPoint.DataContext = ItemsSource[index];
-      return GetPoint(dataPoint).X;
+      return GetPoint(dataPoint, index).X;
     }
 
     /// <summary>
@@ -1135,16 +1135,17 @@ namespace Mindscape.SilverlightElements.Charting
       SelectedDataPoint = null;
     }
 
-    protected internal Point GetPoint(CartesianDataPoint dataPoint)
+    protected internal Point GetPoint(CartesianDataPoint dataPoint, int index = -1)
     {
-      return GetPoint(dataPoint, false);
+      return GetPoint(dataPoint, false, index);
     }
 
     /// <summary>
     /// Computes a point's logical position and also fills its XObject and YObject, so the point
-    /// carries both values shown on its labels.
+    /// carries both values shown on its labels. The index, where the caller knows it, is the item's
+    /// position in ItemsSource; equal items would all be found at the first one's.
     /// </summary>
-    protected internal Point GetPoint(CartesianDataPoint dataPoint, bool reverseAxes)
+    protected internal Point GetPoint(CartesianDataPoint dataPoint, bool reverseAxes, int index = -1)
     {
       // Point items without bindings are placed through each axis, and their label objects come
       // from the axes' labels for those positions.
@@ -1200,7 +1201,7 @@ namespace Mindscape.SilverlightElements.Charting
           {
             // Without an X binding and without reversed axes, the item's position in the list is
             // its X, making the X axis a category axis.
-            x = ItemsSource.IndexOf(dataContext);
+            x = index >= 0 ? index : ItemsSource.IndexOf(dataContext);
           }
           dataPoint.XObject = GetObject(XAxis.GetLabel(x));
         }
@@ -1230,7 +1231,7 @@ namespace Mindscape.SilverlightElements.Charting
           {
             // With reversed axes the list position goes on Y and the item itself supplies the X
             // value above.
-            y = ItemsSource.IndexOf(dataContext);
+            y = index >= 0 ? index : ItemsSource.IndexOf(dataContext);
           }
           else if (NumericalUtils.IsPrimitiveNumerical(dataContext))
           {

@@ -59,7 +59,7 @@ namespace Mindscape.SilverlightElements.Charting
         protected ChartSymbol GetChartSymbol(object item, int index, out Point point)
         {
             ChartSymbol symbol = GetDataPoint(item, index) as ChartSymbol ?? new ChartSymbol(item);
-            point = GetPoint(symbol);
+            point = GetPoint(symbol, index);
             return symbol;
         }
 

@@ -199,7 +199,7 @@ namespace Mindscape.SilverlightElements.Charting
                     {
                         ChartSymbol nextSymbol = new ChartSymbol(ItemsSource[index + 1]);
 
-                        nextPoint = GetPoint(nextSymbol);
+                        nextPoint = GetPoint(nextSymbol, index + 1);
 
                         if (previousSeries != null)
                         {

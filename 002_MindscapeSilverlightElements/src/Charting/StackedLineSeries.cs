@@ -138,7 +138,7 @@ namespace Mindscape.SilverlightElements.Charting
                     if (i < ItemsSource.Count - 1)
                     {
                         ChartSymbol nextSymbol = new ChartSymbol(ItemsSource[i + 1]);
-                        nextPoint = GetPoint(nextSymbol);
+                        nextPoint = GetPoint(nextSymbol, i + 1);
                         if (previousSeries != null)
                         {
                             nextPoint.Y += previousSeries.GetData(nextPoint.X);

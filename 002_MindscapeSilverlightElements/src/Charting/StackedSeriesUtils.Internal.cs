@@ -35,7 +35,7 @@ namespace Mindscape.SilverlightElements.Charting
       var index = 0;
       foreach (object o in series.ItemsSource)
       {
-        var p = (( useConverter )) ? series.GetPoint( o, xvc, yvc ) : series.GetPoint( o );
+        var p = (( useConverter )) ? series.GetPoint( o, xvc, yvc, index ) : series.GetPoint( o, index );
         if (( series.ReverseAxes ))
         {
           p = new Point(p.Y, p.X);
@@ -142,7 +142,7 @@ namespace Mindscape.SilverlightElements.Charting
       int index = 0;
       foreach (object o in series.ItemsSource)
       {
-        var p = (( useConverter )) ? series.GetPoint( o, xvc, yvc ) : series.GetPoint( o );
+        var p = (( useConverter )) ? series.GetPoint( o, xvc, yvc, index ) : series.GetPoint( o, index );
         if (( series.ReverseAxes ))
         {
           p = new PolarPoint(p.Theta, p.Rho);

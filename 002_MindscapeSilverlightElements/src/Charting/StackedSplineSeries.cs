@@ -101,7 +101,7 @@ namespace Mindscape.SilverlightElements.Charting
           if (( i < ItemsSource.Count - 1 ))
           {
             var ns = new ChartSymbol( ItemsSource[i + 1] );
-            lp = GetPoint( ns );
+            lp = GetPoint( ns, i + 1 );
             if (( previousSeries != null ))
             {
               lp.Y += previousSeries.GetData( lp.X );
